@@ -1,0 +1,64 @@
+using System;
+using MileVia.MultiPortDevice;
+using MileVia.UtilDebugTracer;
+
+namespace IVISDevices
+{
+    class CGetHoldingCurrent : IVISDevices.CCommand
+    {
+        /// <summary>
+        /// Stays 0 until a matching reply with a parsable current arrives.
+        /// </summary>
+        private float m_holdingCurrent;
+
+        public CGetHoldingCurrent(int motorNum, bool bIsRunningCurrent, bool calibrated)
+            : base(true)
+        {
+            int flag1 = bIsRunningCurrent ? 0x1 : 0x0;
+            int flag2 = calibrated ? 0x1 : 0x0;
+
+            // The same command is used as for the running current, and flag1 selects which current
+            // is read.
+            string strCommand = string.Format(MotorCommandConstants.CMD_GET_CURRENT, motorNum.ToString(), flag1.ToString(), flag2.ToString());
+            byte[] command = CCommand.FromStringToByteArray(strCommand);
+
+            Append(command);
+        }
+
+        public override void ParseReply(CDebugTracerDevice device, string strReply)
+        {
+            base.ParseReply(device, strReply);
+
+            if (device as IVISDevices.MotorInterface != null)
+            {
+                string[] parts = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+
+                try
+                {
+                    // The current is read from the seventh field, parts[6], so the reply must
+                    // carry at least seven fields for the read to happen.
+                    if (parts.Length >= 5)
+                    {
+                        // Third item in reply string should be the command string:
+                        if (MotorCommandConstants.PARSE_GET_CURRENT == parts[2])
+                        {
+                            // Seventh item in reply string should be the current
+                            m_holdingCurrent = float.Parse(parts[6]);
+                        }
+                    }
+                }
+                catch (System.FormatException)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets the holding current.
+        /// </summary>
+        internal float getHoldingCurrent
+        {
+            get { return m_holdingCurrent; }
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using MileVia.MultiPortDevice;
+
+namespace IVISDevices
+{
+    class CSetHoldingCurrent : IVISDevices.CCommand
+    {
+        // holding current is set for motor number and value
+        public CSetHoldingCurrent(int motorNum, bool bIsRunningCurrent, float value, bool calibrated)
+            : base(true)
+        {
+            // Passing false here makes this a holding-current set; passing true sends the same
+            // command as CSetRunningCurrent.
+            int flag1 = bIsRunningCurrent ? 0x1 : 0x0;
+            int flag2 = calibrated ? 0x1 : 0x0;
+
+            // The argument order is motor, flag1, value, flag2, the same as in CSetRunningCurrent.
+            string strCommand = string.Format(
+                MotorCommandConstants.CMD_SET_CURRENT,
+                motorNum.ToString(), flag1.ToString(), value.ToString(), flag2.ToString());
+
+            byte[] command = CCommand.FromStringToByteArray(strCommand);
+
+            Append(command);
+        }
+    }
+}

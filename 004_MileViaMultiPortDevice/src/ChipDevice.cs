@@ -1,0 +1,5 @@
+using System.IO.Ports;
+using MileVia.UtilDebugTracer;
+namespace MileVia.MultiPortDevice
+{
+}

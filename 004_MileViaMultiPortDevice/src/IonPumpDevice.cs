@@ -1,0 +1,4 @@
+using System.IO.Ports;
+namespace MileVia.MultiPortDevice
+{
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace IxteLor.ZenlaVio
+{
+    /// <summary>
+    /// One parsed line of an Intel HEX file, with the data length set per line.
+    /// </summary>
+    class INTEL_HEX_RECORD
+    {
+        internal UInt16 Address;	// Offset to loader address of start of line data
+        internal Byte Type;		  // 0 normal record, 1 end of file record
+        internal Byte[] Data;	  // Data read for this line
+    }
+}

@@ -1,0 +1,43 @@
+using IxteLor.USB;
+using System;
+
+namespace IxteLor.ZenlaVio
+{
+    internal enum ENDPOINT_DIR_ENUM
+    {
+        EP_DIR_OUT = 0,
+        EP_DIR_IN = 1
+    }
+
+    /// <summary>
+    /// Use a single read thread with two queues to allow asynchronous reading ahead, while
+    /// handling previously read buffers asynchronously. Use CSR.NET native libraries.
+    /// </summary>
+    internal enum ZenlaVioInputPipeType
+    {
+        /// <summary>
+        /// Chooses how incoming USB data is read; see the summary above.
+        /// </summary>
+        DualThreaded,
+        SingleThreaded,
+        Native
+    }
+
+    /// <summary>
+    /// Receives plain log text from the input pipe.
+    /// </summary>
+    public delegate void SimpleLogMessageHandler(string msg);
+
+    public interface IMTLinkInputPipe : IDisposable
+    {
+        bool StartReading();
+
+        void StopReading();
+
+        /// <summary>
+        /// Set the handler before StartReading so no data arrives unhandled.
+        /// </summary>
+        void SetReadHandler(ReadDataHandler readDataHandler);
+        ReadDataHandler ReadDataHandler { get; set; }
+    }
+}
