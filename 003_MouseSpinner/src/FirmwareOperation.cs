@@ -92,10 +92,9 @@ namespace MouseSpinner
             // The parse result is stored but the task still completes true whether or not parsing
             // succeeded.
             ResponseParsed = TryParseReturnedValue(response);
-            // Completes the task before the state is set, so a woken waiter could briefly see
-            // Acknowleged.
-            _operationSource.SetResult(true);
+            // Sets the state before completing the task, so a woken waiter sees Complete.
             _currentState = OperationState.Complete;
+            _operationSource.SetResult(true);
         }
 
         /// <summary>

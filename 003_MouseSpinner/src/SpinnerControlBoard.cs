@@ -198,7 +198,7 @@ namespace MouseSpinner
         }
 
         /// <summary>
-        /// Also fails if the reply completed but the state was not yet set when Wait returned.
+        /// Fails if no reply completes the position query within the default timeout.
         /// </summary>
         public uint GetCurrentAngle()
         {
