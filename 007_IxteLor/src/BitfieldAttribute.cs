@@ -10,7 +10,7 @@ namespace IxteLor
     /// BitfieldStruct instead of a backing field.
     /// </summary>
     [MulticastAttributeUsage(MulticastTargets.Method, PersistMetaData = true)]
-    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false, Inherited = false)]
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Method, AllowMultiple = false, Inherited = false)]
     [Serializable]
     public class BitfieldAttribute : OnMethodBoundaryAspect
     {
@@ -43,6 +43,13 @@ namespace IxteLor
         {
             this.offset = offset;
             this.length = length;
+        }
+
+        /// <summary>
+        /// A single bit at offset.
+        /// </summary>
+        public BitfieldAttribute(int offset) : this(offset, 1)
+        {
         }
 
         public int Offset

@@ -77,6 +77,11 @@ namespace IxteLor.RFID
         {
             get
             {
+                // The masks may have changed since they were assigned; refresh the mirror from them.
+                if (this.maskZero != null)
+                    this.nativeData.MaskZero = this.maskZero.NativeData;
+                if (this.maskOne != null)
+                    this.nativeData.MaskOne = this.maskOne.NativeData;
                 return this.nativeData;
             }
         }
@@ -121,8 +126,8 @@ namespace IxteLor.RFID
         /// </summary>
         public void CopyInto(StrobeSet set)
         {
-            this.MaskOne.CopyInto(set.MaskOne);
-            this.MaskZero.CopyInto(set.MaskZero);
+            set.MaskOne.CopyInto(this.MaskOne);
+            set.MaskZero.CopyInto(this.MaskZero);
         }
 
         public static bool IsEmpty(StrobeSet pss)

@@ -6,6 +6,9 @@ using Common.Logging;
 
 namespace IxteLor.RFID.FTDI
 {
+    using FTD2XX_NET;
+    using FTDI = FTD2XX_NET.FTDI;
+
     /// <summary>
     /// Raised with each reader that a refresh finds for the first time; the argument is the node
     /// info returned by the D2XX device list.

@@ -1,0 +1,44 @@
+// Stand-in for PostSharp.Extensibility (PostSharp is not served here): only the members IxteLor uses.
+using System;
+
+namespace PostSharp.Extensibility
+{
+    [Flags]
+    public enum MulticastTargets
+    {
+        Default = 0,
+        Class = 1,
+        Method = 64,
+        InstanceConstructor = 32,
+        StaticConstructor = 16,
+    }
+
+    [AttributeUsage(AttributeTargets.Class, Inherited = true)]
+    public sealed class MulticastAttributeUsageAttribute : Attribute
+    {
+        public MulticastAttributeUsageAttribute(MulticastTargets validOn)
+        {
+            ValidOn = validOn;
+        }
+
+        public MulticastTargets ValidOn { get; private set; }
+        public bool PersistMetaData { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.All, Inherited = false)]
+    public sealed class HasInheritedAttributeAttribute : Attribute
+    {
+    }
+
+    /// <summary>Thrown when an aspect is put where it does not apply.</summary>
+    public class InvalidAnnotationException : Exception
+    {
+        public InvalidAnnotationException(string message) : base(message)
+        {
+        }
+    }
+}
+
+namespace PostSharp
+{
+}
