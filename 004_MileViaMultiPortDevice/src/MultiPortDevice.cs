@@ -107,9 +107,14 @@ namespace MileVia.MultiPortDevice
         {
             // Setup port, data and private connection
             m_nMaxNumPort = Math.Min(aPortPortNames.GetLength(0), (int)PortType.MaxPort);
-            // In simulation no router reference is taken and m_AllPorts stays at all ones.
-            // PortsReady therefore stays false, because m_PortStatus can only hold the three low
-            // bits.
+            // In simulation no router reference is taken; the ports connect to the simulator's
+            // pipes directly.
+            m_PortStatus = 0;
+            m_AllPorts = 0;
+            // This gives one bit per port. For example, three ports give 0x07, which is
+            // the value PortsReady compares against.
+            for (UInt32 n = 0; n < m_nMaxNumPort; n++)
+                m_AllPorts = (UInt16)(m_AllPorts | Convert.ToUInt16(0x01 << (int)n));
             if (true != Simulation)
             {
                 // The router is a process-wide singleton shared by all devices. m_nRouterInstance
@@ -124,12 +129,6 @@ namespace MileVia.MultiPortDevice
                     m_nPrivateInstance = Interlocked.Increment(ref m_nRouterInstance);
 
                     // Register only IN, EV and RD ports
-                    m_PortStatus = 0;
-                    m_AllPorts = 0;
-                    // This gives one bit per port. For example, three ports give 0x07, which is
-                    // the value PortsReady compares against.
-                    for (UInt32 n = 0; n < m_nMaxNumPort; n++)
-                        m_AllPorts = (UInt16)(m_AllPorts | Convert.ToUInt16(0x01 << (int)n));
                     if (null != m_Router)
                     {
                         for (UInt32 i = 0; i < m_nMaxNumPort; i++)
@@ -260,7 +259,8 @@ namespace MileVia.MultiPortDevice
                         if ((null != m_Router) && (Interlocked.Decrement(ref m_nRouterInstance) <= 0))
                         {
                             m_DebugTracer.TraceMessage(m_DebugDeviceFuncMask, "MultiPortDevice Releasing USB router singleton ...");
-                            Marshal.ReleaseComObject(m_Router);
+                            if (Marshal.IsComObject(m_Router))
+                                Marshal.ReleaseComObject(m_Router);
                             m_Router = null;
                             m_DebugTracer.TraceMessage(m_DebugDeviceFuncMask, "MultiPortDevice Released USB router singleton!");
                         }

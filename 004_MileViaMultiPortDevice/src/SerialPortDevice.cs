@@ -94,7 +94,6 @@ namespace MileVia.MultiPortDevice
             int dataBits, StopBits stopBits, Handshake handshake) : this()
         {
             m_ConnectionParam = new SerialPortConnectionParam(portName, baudRate, parity, dataBits, stopBits, handshake);
-            Initialized();
         }
 
         private void Initialized()
@@ -434,13 +433,14 @@ namespace MileVia.MultiPortDevice
 
                 // WaitAny returns the lowest signalled index, so termination outranks reconnect,
                 // and reconnect outranks I/O and new commands. The retry event is created
-                // signalled, which makes the first pass open the port.
+                // signalled, which makes the first pass open the port. Index 2 is the write
+                // completion (case 2), index 3 the read completion (case 3).
                 WaitHandle[] IdleHandles =
                 {
 					serialDevice.m_EventTermination, 
 					serialDevice.ConnectionRetryEvent,
-					IOCompletedEvent, 
 					MoreToWriteEvent, 
+					IOCompletedEvent, 
 					serialDevice.CommandRepliedEvent,
 					serialDevice.m_commandQueue.QueueNotEmptyEvent
 				};
@@ -451,8 +451,8 @@ namespace MileVia.MultiPortDevice
                 {
 					serialDevice.m_EventTermination, 
 					serialDevice.ConnectionRetryEvent,
-					IOCompletedEvent,
 					MoreToWriteEvent,
+					IOCompletedEvent,
 					serialDevice.CommandRepliedEvent
 				};
 
@@ -1042,7 +1042,7 @@ namespace MileVia.MultiPortDevice
 
         public virtual CCommand SubmitCommand(string strCmd, bool bWantReply, bool bSynchronous)
         {
-            if (strCmd.EndsWith("\r"))
+            if (!strCmd.EndsWith("\r"))
             {
                 strCmd += "\r";
             }

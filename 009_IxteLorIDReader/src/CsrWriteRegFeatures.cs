@@ -1,4 +1,3 @@
-using IxteLor.IDUtil;
 
 namespace IxteLor.IDReader
 {

@@ -1,4 +1,3 @@
-using IxteLor.RFIDReader;
 
 namespace IxteLor.IDReader
 {

@@ -1,7 +1,6 @@
 using PostSharp.Patterns.Diagnostics;
 using System;
 using System.Threading;
-using IxteLor.RFID.Decode;
 
 namespace IxteLor.IDReader
 {
@@ -77,6 +76,14 @@ namespace IxteLor.IDReader
         }
 
         public bool AutoEnable { get; set; }
+
+        /// <summary>
+        /// Stops the poll for good; the device calls this when it is disposed.
+        /// </summary>
+        internal void Dispose()
+        {
+            checkDecodeFIFOTimer.Dispose();
+        }
 
         /// <summary>
         /// Static so the timer holds the handler only through its state argument.

@@ -8,6 +8,7 @@ namespace IxteLor.IDReader
     using IxteLor.IDReader.IDReaderV3;
     using IxteLor.Contracts;
     using IxteLor.USB;
+    using IxteLor.ZenlaVio;
     
     /// <summary>
     /// Responsible for creating <see cref="IDReaderDeviceBase"/> instances.

@@ -79,6 +79,15 @@ namespace IxteLor.IDReader
 
         #endregion
 
+        /// <summary>
+        /// The decode poll is stopped first, so it sends nothing once the device is disposed.
+        /// </summary>
+        public override void Dispose()
+        {
+            this.DataHandler.DecodeHandler.Dispose();
+            base.Dispose();
+        }
+
         #region properties
 
         public override UInt32 ClientVersion

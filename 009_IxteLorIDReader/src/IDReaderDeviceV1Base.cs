@@ -6,7 +6,6 @@ namespace IxteLor.IDReader
     using System.Collections.Generic;
     using System.Runtime.InteropServices;
     using IxteLor.RFID;
-    using IxteLor.RFID.Logging;
     using IxteLor.USB;
 
     #endregion

@@ -1,4 +1,3 @@
-using IxteLor.RFIDDevice;
 
 namespace IxteLor.IDReader
 {

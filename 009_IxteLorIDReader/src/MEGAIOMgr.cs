@@ -1,9 +1,4 @@
-using MTFramework;
-using IxteLor.Enumerations;
-using IxteLor.HardwareTest;
 using IxteLor.ZenlaVio;
-using IxteLor.Utils;
-using IxteLor.Logging;
 
 namespace IxteLor.IDReader
 {

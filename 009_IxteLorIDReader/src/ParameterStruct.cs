@@ -1,5 +1,4 @@
 using System;
-using IxteLor.Common;
 using IxteLor.USB;
 
 namespace IxteLor.IDReader

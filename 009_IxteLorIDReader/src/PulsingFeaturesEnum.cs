@@ -1,6 +1,3 @@
-using IxteLor.BitTwiddling;
-using IxteLor.RFID.Register;
-
 namespace IxteLor.IDReader
 {
     /// <summary>

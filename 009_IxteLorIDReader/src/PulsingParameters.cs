@@ -3,7 +3,6 @@
 namespace IxteLor.IDReader
 {
     using System;
-    using IxteLor.IDReader.Basic.Messages;
 
     /// <summary>
     /// Each property maps to a bit range in the 24-byte block through its Bitfield(offset, width)

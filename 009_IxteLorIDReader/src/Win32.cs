@@ -44,6 +44,36 @@ namespace IxteLor.IDReader
 		public const int DIGCF_ALLCLASSES    = 0x00000004;
 		public const int DIGCF_PROFILE       = 0x00000008;
 		public const int DIGCF_DEVICEINTERFACE = 0x00000010;
+
+		/// <summary>
+		/// The flat constants above under the names the device managers use.
+		/// </summary>
+		public static class DIGCF
+		{
+			public const int DIGCF_PRESENT = Win32.DIGCF_PRESENT;
+			public const int DIGCF_DEVICEINTERFACE = Win32.DIGCF_DEVICEINTERFACE;
+		}
+
+		public static class DiGetClassFlags
+		{
+			public const int DIGCF_PRESENT = Win32.DIGCF_PRESENT;
+			public const int DIGCF_DEVICEINTERFACE = Win32.DIGCF_DEVICEINTERFACE;
+		}
+
+		public static class DBT
+		{
+			public const int DEVICEARRIVAL = DBT_DEVICEARRIVAL;
+			public const int DEVICEREMOVECOMPLETE = DBT_DEVICEREMOVECOMPLETE;
+			public const int DEVNODES_CHANGED = DBT_DEVNODES_CHANGED;
+			public const int DEVTYP_DEVICEINTERFACE = DBT_DEVTYP_DEVICEINTERFACE;
+		}
+
+		public static class Control
+		{
+			public const int STOP = SERVICE_CONTROL_STOP;
+			public const int SHUTDOWN = SERVICE_CONTROL_SHUTDOWN;
+			public const int DEVICEEVENT = SERVICE_CONTROL_DEVICEEVENT;
+		}
 		#endregion
 
         #region public Win32 structs

@@ -6,7 +6,7 @@ namespace IxteLor.IDReader
     /// <summary>
     /// Information about a specific MT-Link device.
     /// </summary>
-    internal class ZenlaVioDeviceInfo : IDisposable
+    public class ZenlaVioDeviceInfo : IDisposable
     {
         // Attributes
 

@@ -10,12 +10,12 @@ namespace IxteLor.IDReader
     /// <summary>
     /// Raised after a USB device is removed.
     /// </summary>
-    internal delegate void ZenlaVioDeviceRemovedEventHandler(ZenlaVioDeviceInfo deviceInfo);
+    public delegate void ZenlaVioDeviceRemovedEventHandler(ZenlaVioDeviceInfo deviceInfo);
 
     /// <summary>
     /// Raised after a device is closed, as distinct from removed.
     /// </summary>
-    internal delegate void ZenlaVioDeviceClosedEventHandler(ZenlaVioDeviceInfo deviceInfo);
+    public delegate void ZenlaVioDeviceClosedEventHandler(ZenlaVioDeviceInfo deviceInfo);
 
     /// <summary>
     /// This delegate is used to ask the device manager if some other object is deciding to

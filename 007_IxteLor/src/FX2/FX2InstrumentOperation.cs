@@ -1,4 +1,5 @@
 using System.Linq;
+using IxteLor.IDReader;
 
 namespace IxteLor.FX2
 {
@@ -22,7 +23,7 @@ namespace IxteLor.FX2
         /// The system which detected and created this operation
         /// provides a back-reference via this property.
         /// </summary>
-        public FX2IOPManager IopManager
+        internal FX2IOPManager IopManager
         {
             get;
             set;

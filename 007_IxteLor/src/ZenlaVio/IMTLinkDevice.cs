@@ -1,3 +1,5 @@
+using IxteLor.IDReader;
+
 namespace IxteLor.ZenlaVio
 {
     #region Delegates

@@ -1,7 +1,5 @@
 namespace IxteLor.IDReader.IDReaderV3
 {
-    using IxteLor.Bitfields;
-
     /// <summary>
     /// The CSRREG_STARTCAPTURE_V3 register.
     /// </summary>

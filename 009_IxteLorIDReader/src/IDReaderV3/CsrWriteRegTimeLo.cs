@@ -3,7 +3,6 @@ using IxteLor.Contracts;
 using IxteLor.DataSource;
 using IxteLor.IDReader;
 using IxteLor.ZenlaVio;
-using IxteLor.Metric;
 using IxteLor.RFID;
 using IxteLor.RFID.Capture;
 using PostSharp.Aspects;

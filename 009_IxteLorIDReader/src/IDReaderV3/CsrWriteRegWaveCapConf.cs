@@ -1,12 +1,6 @@
 using System;
-using IxteLor.IDReader.IDReaderBase;
-using IxteLor.IDReader.Peripherals.Fpga;
 using PostSharp.Aspects;
 using System.Windows;
-using IxteLor.Behavior;
-using IxteLor.Behavior.Mutation;
-using IxteLor.Behavior.Domain;
-using IxteLor.Language;
 
 namespace IxteLor.IDReader.IDReaderV3
 {

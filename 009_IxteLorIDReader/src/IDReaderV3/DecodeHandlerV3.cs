@@ -1,6 +1,5 @@
 using System;
 using IxteLor.Contracts;
-using IxteLor.IDReader.IDReaderV3.CommandPackets.Registers;
 
 namespace IxteLor.IDReader.IDReaderV3 {
     internal class DecodeHandlerV3 : DecodeHandlerBase {

@@ -27,7 +27,7 @@ namespace IxteLor.IDReader.IDReaderV3
                 throw new ArgumentNullException("repeatHandler");
             this.handler = handler;
             this.repeatHandler = repeatHandler;
-            // The single time word is ORed over the low 16 bits of the last full timestamp update.
+            // The single time word replaces the low 16 bits of the last full timestamp update.
             TimeStampLength = 1;
             repeatPacketParser = new DecodeRepeatPacketParser(this);
             timeStampUpdateParser = new TimeStampUpdateParser(gotTimeStampDelegate);
@@ -175,7 +175,7 @@ namespace IxteLor.IDReader.IDReaderV3
             {
                 ulong bigDatum = datum;
                 bigDatum <<= (CurIndex * 16);
-                CurULong |= bigDatum;
+                CurULong = (CurULong & ~(0xFFFFUL << (CurIndex * 16))) | bigDatum;
                 CurIndex++;
             }
 

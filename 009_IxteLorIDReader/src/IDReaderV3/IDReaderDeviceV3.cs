@@ -85,7 +85,7 @@ namespace IxteLor.IDReader.IDReaderV3
         readonly DeviceFeaturesReadRegister deviceFeaturesReadRegister = new DeviceFeaturesReadRegister();
 		#endregion
 		
-		internal IDReaderDeviceV3(IDReaderFX2Interface devInterface)
+		internal unsafe IDReaderDeviceV3(IDReaderFX2Interface devInterface)
 			: base(devInterface)
 		{
 			decodePacketParser = new DecodePacketParser(
@@ -159,6 +159,10 @@ namespace IxteLor.IDReader.IDReaderV3
 				}
 			}
 
+            // One-shot timer. Every timestamp packet pushes it back 32 seconds, so it only fires
+            // after 32 seconds with no timestamp packet.
+            heartbeatTimer = new Timer(OnHeartbeatLost, null, HeartbeatTimeout, TimeSpan.FromMilliseconds(-1));
+
 			// Reading starts only after all handlers are registered, so no packet arrives before
 			// its receiver exists.
 			if (inputPipe != null)
@@ -167,10 +171,6 @@ namespace IxteLor.IDReader.IDReaderV3
                 
 				inputPipe.StartReading();
 			}
-
-            // One-shot timer. Every timestamp packet pushes it back 32 seconds, so it only fires
-            // after 32 seconds with no timestamp packet.
-            heartbeatTimer = new Timer(OnHeartbeatLost, null, HeartbeatTimeout, TimeSpan.FromMilliseconds(-1));
 
             // Resyncs the device clock every 15 minutes.
             updateTimestampTimer = new Timer(OnUpdateTimestamp, null, UpdateTimestampInterval, UpdateTimestampInterval);
@@ -436,6 +436,41 @@ namespace IxteLor.IDReader.IDReaderV3
 		{
 			// The second capture argument is always 32 here.
 			return captureStreamParser.Start((int)bitDepth, 32u, captureLength);
+		}
+
+		public override System.Collections.Generic.IList<uint> AvailableCaptureBitDepths
+		{
+			get { return AvailableBitDepths; }
+		}
+
+		/// <summary>
+		/// Sample widths that fill the 16-bit stream words exactly and fit the 4-bit BitsPerSample
+		/// field of the capture configuration.
+		/// </summary>
+		private static readonly System.Collections.Generic.IList<uint> AvailableBitDepths = new[] {1u, 2u, 4u, 8u};
+
+		/// <summary>
+		/// One frame is one pulse of the 32 samples StartCapture asks for.
+		/// </summary>
+		public override uint GetSingleFrameCaptureLength(uint bitDepth)
+		{
+			CheckBitDepth(bitDepth);
+			return 32;
+		}
+
+		/// <summary>
+		/// The capture size register is 16 bits wide.
+		/// </summary>
+		public override uint GetMaxCaptureLength(uint bitDepth)
+		{
+			CheckBitDepth(bitDepth);
+			return ushort.MaxValue;
+		}
+
+		private static void CheckBitDepth(uint bitDepth)
+		{
+			if (!AvailableBitDepths.Contains(bitDepth))
+				throw new ArgumentException(String.Format("bitDepth {0} not supported by this device", bitDepth), "bitDepth");
 		}
 
 		public override IDecodeRepeatFilter DecodeFilter

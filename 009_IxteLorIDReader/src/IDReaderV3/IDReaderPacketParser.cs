@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using log4net;
 using IxteLor.USB;
+using IxteLor.Checksum;
 
 namespace IxteLor.IDReader.IDReaderV3
 {
@@ -27,6 +28,7 @@ namespace IxteLor.IDReader.IDReaderV3
         private unsafe ushort* words;
         private uint numWords;
         private ushort lastDatum;
+        private bool escaped;
         private ushort receiverID;
         private IIDReaderPacketReceiver currentReceiver;
         private ReadDataHandler interceptor;
@@ -45,10 +47,11 @@ namespace IxteLor.IDReader.IDReaderV3
                     // the receiver once the next word shows it was not the trailing CRC word.
                     ushort datum = *words++;
                     switch (datum) {
-                        // An Escape word is not processed itself. It is only stored in lastDatum
-                        // at the bottom of the loop, so the next word is un-flipped.
+                        // An Escape word is not processed itself. It only marks the next word to
+                        // be un-flipped; the word before it stays pending in lastDatum.
                         case Escape:
-                            break;
+                            escaped = true;
+                            continue;
                         case StreamFrameFlag:
                             try {
                                 if (state == ParserState.InPacket) {
@@ -83,13 +86,13 @@ namespace IxteLor.IDReader.IDReaderV3
                             }
                             break;
                         default:
-                            if (lastDatum == Escape) {
-                                lastDatum = datum;
+                            if (escaped) {
+                                escaped = false;
                                 // For example, 0x5EFF ^ 0x2000 = 0x7EFF, so a payload flag value
-                                // survives escaping. The unescaped word is then overwritten by
-                                // line 97 before it is ever processed.
-                                lastDatum ^= Flip;
-                            } else {
+                                // survives escaping.
+                                datum ^= Flip;
+                            }
+                            {
                                 if (state == ParserState.InPacket) {
                                     // if it's not an escape, it's not end of frame.
                                     // add to crc and handle the packet

@@ -1,12 +1,13 @@
-using MTFramework;
-
 namespace IxteLor.ZenlaVio
 {
     // This is a 4-byte structure that we use to store control request information
     // - request command (driver specific)
     // - reserved byte
     // - request parameter, in this case the offset that informs the driver where we want to read/write
-    internal class ZENLAVIO_CONTROL_REQUEST : BitfieldStruct
+    /// <summary>
+    /// Field order here defines the four-byte control request layout sent to the reader.
+    /// </summary>
+    public class ZENLAVIO_CONTROL_REQUEST : BitfieldStruct
     {
         byte request;
         byte reserved;

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Common.Logging;
 using Microsoft.Win32.Interop;
 
 namespace IxteLor.ZenlaVio
@@ -8,8 +9,10 @@ namespace IxteLor.ZenlaVio
     /// <summary>
     /// Control pipe for PS2000 and PS4000 ZenlaVio I/O
     /// </summary>
-    internal class ZenlaVioControlPipe : ZenlaVioPipe
+    public class ZenlaVioControlPipe : ZenlaVioPipe
     {
+        static readonly ILog log = LogManager.GetLogger(typeof(ZenlaVioControlPipe));
+
         #region		Constants
 
         /// <summary>
@@ -470,7 +473,19 @@ namespace IxteLor.ZenlaVio
                 return false; // Address validity test
             }
 
-            return LoadBuffer(ZENLAVIO_CR_ACCESS_EEPROM, pvBuf, uByteLength, uOffset);
+            // Reading the unit ID makes its own EEPROM request and refreshes m_acParam and
+            // m_uUnitId. It is used only for logging and does not stop the write.
+            uint unitId = GetUnitId();
+
+            log.InfoFormat("StoringUserRecord @ {0} [{1}] on Unit {2}", uByteOffsetFromUserEnd, BufferPrinter.PrintBytes(pvBuf, uByteLength), unitId);
+
+            bool bRet = LoadBuffer(ZENLAVIO_CR_ACCESS_EEPROM, pvBuf, uByteLength, uOffset);
+            if (!bRet)
+            {
+                log.ErrorFormat("ErrorStoringUserRecord @ {0} on Unit {1}", uByteOffsetFromUserEnd, unitId);
+            }
+
+            return bRet;
         }
 
         /// <summary>
@@ -738,7 +753,7 @@ namespace IxteLor.ZenlaVio
         /// <summary>
         /// Access config record from within ZenlaVio driver
         /// </summary>
-        unsafe internal byte* GetParamBuffer()
+        unsafe public byte* GetParamBuffer()
         {
             // Points at the block the finalizer frees; it must not be kept past this object's
             // lifetime.

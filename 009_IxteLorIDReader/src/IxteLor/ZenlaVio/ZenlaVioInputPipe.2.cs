@@ -3,12 +3,6 @@ using System;
 
 namespace IxteLor.ZenlaVio
 {
-    internal enum ENDPOINT_DIR_ENUM
-    {
-        EP_DIR_OUT = 0,
-        EP_DIR_IN = 1
-    }
-
     /// <summary>
     /// Use a single read thread with two queues to allow asynchronous reading ahead, while
     /// handling previously read buffers asynchronously. Use CSR.NET native libraries.
@@ -22,11 +16,6 @@ namespace IxteLor.ZenlaVio
         SingleThreaded,
         Native
     }
-
-    /// <summary>
-    /// Receives plain log text from the input pipe.
-    /// </summary>
-    public delegate void SimpleLogMessageHandler(string msg);
 
     public interface IMTLinkInputPipe : IDisposable
     {

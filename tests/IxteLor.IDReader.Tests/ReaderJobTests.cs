@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using IxteLor.IDReader.Public;
+using IxteLor.ZenlaVio;
+using Xunit;
+
+namespace IxteLor.IDReader.Tests
+{
+    /// <summary>
+    /// The public jobs against the stand-in reader of stubs/winapi-reader, which its IDREADER_*
+    /// settings plug in and put tags in front of.
+    /// </summary>
+    public class ReaderJobTests
+    {
+        /// <summary>The stand-in's register (dac false) or DAC value of an attached reader.</summary>
+        [DllImport("libwinapi-reader.so")]
+        static extern uint IDReaderSim_State(uint unit, bool dac, uint index);
+
+        const int DBT_DEVICEARRIVAL = 0x8000, DBT_DEVICEREMOVECOMPLETE = 0x8004;
+
+        static IDReaderDeviceFinder Plug(string readers, List<IDReaderFoundEventArgs> found, string tags = "", int dwellMs = 500)
+        {
+            Environment.SetEnvironmentVariable("IDREADER_READERS", readers);
+            Environment.SetEnvironmentVariable("IDREADER_TAGS", tags);
+            Environment.SetEnvironmentVariable("IDREADER_DWELL_MS", dwellMs.ToString());
+            var finder = new IDReaderDeviceFinder();
+            finder.Found += (s, e) => found.Add(e);
+            finder.Search();
+            return finder;
+        }
+
+        static IDReaderConnection OpenOnly(string reader, string tags = "", int dwellMs = 500)
+        {
+            var found = new List<IDReaderFoundEventArgs>();
+            Plug(reader, found, tags, dwellMs);
+            return Assert.Single(found).Open();
+        }
+
+        /// <summary>The lParam Windows gives WM_DEVICECHANGE for a device interface.</summary>
+        static IntPtr Broadcast()
+        {
+            IntPtr p = Marshal.AllocHGlobal(28 + 256);
+            for (int i = 0; i < 28 + 256; i++) Marshal.WriteByte(p, i, 0);
+            Marshal.WriteInt32(p, 28 + 256);
+            Marshal.WriteInt32(p, 4, 5);
+            return p;
+        }
+
+        [Fact]
+        public void FindsTheReadersAttachedAsTheyArePluggedAndUnplugged()
+        {
+            var found = new List<IDReaderFoundEventArgs>();
+            IDReaderDeviceFinder finder = Plug("", found);
+            Assert.Empty(found);
+
+            Environment.SetEnvironmentVariable("IDREADER_READERS", "V3:31,V1:32");
+            finder.Handle_WM_DEVICECHANGE((IntPtr)DBT_DEVICEARRIVAL, Broadcast());
+            List<IDReaderConnection> connections = found.Select(f => f.Open()).ToList();
+            Assert.Equal(new ulong[] { 31, 32 }, connections.Select(c => c.UnitID).OrderBy(u => u));
+
+            var closed = new List<ulong>();
+            connections.ForEach(c => c.ClosedOrDisconnected += (s, e) => closed.Add(e.UnitID));
+            Environment.SetEnvironmentVariable("IDREADER_READERS", "V1:32");
+            finder.Handle_WM_DEVICECHANGE((IntPtr)DBT_DEVICEREMOVECOMPLETE, Broadcast());
+            Assert.Equal(new ulong[] { 31 }, closed.Distinct()); // raised for DeviceClosed and DeviceRemoved
+            connections.Single(c => c.UnitID == 32).Close();
+        }
+
+        [Theory]
+        [InlineData("V1", 1u)]
+        [InlineData("V2", 2u)]
+        [InlineData("V3", 3u)]
+        public void OpensTheVersionTheFeaturesRegisterReports(string model, uint version)
+        {
+            uint unit = 40 + version;
+            using (IDReaderConnection connection = OpenOnly(model + ":" + unit))
+            {
+                var device = (IDReaderDeviceBase)typeof(IDReaderConnection)
+                    .GetField("idReaderDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
+                Assert.Equal(version, device.ClientVersion);
+                Assert.Equal(unit, connection.UnitID);
+                Assert.True(connection.DecodeEnable);
+            }
+        }
+
+        [Fact]
+        public void LaserStartAndStopReachTheRegistersAndDacs()
+        {
+            Environment.SetEnvironmentVariable("IDREADER_LASER", "2400,1000,800,3000");
+            using (IDReaderConnection connection = OpenOnly("V3:51"))
+            {
+                connection.StartLaser();
+                Assert.Equal(0x8600u, IDReaderSim_State(51, false, 1) & 0x8600u); // laser, preamp, 5 V
+                Assert.Equal(new uint[] { 2400, 3000, 1000, 800 }, Enumerable.Range(0, 4).Select(i => IDReaderSim_State(51, true, (uint)i)));
+                connection.StopLaser();
+                Assert.Equal(0u, IDReaderSim_State(51, false, 1) & 0x8600u);
+            }
+        }
+
+        [Theory]
+        [InlineData("V1:61", "101,202")]
+        [InlineData("V3:62", "101,5200,70000")]
+        public void ReadsEachTagInFrontOnceUnderTheRepeatFilter(string reader, string tags)
+        {
+            using (IDReaderConnection connection = OpenOnly(reader, tags, 1000))
+            {
+                var reads = new List<ulong>();
+                connection.IDRead += (s, e) => { lock (reads) reads.Add(e.IDRead.ID); };
+                connection.DecodeRepeatFilter.AllowRepeatReads = false;
+                connection.DecodeRepeatFilter.MinimumRepeatDelay = TimeSpan.FromMilliseconds(200);
+                connection.StartLaser();
+                Thread.Sleep(1000 * tags.Split(',').Length + 700);
+                connection.StopLaser();
+                lock (reads) Assert.Equal(tags.Split(',').Select(ulong.Parse), reads);
+            }
+        }
+
+        [Fact]
+        public void CloseRaisesClosedOrDisconnectedOnceAndStopsPolling()
+        {
+            var log = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(log);
+            IDReaderConnection connection = OpenOnly("V1:71");
+            int closed = 0;
+            connection.ClosedOrDisconnected += (s, e) => closed++;
+            Thread.Sleep(300);
+            connection.Close();
+            connection.Close();
+            Assert.Equal(1, closed);
+            log.Clear();
+            Thread.Sleep(700); // the decode poll runs every 250 ms
+            Assert.Empty(log.GetEvents().Where(e => e.LoggerName.EndsWith(nameof(IOP_WRITE_REG))).Select(e => e.RenderedMessage));
+        }
+
+        [Theory]
+        [InlineData(0, 1, typeof(FX2IOPManager.BadResponseStatusException))]
+        [InlineData(1, 5, typeof(FX2IOPManager.BadResponseLengthException))]
+        [InlineData(2, 0x7F, typeof(FX2IOPManager.BadResponseOperationException))]
+        public void MailboxReplyFaultsAreReported(int offset, byte value, Type expected)
+        {
+            Environment.SetEnvironmentVariable("IDREADER_READERS", "V1:81");
+            var pipe = new ZenlaVioControlPipe(@"\\?\usb#vid_6666&pid_7171#81#{101cdc60-1b2c-48af-8e2a-4b9d30b96f8d}");
+            Assert.True(pipe.DoOpenPipe());
+            var manager = new FX2IOPManager(pipe);
+            manager.SetLogInterceptor(new ReplyCorrupter { Offset = offset, Value = value });
+            var readReg = new IOP_READ_REG(0x02) { IopManager = manager };
+            Assert.Throws(expected, () => readReg.Execute((byte)15));
+            pipe.Dispose();
+        }
+
+        /// <summary>Alters one byte of the reply the reader sent, as a faulty link would.</summary>
+        class ReplyCorrupter : IFX2InstrumentOperationInterceptor
+        {
+            public int Offset;
+            public byte Value;
+
+            public unsafe void AfterSendCmd(byte* rspBuf, uint rspLen, bool success)
+            {
+                Assert.True(success);
+                Assert.Equal(0, rspBuf[0]);
+                rspBuf[Offset] = Value;
+            }
+
+            public void OnInitCmd(byte opCode, string name) { }
+            public void OnInitCmd(FX2InstrumentOperation instrumentOperation) { }
+            public unsafe void BeforeSendCmd(byte* cmdBuf, uint cmdLen) { }
+            public void OnPutU8(byte u8Data, string fieldName) { }
+            public void OnPutU16(ushort u16Data, string fieldName) { }
+            public void OnPutU32(uint u32Data, string fieldName) { }
+            public unsafe void OnPutBlock(byte* pBlock, uint size, string fieldName) { }
+            public void OnGetU8(byte u8Data, string fieldName) { }
+            public void OnGetU16(ushort u16Data, string fieldName) { }
+            public void OnGetU32(uint u32Data, string fieldName) { }
+            public unsafe void OnGetBlock(byte* pBlock, uint size, string fieldName) { }
+            public void OnCheckRspError(uint minExpectedLength, Exception exception) { }
+        }
+    }
+}
