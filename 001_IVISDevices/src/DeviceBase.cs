@@ -25,7 +25,7 @@ namespace IVISDevices
         /// ResetStatusCache runs before the handlers are attached and before Connect, so every
         /// message field is an empty string rather than null from the start.
         /// </summary>
-        protected DeviceBase(int deviceType, String[] portNames)
+        protected DeviceBase(int deviceType, params String[] portNames)
             : base()
         {
             ResetStatusCache();
@@ -331,7 +331,7 @@ namespace IVISDevices
         /// <summary>
         /// Command sent for synchronization
         /// </summary>
-        public CCommand SubmitCmdModuleID()
+        public MileVia.MultiPortDevice.CCommand SubmitCmdModuleID()
         {
             m_DebugTracer.TraceMessage(
                 m_DebugDeviceFuncMask, String.Format("{0}.SubmitCmdModuleID ", this.DeviceName));

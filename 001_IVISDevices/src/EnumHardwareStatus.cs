@@ -13,6 +13,7 @@ namespace IVISDevices
         invalidProperty = 5,
         notHomed = 6,
         busy = 7,
-        outOfRange = 8
+        outOfRange = 8,
+        overLimit = 9
     };
 }

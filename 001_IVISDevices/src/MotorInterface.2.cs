@@ -576,15 +576,15 @@ namespace IVISDevices
         }
 
         /// <summary>
-        /// Only numMotor reaches the firmware, as a start mask; steps, ms_delay and count are not
-        /// sent.
+        /// Only numMotor reaches the firmware: CMD_START_MOTOR_SCAN has no slots for steps,
+        /// ms_delay and count.
         /// </summary>
         public Int32 StartMotorScan(Int32 numMotor, Int32 steps, Int32 ms_delay, Int32 count)
         {
             if (IsConnected())
             {
                 TraceMessage(String.Format("StartMotorScan({0})", numMotor));
-                CStartMotors cmd = (CStartMotors)SubmitCommand(new CStartMotors(numMotor));
+                CStartMotorScan cmd = (CStartMotorScan)SubmitCommand(new CStartMotorScan(numMotor, steps, ms_delay, count));
                 cmd.ThrowExceptionIfReplyError();
                 CMDStatus = (int)cmd.Status;
                 return ((int)cmd.Status);

@@ -408,12 +408,12 @@ namespace IVISDevices
                 string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
                 {
-                    if (tokens.Length >= 5)
+                    if (tokens.Length >= 6)
                         if (MotorCommandConstants.PARSE_GET_POSITION == tokens[2])
                         {
-                            // For "HVMotor GET_POSITION 1,-0.000000,-4360", token 4 is the second
-                            // number, -0.000000, not the step count -4360 at token 5.
-                            float fPosition = float.Parse(tokens[4]);
+                            // For "HVMotor 0 GET_POSITION 1,-0.000000,-4360" the step count -4360
+                            // is token 5.
+                            float fPosition = float.Parse(tokens[5]);
                             m_position = (int)Math.Round(fPosition);
                         }
                 }

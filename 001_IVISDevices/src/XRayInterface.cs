@@ -372,10 +372,7 @@ namespace IVISDevices
         {
             if (IsConnected())
             {
-                // The fan status is read from the reply to a general status request. The cast
-                // requires SubmitCommand to return a CmdGetFanStatus, or an InvalidCastException
-                // is thrown.
-                CmdGetFanStatus cmd = (CmdGetFanStatus)SubmitCommand(new CmdGetStatus());
+                CmdGetFanStatus cmd = (CmdGetFanStatus)SubmitCommand(new CmdGetFanStatus());
                 cmd.ThrowExceptionIfReplyError();
                 CMDStatus = (int)cmd.Status;
                 return cmd.fanStatus;

@@ -1036,7 +1036,7 @@ internal partial class Module1
         {
             return IOGetConnectionStatus(t);
         }
-        global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().SetLEDPower(dac, powerLevel, calibrated);
+        global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().SetLEDPower((global::IVISDevices.DAIOInterface.eDac)dac, powerLevel, calibrated);
         return (Status)global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetCommandStatus();
     }
 
@@ -1046,7 +1046,7 @@ internal partial class Module1
         {
             return IOGetConnectionStatus(t);
         }
-        global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().SetLEDEnable(led, onOff);
+        global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().SetLEDEnable((global::IVISDevices.DAIOInterface.eLed)led, onOff);
         return (Status)global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetCommandStatus();
     }
 

@@ -1,0 +1,129 @@
+// Stand-in for the C++/CLI compiler's runtime pieces (msvcrt's module startup and unload plumbing)
+// that Module1.cs names but that the C++ compiler, not this project, would have supplied. It is
+// compiled into the part assembly. No native host loads this module here, so the pieces only keep
+// the state Module1's plumbing reads and writes.
+using System;
+using System.Runtime.InteropServices;
+
+namespace b
+{
+    internal enum Progress
+    {
+        NotStarted = 0,
+        Started = 1,
+        Finished = 2
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct LanguageSupport
+    {
+        internal c c;
+    }
+
+    internal class ModuleLoadException : Exception
+    {
+        public ModuleLoadException(string message) : base(message) { }
+        public ModuleLoadException(string message, Exception innerException) : base(message, innerException) { }
+    }
+
+    internal class ModuleLoadExceptionHandlerException : ModuleLoadException
+    {
+        public Exception NestedException { get; }
+
+        public ModuleLoadExceptionHandlerException(string message, Exception innerException, Exception nestedException)
+            : base(message, innerException)
+        {
+            NestedException = nestedException;
+        }
+    }
+
+    internal class ModuleUninitializer
+    {
+        internal static readonly ModuleUninitializer _ModuleUninitializer = new ModuleUninitializer();
+
+        internal void AddHandler(EventHandler handler)
+        {
+            AppDomain.CurrentDomain.DomainUnload += handler;
+            AppDomain.CurrentDomain.ProcessExit += handler;
+        }
+    }
+
+    internal class ThisModule
+    {
+    }
+}
+
+/// <summary>A GC handle kept in 8 bytes.</summary>
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+internal struct c
+{
+    internal long handle;
+}
+
+internal struct _EXCEPTION_POINTERS
+{
+}
+
+internal enum __scrt_native_startup_state
+{
+    uninitialized = 0,
+    initializing = 1,
+    initialized = 2
+}
+
+internal partial class Module1
+{
+    internal static bool cr;
+    internal static bool ds;
+    internal static bool dy;
+    internal static bool dq;
+    internal static bool dv;
+    internal static int dt;
+    internal unsafe static delegate*<void>* ek;
+    internal unsafe static delegate*<void>* eo;
+    internal static ulong el;
+    internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
+    internal static __scrt_native_startup_state __scrt_current_native_startup_state;
+    private static object lockObject;
+
+    internal static bool iz() => AppDomain.CurrentDomain.IsDefaultAppDomain();
+
+    internal static bool ja() => false;
+
+    internal static void jd()
+    {
+        ds = true;
+    }
+
+    internal static void ju()
+    {
+        dq = false;
+    }
+
+    internal unsafe static void jr(b.LanguageSupport* t)
+    {
+        InitializeDefaultDomain(t);
+        InitializeUninitializer(t);
+        dq = true;
+    }
+
+    internal static void kg(object value)
+    {
+        lockObject = value;
+    }
+
+    internal static object kh() => lockObject;
+
+    internal static void ki()
+    {
+        lockObject = null;
+    }
+
+    internal static void _app_exit_callback()
+    {
+    }
+
+    internal static void _exit_callback()
+    {
+    }
+}
