@@ -352,7 +352,7 @@ namespace MileVia.MultiPortDevice
                 }
                 else
                 {
-                  m_Stream = new FileStream(m_hPipe, FileAccess.ReadWrite, 4096, true);
+                  m_Stream = NativePipeApI.OpenStream(m_hPipe);
                   pipePort.IsConnected = true;
                   // Commands queued before this connection are discarded on every successful open.
                   pipePort.m_commandQueue.RemoveAll();

@@ -36,9 +36,10 @@ namespace MileVia.MultiPortDevice
 
         /// <summary>
         /// Runs each BeginRead and BeginWrite on a thread of its own (not the pool, where blocked reads
-        /// of other ports may hold every thread) over the port's synchronous stream.
+        /// of other ports may hold every thread) over the port's synchronous stream. The device pipes
+        /// use it too, with no port (NativePipeApI.OpenStream).
         /// </summary>
-        private sealed class PortStream : Stream
+        internal sealed class PortStream : Stream
         {
             private readonly CaliperSerialPort m_Port;
             public readonly Stream Inner;

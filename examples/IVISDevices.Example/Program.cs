@@ -48,10 +48,7 @@ namespace IVISDevices.Example
             {
                 foreach (IDeviceBase device in devices)
                 {
-                    // Connect waits about 5 s for the IDN reply; a lost one is retried by the port's 10 s idle timer.
-                    bool connected = false;
-                    for (int i = 0; i < 5 && !connected; i++)
-                        connected = device.Connect();
+                    bool connected = device.Connect();
                     Console.WriteLine("{0} (type {1}): connected {2}, IDN {3} / {4} / {5}", device.GetName(), device.GetDeviceNumber(),
                         connected, device.GetBoardType(), device.GetSerialNumber(), device.GetFirmwareVersion());
                     device.Initialize(true);

@@ -2,7 +2,6 @@
 // serves each registered USB channel of an instrument as the named pipe \\.\pipe\<name>. Here the
 // pipes and the instruments behind them are served by stubs/instrument/instrument.py; this class
 // keeps the registrations the devices make, as the router's table of channels.
-using System;
 using System.Collections.Generic;
 
 namespace CaliperPortRouterLib
@@ -18,25 +17,9 @@ namespace CaliperPortRouterLib
         /// </summary>
         public void Register(int nDeviceType, uint nPort, int nInBufferSize, int nOutBufferSize, string strPipeName)
         {
-            if (0 == nPort || string.IsNullOrEmpty(strPipeName))
-            {
-                throw new ArgumentException("A channel needs a port number from 1 and a pipe name.");
-            }
             lock (m_Channels)
             {
                 m_Channels[nDeviceType + "." + nPort] = strPipeName;
-            }
-        }
-
-        /// <summary>
-        /// The pipe name registered for a channel, or null.
-        /// </summary>
-        public string PipeName(int nDeviceType, uint nPort)
-        {
-            lock (m_Channels)
-            {
-                string strName;
-                return m_Channels.TryGetValue(nDeviceType + "." + nPort, out strName) ? strName : null;
             }
         }
     }

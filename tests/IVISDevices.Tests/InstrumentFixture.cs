@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Threading;
 using IVISDevices;
 using Xunit;
@@ -8,8 +7,8 @@ using Xunit;
 namespace IVISDevices.Tests
 {
     /// <summary>
-    /// Starts stubs/instrument with the five IVIS devices (under a lock file, so another test
-    /// run using the same pipe names waits), then creates and connects the five singletons.
+    /// Starts stubs/instrument with the five IVIS devices, then creates and connects the five
+    /// singletons.
     /// </summary>
     public sealed class InstrumentFixture : IDisposable
     {
@@ -17,19 +16,9 @@ namespace IVISDevices.Tests
 
         public InstrumentFixture()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs/instrument/instrument.py")))
-                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            ProcessStartInfo start = new ProcessStartInfo("/bin/bash",
-                "-c \"exec 9>/tmp/ivis-instrument.lock; flock 9; exec /usr/bin/python3 stubs/instrument/instrument.py " +
-                "SystemDevice=SystemDevice MotorDevice=MotorDevice DAIO=DAIO Temperature=Temperature XRay=XRay\"");
-            start.WorkingDirectory = dir;
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            m_standIn = Process.Start(start);
+            m_standIn = IvisStandIn.Start();
             try
             {
-                Assert.Equal("ready", m_standIn.StandardOutput.ReadLine());
                 SystemDevice.CreateOnlyInstance();
                 MotorInterface.CreateOnlyInstance();
                 DAIOInterface.CreateOnlyInstance();
@@ -37,9 +26,7 @@ namespace IVISDevices.Tests
                 XRayInterface.CreateOnlyInstance();
                 foreach (IDeviceBase device in Devices)
                 {
-                    // Connect waits about 5 s; a lost IDN reply is retried by the port's 10 s idle timer.
-                    Assert.True(device.Connect() || device.Connect() || device.Connect() || device.Connect() || device.Connect(),
-                        device.GetName() + " did not connect");
+                    Assert.True(device.Connect(), device.GetName() + " did not connect");
                     device.Initialize(true);
                 }
             }
@@ -74,8 +61,7 @@ namespace IVISDevices.Tests
             foreach (IDeviceBase device in Devices)
                 if (device != null)
                     device.Disconnect();
-            Process.Start("kill", "-TERM " + m_standIn.Id).WaitForExit();
-            m_standIn.WaitForExit(5000);
+            IvisStandIn.Stop(m_standIn);
         }
     }
 

@@ -113,7 +113,9 @@ namespace IxteLor.IDReader.Tests
                 connection.DecodeRepeatFilter.AllowRepeatReads = false;
                 connection.DecodeRepeatFilter.MinimumRepeatDelay = TimeSpan.FromMilliseconds(200);
                 connection.StartLaser();
-                Thread.Sleep(1000 * tags.Split(',').Length + 700);
+                int n = tags.Split(',').Length;
+                Assert.True(SpinWait.SpinUntil(() => { lock (reads) return reads.Count >= n; }, 1000 * n + 10000));
+                Thread.Sleep(1000); // the last tag stays in front for its dwell: no repeat may follow
                 connection.StopLaser();
                 lock (reads) Assert.Equal(tags.Split(',').Select(ulong.Parse), reads);
             }

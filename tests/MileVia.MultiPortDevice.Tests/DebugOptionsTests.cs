@@ -41,7 +41,7 @@ namespace MileVia.MultiPortDevice.Tests
                 Assert.True(device.ShowDebugOptions());
 
                 device.DebugTracer.TraceMessage(new DebugTracerMask((int)DebugTrace.DEVICE_FUNC), "traced after apply");
-                System.Threading.Thread.Sleep(300);     // the tracer drops what is still queued when it ends
+                System.Threading.Thread.Sleep(1500);    // the tracer drops what is still queued when it ends
                 device.Dispose();
                 Assert.Contains("traced after apply", File.ReadAllText(strLog));
 

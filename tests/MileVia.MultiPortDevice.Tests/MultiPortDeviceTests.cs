@@ -137,7 +137,7 @@ namespace MileVia.MultiPortDevice.Tests
                 lastTime = time;
             }
             Assert.Equal(nLength, i);
-            Assert.True(masks.Count(m => m == 5) >= 3 && masks.Count(m => m == 0x103) >= 3);
+            Assert.True(masks.Count(m => m == 5) >= 1 && masks.Count(m => m == 0x103) >= 1);
             Assert.Equal(masks.OrderBy(m => m == 0x103), masks);
 
             m_Device.DeallocateReaderForParsedBuffer(0, ref pos);

@@ -1,6 +1,9 @@
 using System;
 using Xunit;
 
+// Mono's ConfigurationManager is not safe to initialize from parallel tests.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MileVia.MultiPortDevice.Tests
 {
     public class RuleTests

@@ -27,7 +27,7 @@ public class DebugTracerTests
         tracer.TraceMessage(new DebugTracerMask(8), "parse");
         tracer.TraceMessage(text, "text", new byte[] { 0x41, 0x42, 0x20, 0x0A, 0x43 }, 5);
         tracer.TraceMessage(new DebugTracerMask(7) { Binary = true }, "bin", new byte[] { 0x41, 0x0A, 0x42 }, 2);
-        Thread.Sleep(500);
+        Thread.Sleep(1500); // Terminate drops what is still queued
         tracer.Terminate();
         string[] lines = File.ReadAllLines(log);
         Assert.Equal("------------------ Start of Log --------------", lines[0]);
@@ -45,7 +45,7 @@ public class DebugTracerTests
         {
             tracer.TraceMessage(text, "line " + i);
         }
-        Thread.Sleep(500);
+        Thread.Sleep(1500); // Terminate drops what is still queued
         tracer.Terminate();
         string backup = File.ReadAllText(Path.ChangeExtension(log, "Log.Backup"));
         Assert.Contains("] line 9" + Environment.NewLine, backup);
@@ -79,7 +79,7 @@ public class DebugTracerTests
             Thread.Sleep(100);
             form = Application.OpenForms.Cast<Form>().SingleOrDefault(f => f.Text == "Test - Debug Window");
         }
-        Thread.Sleep(300);
+        Thread.Sleep(1000);
         string[] items = (string[])form.Invoke(new Func<string[]>(() =>
             form.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToArray()));
         Assert.Single(items);

@@ -1,14 +1,12 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using Xunit;
 
 namespace part.Tests
 {
     /// <summary>
-    /// Plays the native host: starts stubs/instrument with the five IVIS devices (under the lock
-    /// the IVISDevices tests share, since the pipe names are the same), notes what the gates
-    /// answer before any device exists, then connects the five devices through Module1.
+    /// Plays the native host: starts stubs/instrument with the five IVIS devices, notes what the
+    /// gates answer before any device exists, then connects the five devices through Module1.
     /// </summary>
     public sealed unsafe class HostFixture : IDisposable
     {
@@ -17,25 +15,22 @@ namespace part.Tests
 
         public HostFixture()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs/instrument/instrument.py")))
-                dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            ProcessStartInfo start = new ProcessStartInfo("/bin/bash",
-                "-c \"exec 9>/tmp/ivis-instrument.lock; flock 9; exec /usr/bin/python3 stubs/instrument/instrument.py " +
-                "SystemDevice=SystemDevice MotorDevice=MotorDevice DAIO=DAIO Temperature=Temperature XRay=XRay\"");
-            start.WorkingDirectory = dir;
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            m_standIn = Process.Start(start);
-            Assert.Equal("ready", m_standIn.StandardOutput.ReadLine());
-
+            m_standIn = IVISDevices.Tests.IvisStandIn.Start();
             BeforeConnect = new int[] { (int)Module1.MotorGetConnectionStatus(null), (int)Module1.MotorSetSpeed(null, 1, 100, 1),
                 (int)Module1.MotorMoveAbsolute(null, 1, 100), (int)Module1.XRayGetConnectionStatus(null), (int)Module1.IOGetConnectionStatus(null) };
-            Assert.Equal(Status.Ok, Module1.SystemConnect(null));
-            Assert.Equal(Status.Ok, Module1.MotorConnect(null));
-            Assert.Equal(Status.Ok, Module1.IOConnect(null));
-            Assert.Equal(Status.Ok, Module1.TemperatureConnect(null));
-            Assert.Equal(Status.Ok, Module1.XRayConnect(null));
+            try
+            {
+                Assert.Equal(Status.Ok, Module1.SystemConnect(null));
+                Assert.Equal(Status.Ok, Module1.MotorConnect(null));
+                Assert.Equal(Status.Ok, Module1.IOConnect(null));
+                Assert.Equal(Status.Ok, Module1.TemperatureConnect(null));
+                Assert.Equal(Status.Ok, Module1.XRayConnect(null));
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public void Dispose()
@@ -45,8 +40,7 @@ namespace part.Tests
             Module1.IODisconnect(null);
             Module1.TemperatureDisconnect(null);
             Module1.XRayDisconnect(null);
-            Process.Start("kill", "-TERM " + m_standIn.Id).WaitForExit();
-            m_standIn.WaitForExit(5000);
+            IVISDevices.Tests.IvisStandIn.Stop(m_standIn);
         }
     }
 

@@ -9,19 +9,5 @@ namespace IxteLor.Contracts
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false, Inherited = true)]
     public sealed class MeansImplicitUseAttribute : Attribute
     {
-        /// <summary>
-        /// Marks the attribute's targets as used with the default kind and target flags.
-        /// </summary>
-        public MeansImplicitUseAttribute()
-        {
-            UseKindFlags = ImplicitUseKindFlags.Default;
-            TargetFlags = ImplicitUseTargetFlags.Default;
-        }
-
-        /// <summary>How the marked symbols are used.</summary>
-        public ImplicitUseKindFlags UseKindFlags { get; private set; }
-
-        /// <summary>Which symbols count as used.</summary>
-        public ImplicitUseTargetFlags TargetFlags { get; private set; }
     }
 }

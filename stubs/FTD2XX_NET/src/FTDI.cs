@@ -13,7 +13,6 @@ namespace FTD2XX_NET
     {
         public uint LocId;
         public string Description;
-        public string SerialNumber;
     }
 
     public class FTDI
@@ -23,21 +22,7 @@ namespace FTD2XX_NET
         public enum FT_STATUS
         {
             FT_OK,
-            FT_INVALID_HANDLE,
-            FT_DEVICE_NOT_FOUND,
-            FT_DEVICE_NOT_OPENED,
-            FT_IO_ERROR,
-            FT_INSUFFICIENT_RESOURCES,
             FT_INVALID_PARAMETER,
-            FT_INVALID_BAUD_RATE,
-            FT_DEVICE_NOT_OPENED_FOR_ERASE,
-            FT_DEVICE_NOT_OPENED_FOR_WRITE,
-            FT_FAILED_TO_WRITE_DEVICE,
-            FT_EEPROM_READ_FAILED,
-            FT_EEPROM_WRITE_FAILED,
-            FT_EEPROM_ERASE_FAILED,
-            FT_EEPROM_NOT_PRESENT,
-            FT_EEPROM_NOT_PROGRAMMED,
             FT_INVALID_ARGS,
             FT_OTHER_ERROR
         }
@@ -84,7 +69,7 @@ namespace FTD2XX_NET
                 if (!ok)
                     return FT_STATUS.FT_OTHER_ERROR;
                 string description = parts.Length > 1 ? parts[1].Trim() : "";
-                list.Add(new FTDIDevNodeInfo { LocId = locId, Description = description, SerialNumber = locId.ToString("X8") });
+                list.Add(new FTDIDevNodeInfo { LocId = locId, Description = description });
             }
             return FT_STATUS.FT_OK;
         }

@@ -1,6 +1,6 @@
 // Stand-in for PostSharp's aspect classes (PostSharp.Aspects; PostSharp is not served here).
 // Only the members IxteLor's aspects use. The weaving itself is done by AspectInjector through
-// PostSharpBridge (Bridge.cs): each concrete aspect class carries [Injection(typeof(PostSharpBridge))].
+// PostSharpBridge (Bridge.cs), injected through the aspect base classes with Inherited = true.
 using System;
 using System.Reflection;
 
