@@ -7,6 +7,7 @@ the values it reads, <status> an EnumHardwareStatus number, an error text in {br
 Every value comes from the state the device keeps; moves end with EV events after a short delay,
 and the RD port streams "SD" records (UInt32 id, UInt32 ms, 4-byte payload, little-endian).
 """
+import os
 import math
 import struct
 import time
@@ -446,8 +447,8 @@ class Temperature(IvisDevice):
 class XRay(IvisDevice):
     """X-ray source: kV and uA set points (raw, or calibrated through slope/offset), enable,
     solenoid, fan. Interlock register (RD stream): key 0x4, side 0x1000, back 0x2000,
-    thermal 0x4000, filter wheel 0x8000 closed; door 0x800 while the solenoid holds it;
-    armed 0x400 while enabled. The tube emits only while enabled with all interlocks closed."""
+    thermal 0x4000, filter wheel 0x8000 closed unless the setting IVIS_XRAY_OPEN names them
+    open (e.g. "key,side"); door 0x800 while the solenoid holds it; armed 0x400 while enabled. The tube emits only while enabled with all interlocks closed."""
 
     DEVICE_ID = 104
     DEVICE_TYPE = "XRay"
@@ -461,9 +462,12 @@ class XRay(IvisDevice):
         self.cal = {"V": (1.0, 0.0), "I": (1.0, 0.0)}
         self.enabled = 0
         self.solenoid = 0
+        switches = {"key": self.KEY, "side": self.SIDE, "back": self.BACK, "thermal": self.THERMAL, "filter": self.FILTER}
+        opened = os.environ.get("IVIS_XRAY_OPEN", "").split(",")
+        self.closed = sum(bit for name, bit in switches.items() if name not in opened)
 
     def register(self):
-        reg = self.KEY | self.SIDE | self.BACK | self.THERMAL | self.FILTER
+        reg = self.closed
         if self.solenoid:
             reg |= self.DOOR
         if self.enabled:

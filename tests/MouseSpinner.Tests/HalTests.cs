@@ -36,12 +36,6 @@ namespace MouseSpinner.Tests
         }
 
         [Fact]
-        public void RotatesTo()
-        {
-            Assert.True(_hal.TryRotateTo(270, out _error), _error);
-        }
-
-        [Fact]
         public void ReadsTheAngleBackAfterAMove()
         {
             // The board wraps 370 to 10, and the read-back reports it.

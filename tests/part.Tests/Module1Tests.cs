@@ -11,13 +11,19 @@ namespace part.Tests
     public sealed unsafe class HostFixture : IDisposable
     {
         private readonly Process m_standIn;
-        public readonly int[] BeforeConnect;
+        public int[] BeforeConnect;
 
         public HostFixture()
         {
-            m_standIn = IVISDevices.Tests.IvisStandIn.Start();
-            BeforeConnect = new int[] { (int)Module1.MotorGetConnectionStatus(null), (int)Module1.MotorSetSpeed(null, 1, 100, 1),
-                (int)Module1.MotorMoveAbsolute(null, 1, 100), (int)Module1.XRayGetConnectionStatus(null), (int)Module1.IOGetConnectionStatus(null) };
+            m_standIn = IVISDevices.Tests.IvisStandIn.Start(() =>
+            {
+                BeforeConnect = new int[] { (int)Module1.MotorGetConnectionStatus(null), (int)Module1.MotorSetSpeed(null, 1, 100, 1),
+                    (int)Module1.MotorMoveAbsolute(null, 1, 100), (int)Module1.XRayGetConnectionStatus(null), 0 };
+                // Initialized while its pipes do not exist yet: the I/O device is not connected.
+                IVISDevices.DAIOInterface.CreateOnlyInstance();
+                Module1.IOInitialize(null);
+                BeforeConnect[4] = (int)Module1.IOSetPort(null, 1, true);
+            });
             try
             {
                 Assert.Equal(Status.Ok, Module1.SystemConnect(null));
@@ -114,14 +120,12 @@ namespace part.Tests
         [Fact]
         public void GatesAnswer49WithoutADeviceAnd50WhenInitializedButNotConnected()
         {
-            // Before any device existed: 49, except MoveAbsolute, which always answers 50.
-            Assert.Equal(new[] { 49, 49, 50, 49, 49 }, m_host.BeforeConnect);
+            // Before any device existed: 49, except MoveAbsolute, which always answers 50; the I/O
+            // device initialized without its pipes: 50.
+            Assert.Equal(new[] { 49, 49, 50, 49, 50 }, m_host.BeforeConnect);
 
             Assert.Equal(Status.Ok, Module1.IODisconnect(null));
             Assert.Equal((Status)49, Module1.IOGetConnectionStatus(null));
-            IVISDevices.DAIOInterface.CreateOnlyInstance();
-            Module1.IOInitialize(null);
-            Assert.Equal((Status)50, Module1.IOSetPort(null, 1, true));
             Assert.Equal(Status.Ok, Module1.IOConnect(null));
             Assert.Equal(Status.Ok, Module1.IOGetConnectionStatus(null));
         }
