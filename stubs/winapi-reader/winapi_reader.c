@@ -4,7 +4,8 @@
  * FX2 + FPGA) behind it. Mono sends the assembly's P/Invokes here through its dllmap
  * (IxteLor.IDReader.dll.config). Only the functions the reader's jobs call are implemented.
  *
- * Settings (environment variables, read again on every enumeration, open and device tick):
+ * Settings (environment variables, read on the caller's thread by every enumeration and open; the
+ * background thread reads only the values kept from them):
  *   IDREADER_READERS  readers attached: comma list of MODEL[:UNITID], MODEL = V1, V2 or V3
  *                     (e.g. "V3:4711,V1"); empty or unset = none. A reader left out is unplugged.
  *   IDREADER_TAGS     logical tag IDs the laser sweeps over once after each laser start, in order
@@ -146,7 +147,9 @@ static pthread_once_t g_once = PTHREAD_ONCE_INIT;
 static hobj *g_h;
 static int g_nh;
 static device *g_devices;
-static __thread DWORD t_last_error;
+static uint64_t g_tags[64];
+static int g_ntags;
+static int64_t g_dwell_ns;
 
 #define HBASE 0x10000
 
@@ -173,13 +176,11 @@ static void init_once(void)
 /* Sets the thread's last error; Mono reads errno after a SetLastError call. */
 static int fail(DWORD err)
 {
-    t_last_error = err;
     errno = (int)err;
     return 0;
 }
 static int ok(void)
 {
-    t_last_error = 0;
     errno = 0;
     return 1;
 }
@@ -347,12 +348,15 @@ static void service_bulk(device *d)
     pthread_cond_broadcast(&g_cond);
 }
 
-/* Marks devices no longer in the settings unplugged and creates those newly plugged. */
+/* Reads the settings: marks devices no longer in them unplugged, creates those newly plugged
+   and keeps the tags and dwell for the background thread. */
 static void refresh_devices(void)
 {
     int models[16];
     unsigned units[16];
     int n = parse_readers(models, units, 16);
+    g_ntags = parse_tags(g_tags, 64);
+    g_dwell_ns = dwell_ns();
     for (device *d = g_devices; d; d = d->next) {
         if (!d->attached) continue;
         int present = 0;
@@ -392,7 +396,6 @@ static uint64_t device_time(device *d)
 static uint32_t read_register(device *d, unsigned reg)
 {
     switch (reg) {
-    case 8: return 0; /* flags: nothing pending */
     case 14: /* features: unlock bit and the FPGA version once unlocked for the Windows client */
         if (d->model >= 2 && d->wreg[REG_UNLOCK] == UNLOCK_CLIENT)
             return 1u | (d->model == 3 ? (3u << 4) | (3u << 12) : (1u << 4) | (2u << 12));
@@ -669,12 +672,9 @@ static void *ticker(void *arg)
         ts.tv_nsec += 10000000;
         if (ts.tv_nsec >= 1000000000) { ts.tv_sec++; ts.tv_nsec -= 1000000000; }
         pthread_cond_timedwait(&g_cond, &g_lock, &ts);
-        uint64_t tags[64];
-        int ntags = parse_tags(tags, 64);
-        int64_t now = now_ns(), dwell = dwell_ns();
-        refresh_devices();
+        int64_t now = now_ns();
         for (device *d = g_devices; d; d = d->next)
-            if (d->attached) tick_device(d, now, tags, ntags, dwell);
+            if (d->attached) tick_device(d, now, g_tags, g_ntags, g_dwell_ns);
     }
     return NULL;
 }
@@ -765,10 +765,6 @@ BOOL UnregisterDeviceNotification(HANDLE h)
 
 /* ---------------------------------------------------------------- kernel32: handles, events */
 
-DWORD GetLastError(void) { return t_last_error; }
-
-DWORD GetTickCount(void) { return (DWORD)(now_ns() / 1000000LL); }
-
 /* Accepts the ANSI string Mono passes for CharSet.Auto, or UTF-16 if given. */
 static void narrow(const void *name, char *out, int max)
 {
@@ -812,9 +808,6 @@ HANDLE CreateFile(const void *name, DWORD access, DWORD share, void *sa, DWORD d
     return INVALID_HANDLE_VALUE;
 }
 
-HANDLE CreateFileA(const char *n, DWORD a, DWORD s, void *sa, DWORD d, DWORD f, HANDLE t) { return CreateFile(n, a, s, sa, d, f, t); }
-HANDLE CreateFileW(const uint16_t *n, DWORD a, DWORD s, void *sa, DWORD d, DWORD f, HANDLE t) { return CreateFile(n, a, s, sa, d, f, t); }
-
 HANDLE CreateEvent(void *sa, BOOL manual, BOOL initial, const char *name)
 {
     (void)sa; (void)name;
@@ -828,18 +821,15 @@ HANDLE CreateEvent(void *sa, BOOL manual, BOOL initial, const char *name)
     return h;
 }
 
-static BOOL set_event(HANDLE h, int state)
+BOOL SetEvent(HANDLE h)
 {
     pthread_mutex_lock(&g_lock);
     hobj *e = get(h, H_EVENT);
-    if (e) e->signaled = state;
+    if (e) e->signaled = 1;
     pthread_cond_broadcast(&g_cond);
     pthread_mutex_unlock(&g_lock);
     return e ? ok() : fail(ERROR_INVALID_HANDLE);
 }
-
-BOOL SetEvent(HANDLE h) { return set_event(h, 1); }
-BOOL ResetEvent(HANDLE h) { return set_event(h, 0); }
 
 static int wait_until(const struct timespec *deadline)
 {
@@ -1011,13 +1001,13 @@ BOOL GetOverlappedResult(HANDLE h, OVERLAPPED *ov, DWORD *bytes, BOOL wait)
 
 BOOL ReadFile(HANDLE h, void *buf, DWORD len, DWORD *read, OVERLAPPED *ov)
 {
+    (void)read;
     pthread_mutex_lock(&g_lock);
     hobj *f = get(h, H_BULK);
     if (!f) { pthread_mutex_unlock(&g_lock); return fail(get(h, H_CTRL) ? ERROR_INVALID_FUNCTION : ERROR_INVALID_HANDLE); }
     if (!f->dev->attached) { pthread_mutex_unlock(&g_lock); return fail(ERROR_DEVICE_NOT_CONNECTED); }
-    OVERLAPPED local = {0};
     pread *r = calloc(1, sizeof *r);
-    r->ov = ov ? ov : &local;
+    r->ov = ov;
     r->buf = buf;
     r->len = len;
     r->ov->Internal = STATUS_PENDING;
@@ -1028,11 +1018,8 @@ BOOL ReadFile(HANDLE h, void *buf, DWORD len, DWORD *read, OVERLAPPED *ov)
     while (*tail) tail = &(*tail)->next;
     *tail = r;
     service_bulk(f->dev);
-    if (ov) { pthread_mutex_unlock(&g_lock); return fail(ERROR_IO_PENDING); }
-    while (local.Internal == STATUS_PENDING) wait_until(NULL); /* synchronous read */
     pthread_mutex_unlock(&g_lock);
-    if (read) *read = (DWORD)local.InternalHigh;
-    return local.Internal == STATUS_SUCCESS ? ok() : fail(dos_error((uint32_t)local.Internal));
+    return fail(ERROR_IO_PENDING);
 }
 
 BOOL CancelIo(HANDLE h)
