@@ -16,7 +16,8 @@ RD carries binary data packets.
 KIND picks the device class (default "Generic", the Device class below). Every module
 devices_*.py beside this file is imported and adds its DEVICES = {"KIND": Class, ...}.
 A device class has __init__(self, name, ev, rd), command(self, line) -> str (one reply line
-without terminator, or None for no reply) and tick(self), called about every 100 ms.
+without terminator, or None for no reply) and tick(self), called about every 100 ms; its
+answer(text) writes a further line on IN.
 """
 
 import argparse
@@ -213,6 +214,11 @@ class Instrument:
         self.started = time.monotonic()
         self.line = b""
         self.device = cls(name, self.ev, self.rdp.write)
+        self.device.answer = self.answer
+
+    def answer(self, text):
+        """Writes one line on IN: a reply, or a line the device sends unasked later."""
+        self.inp.write(text.encode("ascii", "replace") + TERMINATOR)
 
     def ev(self, event_code, severity, caption, detail=""):
         now = getattr(self.device, "now_ms", None) if hasattr(self, "device") else None
@@ -232,7 +238,7 @@ class Instrument:
                 print("instrument: %s: %r: %s" % (self.device.name, text, err), file=sys.stderr)
                 reply = "ER 1009 %s Software error" % (text.split(" ")[0].upper() if text else "")
             if reply is not None:
-                self.inp.write(reply.encode("ascii", "replace") + TERMINATOR)
+                self.answer(reply)
 
     def close(self):
         for p in (self.inp, self.evp, self.rdp):

@@ -31,7 +31,7 @@ namespace MileVia.MultiPortDevice.Tests
     {
         /// <summary>
         /// The serial line is the stand-in's IN pseudo-terminal; Mono's SerialPort opens it only
-        /// with stubs/ptymodem/libptymodem.so preloaded (LD_PRELOAD).
+        /// with stubs/ptymodem preloaded (tests/PtyModem.targets).
         /// </summary>
         [Fact]
         public void SubmitSendsTheCommandWithOneCrAndReturnsTheReply()
@@ -41,7 +41,7 @@ namespace MileVia.MultiPortDevice.Tests
             {
                 device.Connect();
                 Assert.True(Instrument.Within(5000, () => device.Ready),
-                    "serial port not open: is LD_PRELOAD=stubs/ptymodem/libptymodem.so set?");
+                    "serial port not open: is stubs/ptymodem preloaded?");
 
                 CCommand cmd = device.SubmitCommand("IDN?", true, true);
                 Assert.StartsWith("RA 0 IDN? MileVia, Generic, ", cmd.ReplyString);
