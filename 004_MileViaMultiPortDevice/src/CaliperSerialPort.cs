@@ -6,10 +6,10 @@ using System.Threading.Tasks;
 namespace MileVia.MultiPortDevice
 {
     /// <summary>
-    /// The serial port of a SerialPortDevice. Its BaseStream lets a BeginRead stay pending while
-    /// a BeginWrite runs: a stream that only has synchronous Read and Write (Mono's serial stream)
-    /// would otherwise hold every BeginWrite until the pending read completes. Reads wake every
-    /// ReadTimeout to notice a closed port.
+    /// The serial port of a SerialPortDevice. On Windows its BaseStream is the framework's own.
+    /// Elsewhere it lets a BeginRead stay pending while a BeginWrite runs: a stream that only has
+    /// synchronous Read and Write (Mono's serial stream) would otherwise hold every BeginWrite
+    /// until the pending read completes. Reads wake every ReadTimeout to notice a closed port.
     /// </summary>
     public class CaliperSerialPort : SerialPort
     {
@@ -26,6 +26,10 @@ namespace MileVia.MultiPortDevice
             get
             {
                 Stream stream = base.BaseStream;
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    return stream;
+                }
                 if ((null == m_BaseStream) || !ReferenceEquals(((PortStream)m_BaseStream).Inner, stream))
                 {
                     m_BaseStream = new PortStream(this, stream);

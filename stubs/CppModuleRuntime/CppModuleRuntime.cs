@@ -28,12 +28,9 @@ namespace b
 
     internal class ModuleLoadExceptionHandlerException : ModuleLoadException
     {
-        public Exception NestedException { get; }
-
         public ModuleLoadExceptionHandlerException(string message, Exception innerException, Exception nestedException)
             : base(message, innerException)
         {
-            NestedException = nestedException;
         }
     }
 

@@ -25,7 +25,6 @@ namespace NationalInstruments.DAQmx
         /// <summary>One sample in volts per AI channel of the task, clipped to each channel's range.</summary>
         public double[] ReadSingleSample()
         {
-            stream.CheckRunnable(true);
             var channels = stream.Task.AIChannels.Channels;
             if (channels.Count == 0)
                 throw new InvalidOperationException("The task holds no AI channel.");

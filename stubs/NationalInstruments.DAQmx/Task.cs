@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace NationalInstruments.DAQmx
 {
-    public class Task : IDisposable
+    public class Task
     {
         public Task()
         {
@@ -22,13 +22,6 @@ namespace NationalInstruments.DAQmx
         public DOChannelCollection DOChannels { get; private set; }
 
         public DaqStream Stream { get; private set; }
-
-        internal bool IsDisposed { get; private set; }
-
-        public void Dispose()
-        {
-            IsDisposed = true;
-        }
     }
 
     public class DaqStream
@@ -51,8 +44,6 @@ namespace NationalInstruments.DAQmx
 
         internal void CheckRunnable(bool autoStart)
         {
-            if (Task.IsDisposed)
-                throw new ObjectDisposedException("Task");
             if (!autoStart)
                 throw new InvalidOperationException("The task is not running and autoStart is false.");
         }
@@ -131,7 +122,6 @@ namespace NationalInstruments.DAQmx
 
         public DOOutputDriveType OutputDriveType
         {
-            get { return all == null ? outputDriveType : all.Count == 0 ? default(DOOutputDriveType) : all[0].outputDriveType; }
             set
             {
                 if (all == null)

@@ -175,7 +175,7 @@ class MotorDevice(IvisDevice):
         if m.move is None:
             return m.position
         t0, p0, p1, t1, _ = m.move
-        return p0 + (p1 - p0) * min(1.0, (now - t0) / (t1 - t0))
+        return p0 + (p1 - p0) * (min(1.0, (now - t0) / (t1 - t0)) if t1 > t0 else 1.0)
 
     def start_move(self, n, target, caption):
         m = self.motors[n]

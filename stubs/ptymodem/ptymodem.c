@@ -45,7 +45,7 @@ int ioctl(int fd, unsigned long request, ...)
     rc = real_ioctl(fd, request, arg);
     if (rc != -1 || (errno != ENOTTY && errno != EINVAL))
         return rc;
-    if (request != TIOCMGET && request != TIOCMSET && request != TIOCMBIS && request != TIOCMBIC)
+    if (request != TIOCMGET && request != TIOCMSET)
         return rc;
     saved = errno;
     if (!is_pty_slave(fd) || !arg) {
@@ -59,8 +59,6 @@ int ioctl(int fd, unsigned long request, ...)
     switch (request) {
     case TIOCMGET: *(int *)arg = lines[fd]; break;
     case TIOCMSET: lines[fd] = *(int *)arg; break;
-    case TIOCMBIS: lines[fd] |= *(int *)arg; break;
-    case TIOCMBIC: lines[fd] &= ~*(int *)arg; break;
     }
     return 0;
 }

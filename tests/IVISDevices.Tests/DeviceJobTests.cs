@@ -35,6 +35,19 @@ namespace IVISDevices.Tests
         }
 
         [Fact]
+        public void StopMotorsHaltsAMoveWhereItIs()
+        {
+            int start = motor.GetPosition(5);
+            Assert.Equal(0, motor.SetAbsPosition(5, start + 1000));
+            Assert.Equal(0, motor.StartMotors(1 << 5, 0)); // returns at once, the motor still moving
+            System.Threading.Thread.Sleep(200);
+            Assert.Equal(0, motor.StopMotors(1 << 5));
+            int stopped = motor.GetPosition(5);
+            Assert.Equal(0, motor.CMDStatus);
+            Assert.InRange(stopped, start + 1, start + 999);
+        }
+
+        [Fact]
         public void StartMotorsRefusesMotorsWithoutATargetAndForgetsTheTargets()
         {
             Assert.Equal(0, motor.SetAbsPosition(2, 100));

@@ -75,6 +75,9 @@ namespace IxteLor.Tests
         [Fact]
         public void AutoApplicationSettingsReadsAndSavesTheStore()
         {
+            var stored = new AppSettings();
+            stored["Retries"] = 3; // the store starts at 3, whatever an earlier run saved
+            stored.Save();
             var s = new AppSettings();
             s.Retries = 7;
             Assert.Equal(7, s.Retries);

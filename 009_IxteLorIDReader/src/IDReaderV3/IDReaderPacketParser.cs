@@ -92,28 +92,26 @@ namespace IxteLor.IDReader.IDReaderV3
                                 // survives escaping.
                                 datum ^= Flip;
                             }
-                            {
-                                if (state == ParserState.InPacket) {
-                                    // if it's not an escape, it's not end of frame.
-                                    // add to crc and handle the packet
-                                    crcCalculator.PutUShort(lastDatum);
-                                    if (!DoReceive(lastDatum)) {
-                                        // An unknown type or a receiver exception drops the rest
-                                        // of the frame until the next flag.
-                                        state = ParserState.WaitingForSync;
-                                    }
-                                } else if (state == ParserState.GotSync) {
-                                    // got sync, only thing it could be is the first payload datum
-                                    state = ParserState.InPacket;
-
-                                    // The first word after sync is not fed to the CRC here. It is
-                                    // sent on the next iteration as lastDatum, so the CRC starts
-                                    // from it.
-                                    crcCalculator.Reset();
-                                    currentReceiver = null;
-                                } else {
-                                    // didn't get sync, drop byte
+                            if (state == ParserState.InPacket) {
+                                // if it's not an escape, it's not end of frame.
+                                // add to crc and handle the packet
+                                crcCalculator.PutUShort(lastDatum);
+                                if (!DoReceive(lastDatum)) {
+                                    // An unknown type or a receiver exception drops the rest
+                                    // of the frame until the next flag.
+                                    state = ParserState.WaitingForSync;
                                 }
+                            } else if (state == ParserState.GotSync) {
+                                // got sync, only thing it could be is the first payload datum
+                                state = ParserState.InPacket;
+
+                                // The first word after sync is not fed to the CRC here. It is
+                                // sent on the next iteration as lastDatum, so the CRC starts
+                                // from it.
+                                crcCalculator.Reset();
+                                currentReceiver = null;
+                            } else {
+                                // didn't get sync, drop byte
                             }
                             break;
                     }

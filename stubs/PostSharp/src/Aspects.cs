@@ -10,10 +10,7 @@ namespace PostSharp.Aspects
     public enum FlowBehavior
     {
         Default,
-        Continue,
-        RethrowException,
         Return,
-        ThrowException,
     }
 
     /// <summary>Stands in for PostSharp's AspectInfo (unused here beyond being passed).</summary>
@@ -116,10 +113,6 @@ namespace PostSharp.Aspects
         public virtual void OnEntry(MethodExecutionArgs args)
         {
         }
-
-        public virtual void OnException(MethodExecutionArgs args)
-        {
-        }
     }
 
     [Serializable]
@@ -148,10 +141,7 @@ namespace PostSharp.Aspects.Dependencies
     {
         public ProvideAspectRoleAttribute(string role)
         {
-            Role = role;
         }
-
-        public string Role { get; private set; }
     }
 }
 

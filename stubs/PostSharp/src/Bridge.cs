@@ -91,17 +91,14 @@ namespace PostSharp.Aspects
             }
             catch (Exception ex)
             {
+                var handler = aspect as OnExceptionAspect;
+                if (handler == null)
+                    throw;
                 args.Exception = ex;
                 args.FlowBehavior = FlowBehavior.Default;
-                if (boundary != null)
-                    boundary.OnException(args);
-                else
-                    ((OnExceptionAspect)aspect).OnException(args);
-
-                if (args.FlowBehavior == FlowBehavior.Return || args.FlowBehavior == FlowBehavior.Continue)
+                handler.OnException(args);
+                if (args.FlowBehavior == FlowBehavior.Return)
                     return args.ReturnValue;
-                if (args.FlowBehavior == FlowBehavior.ThrowException)
-                    throw args.Exception;
                 throw;
             }
         }

@@ -7,10 +7,7 @@ namespace PostSharp.Extensibility
     public enum MulticastTargets
     {
         Default = 0,
-        Class = 1,
         Method = 64,
-        InstanceConstructor = 32,
-        StaticConstructor = 16,
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
-using Common.Logging;
+using log4net;
 using Microsoft.Win32.Interop;
 
 namespace IxteLor.ZenlaVio
@@ -479,13 +479,13 @@ namespace IxteLor.ZenlaVio
 
             log.InfoFormat("StoringUserRecord @ {0} [{1}] on Unit {2}", uByteOffsetFromUserEnd, BufferPrinter.PrintBytes(pvBuf, uByteLength), unitId);
 
-            bool bRet = LoadBuffer(ZENLAVIO_CR_ACCESS_EEPROM, pvBuf, uByteLength, uOffset);
-            if (!bRet)
+            bool bRc = LoadBuffer(ZENLAVIO_CR_ACCESS_EEPROM, pvBuf, uByteLength, uOffset);
+            if(!bRc)
             {
                 log.ErrorFormat("ErrorStoringUserRecord @ {0} on Unit {1}", uByteOffsetFromUserEnd, unitId);
             }
 
-            return bRet;
+            return bRc;
         }
 
         /// <summary>
