@@ -82,7 +82,7 @@ namespace MouseSpinner
                 return;
             // Each read runs as a new task rather than a loop, so the reader never blocks the
             // thread that opened the port.
-            await _taskFactory.StartNew(() => ReadData(token), token);
+            await _taskFactory.StartNew(() => ReadData(token));
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 namespace MouseSpinner.Tests
@@ -5,6 +6,7 @@ namespace MouseSpinner.Tests
     /// <summary>
     /// The jobs of Hal, run on the board's own emulator.
     /// </summary>
+    [Collection("PNP_DEVICES")]
     public class HalTests
     {
         private readonly Hal _hal;
@@ -52,9 +54,10 @@ namespace MouseSpinner.Tests
         [Fact]
         public void WithoutTheBoardEveryJobReportsNoConnection()
         {
-            // WMI finds no board here, so the constructor reports it and the jobs refuse.
+            // Neither a near name nor a faulted device is the board, so the jobs refuse.
+            Environment.SetEnvironmentVariable("PNP_DEVICES", "Mouse Spinner Controller (COM3)=0;Mouse Spinner Control (COM7)=22");
             var hal = new Hal(out _error);
-            Assert.StartsWith("Cannot Find Attached Control Board port: ", _error);
+            Assert.Equal("Cannot Find Attached Control Board port: Did not find a port named 'Mouse Spinner Control'", _error);
             Assert.False(hal.IsConnected());
             Assert.False(hal.TryHome(out _error));
             Assert.Equal("MVI-2 Error, Com Port IO connection failed", _error);
