@@ -54,6 +54,15 @@ namespace MouseSpinner.Tests
             Assert.True(hal.TryHome(out error), error);
             Assert.True(hal.Abort(out error), error);
             Assert.False(hal.IsConnected());
+            // Reconnecting is a new Hal on the same line; the closed port's reader must not take its replies.
+            for (int i = 0; i < 12; i++)
+            {
+                hal = new Hal(out error);
+                Assert.True(hal.IsConnected(), error);
+                Assert.True(hal.Initialize("SM=4:V=5000", out error), i + ": " + error);
+                Assert.True(hal.TryRotateTo((ushort)((30 + 40 * i) % 360), out error), i + ": " + error);
+                Assert.True(hal.Abort(out error), error);
+            }
         }
 
         [Fact]
