@@ -94,8 +94,8 @@ int poll(struct pollfd *fds, nfds_t nfds, int timeout)
 {
     static int (*real_poll)(struct pollfd *, nfds_t, int);
     unsigned start;
-    long long end;
-    int rc, slice;
+    long long end, left;
+    int rc;
 
     if (!real_poll)
         real_poll = (int (*)(struct pollfd *, nfds_t, int))dlsym(RTLD_NEXT, "poll");
@@ -104,13 +104,13 @@ int poll(struct pollfd *fds, nfds_t nfds, int timeout)
     start = __atomic_load_n(&closes[fds[0].fd], __ATOMIC_SEQ_CST);
     end = now_ms() + timeout;
     for (;;) {
-        slice = timeout < 0 || end - now_ms() > 50 ? 50 : (int)(end - now_ms());
-        rc = real_poll(fds, 1, slice < 0 ? 0 : slice);
+        left = timeout < 0 ? 50 : end - now_ms();
+        rc = real_poll(fds, 1, left > 50 ? 50 : left < 0 ? 0 : (int)left);
         if (__atomic_load_n(&closes[fds[0].fd], __ATOMIC_SEQ_CST) != start) {
             fds[0].revents = POLLNVAL;
             return 1;
         }
-        if (rc != 0 || (timeout > 0 && now_ms() >= end))
+        if (rc != 0 || (timeout > 0 && left <= 50))
             return rc;
     }
 }
