@@ -184,9 +184,12 @@ namespace MileVia.MultiPortDevice
         /// </summary>
         private void LocateLogFile_Click(object sender, EventArgs e)
         {
-            FileInfo fi = new FileInfo(m_Device.DebugTracer.LogFileName);
+            if (m_Device.DebugTracer != null)
+            {
+                FileInfo fi = new FileInfo(m_Device.DebugTracer.LogFileName);
 
-            System.Diagnostics.Process.Start("Explorer.exe", fi.DirectoryName);
+                System.Diagnostics.Process.Start("Explorer.exe", fi.DirectoryName);
+            }
         }
         protected override void Dispose(bool disposing)
         {

@@ -130,14 +130,17 @@ namespace MileVia.MultiPortDevice
         /// </summary>
         public bool AllocateReader( ref CCirBufferPos pos, object objNotify )
         {
-            ulong nCurrentWritePosition = m_nWritePosition;
-
-            CBufferReader newReader = new CBufferReader(nCurrentWritePosition, objNotify);
-
-            if (newReader != null)
+            lock (m_crReadAccess)
             {
-                m_ArrayReaders.Add(newReader);
-                pos.Handle = newReader;
+                ulong nCurrentWritePosition = m_nWritePosition;
+
+                CBufferReader newReader = new CBufferReader(nCurrentWritePosition, objNotify);
+
+                if (newReader != null)
+                {
+                    m_ArrayReaders.Add(newReader);
+                    pos.Handle = newReader;
+                }
             }
 
             return pos.Valid;
@@ -145,11 +148,14 @@ namespace MileVia.MultiPortDevice
 
         public bool DeAllocateReader(ref CCirBufferPos pos)
         {
-            if (pos.Valid)
+            lock (m_crReadAccess)
             {
-                CBufferReader obj = (CBufferReader)pos.Handle;
-                m_ArrayReaders.Remove(obj);
-                pos.Handle = null;
+                if (pos.Valid)
+                {
+                    CBufferReader obj = (CBufferReader)pos.Handle;
+                    m_ArrayReaders.Remove(obj);
+                    pos.Handle = null;
+                }
             }
 
             return !pos.Valid; // pos is invalid if obj is removed properly

@@ -26,7 +26,7 @@ namespace MileVia.MultiPortDevice
                 // IDN? before four comma-separated fields; the last field takes everything after
                 // the third comma, spaces and parentheses included.
                 System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(
-                    "[Rr][Ar]" +        // start and leading command id
+                    "[Rr][Aa]" +        // start and leading command id
                     @"\s[\d]+\s" +      // time stamp
                     @"IDN\?" +          // command echo
                     @"\s*" +            // spaces ignored

@@ -76,6 +76,7 @@ namespace MileVia.MultiPortDevice
         // Device lock
         private object m_crDeviceLock = new object();
         private int m_nDeviceLock;
+        private Random m_rndLock = new Random();
 
         // Port Status to determin the Ready status. m_vAllPorts store the information of the total
         // number of ports.
@@ -924,16 +925,19 @@ namespace MileVia.MultiPortDevice
 
         /// <summary>
         /// A lock value of 0 means unlocked. The cookie returned here must be passed back to
-        /// ReleaseLock, which ignores any other value.
+        /// ReleaseLock, which ignores any other value. While another cookie holds the lock, 0 is
+        /// returned and that lock is kept.
         /// </summary>
         public Int32 AcquireLock()
         {
             Int32 nCookie = 0;
             lock (m_crDeviceLock)
             {
-                Random rnd = new Random(1234);
-                m_nDeviceLock = rnd.Next(0, 100);
-                nCookie = m_nDeviceLock;
+                if (0 == m_nDeviceLock)
+                {
+                    m_nDeviceLock = m_rndLock.Next(1, Int32.MaxValue);
+                    nCookie = m_nDeviceLock;
+                }
             }
 
             return nCookie;
@@ -1008,12 +1012,12 @@ namespace MileVia.MultiPortDevice
                 // the following loop will last until ManualResetEvent termination is set
                 Int32 nStatusCount = 0;
                 // StatusTimeout is reread on every pass, so a change takes effect after the
-                // current wait. WaitOne treats -1 as an infinite wait, and other negative values
-                // throw. The count passed to OnQueryStatus advances only on polls made while
-                // Ready.
+                // current wait. Zero, like -1, waits for termination alone (no polling), and other
+                // negative values throw. The count passed to OnQueryStatus advances only on polls
+                // made while Ready.
                 while (bRunning)
                 {
-                    if (device.m_eventTermination.WaitOne(device.m_nStatusTimeout, false))
+                    if (device.m_eventTermination.WaitOne(0 == device.m_nStatusTimeout ? Timeout.Infinite : device.m_nStatusTimeout, false))
                     {
                         bRunning = false;
                     }

@@ -302,13 +302,14 @@ namespace MileVia.MultiPortDevice
 
             // Does nothing while the port thread is alive. The termination event is reset first,
             // because a set event left over from Disconnect would make both new threads exit on
-            // their first wait.
+            // their first wait; the retry event is set, so the new port thread opens the port.
             if (m_PortProcessingThread == null || !m_PortProcessingThread.IsAlive)
             {
                 if (m_EventTermination != null)
                 {
                     m_EventTermination.Reset();
                 }
+                m_ConnectionRetryEvent.Set();
 
                 if (!Simulation)
                 {

@@ -15,6 +15,12 @@ namespace MileVia.MultiPortDevice.Tests
             public override string DeviceName { get { return "OptionsTestDevice"; } }
         }
 
+        private sealed class NoTracerDevice : CDebugTracerDevice
+        {
+            public NoTracerDevice() { m_DebugTracer = null; }
+            public override bool PortsReady { get { return false; } }
+        }
+
         private static T Field<T>(object form, string strName)
         {
             return (T)form.GetType().GetField(strName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
@@ -56,6 +62,14 @@ namespace MileVia.MultiPortDevice.Tests
                 Registry.CurrentUser.DeleteSubKeyTree(device.DebugTracer.RegistryPath, false);
                 File.Delete(strLog);
             }
+        }
+
+        [Fact]
+        public void LocateLogFileOfADeviceWithoutTracerDoesNothing()
+        {
+            using (var form = new CDebugOptionsForm(new NoTracerDevice()))
+                form.GetType().GetMethod("LocateLogFile_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(form, new object[] { null, System.EventArgs.Empty });
         }
     }
 }

@@ -62,12 +62,18 @@ namespace MileVia.MultiPortDevice.Tests
     internal sealed class TestDevice : MultiPortDevice
     {
         public readonly System.Collections.Generic.List<string> Initialized = new System.Collections.Generic.List<string>();
+        public int Polls;
 
         public TestDevice(string[] aPipeNames, bool bSimulation = false)
         {
             Simulation = bSimulation;
             OnDeviceInitialized += name => Initialized.Add(name);
             Connect(7, aPipeNames, 1);
+        }
+
+        protected override void OnQueryStatus(int nStatusCount)
+        {
+            Interlocked.Increment(ref Polls);
         }
 
         protected override void OnConnect(int nPort, string strName)

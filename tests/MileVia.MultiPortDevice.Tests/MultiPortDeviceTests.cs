@@ -165,12 +165,27 @@ namespace MileVia.MultiPortDevice.Tests
         public void LockIsHeldAgainstOtherCookiesUntilReleased()
         {
             int cookie = m_Device.AcquireLock();
+            Assert.Equal(0, m_Device.AcquireLock());    // a second client gets no cookie while it is held
             Assert.False(m_Device.IsLocked(cookie));
             Assert.True(m_Device.IsLocked(cookie + 1));
             m_Device.ReleaseLock(cookie + 1);
             Assert.True(m_Device.IsLocked(cookie + 1));
             m_Device.ReleaseLock(cookie);
             Assert.False(m_Device.IsLocked(cookie + 1));
+
+            int next = m_Device.AcquireLock();
+            Assert.NotEqual(cookie, next);
+            Assert.True(m_Device.IsLocked(cookie));
+        }
+
+        [Fact]
+        public void ZeroStatusTimeoutStopsThePolling()
+        {
+            m_Device.StatusTimeout = 0;
+            System.Threading.Thread.Sleep(2200);    // the wait begun at construction takes the default 2000 ms
+            int nPolls = m_Device.Polls;
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal(nPolls, m_Device.Polls);
         }
     }
 }

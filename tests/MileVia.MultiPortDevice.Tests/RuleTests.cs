@@ -59,6 +59,43 @@ namespace MileVia.MultiPortDevice.Tests
         }
 
         [Fact]
+        public void CircularBufferReadersComeAndGoWhileAnotherThreadWalksThem()
+        {
+            var buffer = new CCircularBuffer<CParsedDataPacket, string>();
+            buffer.SetSize(1);
+            for (int i = 0; i < 100; i++)
+            {
+                CCirBufferPos other = new CCirBufferPos();
+                buffer.AllocateReader(ref other, "other");
+            }
+
+            Exception error = null;
+            bool bDone = false;
+            var client = new System.Threading.Thread(() =>
+            {
+                while (!bDone)
+                {
+                    CCirBufferPos pos = new CCirBufferPos();
+                    buffer.AllocateReader(ref pos, "client");
+                    buffer.DeAllocateReader(ref pos);
+                }
+            });
+            client.Start();
+            try
+            {
+                for (int i = 0; i < 20000; i++)
+                    buffer.Reset();
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
+            bDone = true;
+            client.Join();
+            Assert.Null(error);
+        }
+
+        [Fact]
         public void CommandQueueIsFirstInFirstOutAndSignalsWhileNotEmpty()
         {
             var queue = new CCommandQueue();

@@ -47,6 +47,11 @@ namespace MileVia.MultiPortDevice.Tests
                 Assert.StartsWith("RA 0 IDN? MileVia, Generic, ", cmd.ReplyString);
                 Assert.Equal("RA 0 GET_CARTRIDGE_STATE 0", device.SendCustomCommand("GET_CARTRIDGE_STATE\r", 3000));
                 Assert.Equal(1, device.Connects);
+
+                device.Disconnect();
+                device.Connect();
+                Assert.True(Instrument.Within(5000, () => device.Connects == 2), "the port was not opened again");
+                Assert.Equal("RA 0 GET_CARTRIDGE_STATE 0", device.SendCustomCommand("GET_CARTRIDGE_STATE\r", 3000));
             }
         }
     }
