@@ -38,12 +38,14 @@ namespace IVISDevices
 
         public static void CreateOnlyInstance()
         {
-            // The first check is done outside the lock, so two callers that both see null can each
-            // create an instance in turn, and the second replaces the first.
+            // The first check is done outside the lock and repeated inside it, so of two callers
+            // that both see null only the first creates an instance.
             if (_digitalAnalogIO == null)
             {
                 lock (syncRoot)
                 {
+                    if (_digitalAnalogIO != null)
+                        return;
                     _digitalAnalogIO = new DAIOInterface();
                     if (_digitalAnalogIO != null)
                     {
@@ -128,10 +130,11 @@ namespace IVISDevices
                                         else
                                         {
                                             // Bytes before a header are skipped, and iEnd moves
-                                            // past them so they are dropped when the buffer is
-                                            // trimmed.
+                                            // past them (not past the byte just read, which may
+                                            // start a header) so they are dropped when the buffer
+                                            // is trimmed.
                                             ch = br.ReadByte();
-                                            iEnd = br.BaseStream.Position;
+                                            iEnd = br.BaseStream.Position - 1;
                                         }
 
                                     }

@@ -95,9 +95,8 @@ namespace IVISDevices
 
         protected virtual void DeviceBase_OnDeviceInitialized(String strDeviceName)
         {
-            // A device reporting initialization still leaves IsInitialized false until
-            // Initialize(true) sets it.
-            m_devicesInitialized = false;
+            // A device reporting initialization is initialized, as after Initialize(true).
+            m_devicesInitialized = true;
             m_errorCode = 0;
             if (m_DebugTracer != null)
             {
@@ -308,12 +307,12 @@ namespace IVISDevices
                 // on its own is only logged.
                 if (this.PortsReady)
                 {
+                    // The cache is reset before the ID exchange, so status left over from before
+                    // the reconnect is cleared and the exchange's own status is kept.
+                    ResetStatusCache();
+
                     // Synchronous - get module id is always sent when the communications are established
                     SubmitCmdModuleID();
-
-                    // The cache is reset after the ID exchange, so status left over from before
-                    // the reconnect is cleared.
-                    ResetStatusCache();
                 }
                 else
                 {

@@ -93,8 +93,10 @@ namespace IVISDevices
             {
                 lock (syncRoot)
                 {
-                    // The null test above is outside the lock, so two threads racing here can each
-                    // construct an instance and the second replaces the first.
+                    // The null test above is outside the lock, so it is repeated here: of two
+                    // threads racing here only the first constructs an instance.
+                    if (_singleton != null)
+                        return;
                     _singleton = new MotorInterface();
                     _singleton.requestedMotors = 0;
                     // Fresh instance starts with no requested and no moving motors; the bit masks
@@ -147,10 +149,9 @@ namespace IVISDevices
                         // the mask unchanged.
                         if (strMessage.Contains(FIRMWARE_MOTION_DONE) || strDetail.Contains(FIRMWARE_MOTION_DONE))
                         {
-                            // Matching is by substring, so "Motor1" also matches "Motor10",
-                            // "Motor11" and "Motor12". A done event for motor 10 therefore clears
-                            // bit 0 as well as bit 9.
-                            if (strMessage.Contains("Motor1"))
+                            // "Motor1" counts only when no digit follows, so a done event for
+                            // "Motor10", "Motor11" or "Motor12" leaves bit 0 set.
+                            if (System.Text.RegularExpressions.Regex.IsMatch(strMessage, "Motor1(?![0-9])"))
                             {
                                 // Motor names count from 1 while mask bits count from 0: MotorN
                                 // clears bit N-1, e.g. Motor5 clears 0x10.
@@ -576,8 +577,7 @@ namespace IVISDevices
         }
 
         /// <summary>
-        /// Only numMotor reaches the firmware: CMD_START_MOTOR_SCAN has no slots for steps,
-        /// ms_delay and count.
+        /// numMotor, steps, ms_delay and count all reach the firmware in CMD_START_MOTOR_SCAN.
         /// </summary>
         public Int32 StartMotorScan(Int32 numMotor, Int32 steps, Int32 ms_delay, Int32 count)
         {

@@ -20,8 +20,8 @@ namespace IVISDevices
         // GET_VELOCITY <motor_number>,<velocity_type>
         internal static String CMD_SET_MOTOR_SPEED = "SET_VELOCITY {0},{1},{2}\r";
         /// <summary>
-        /// There is no trailing carriage return here, unlike the other commands; the speed query is
-        /// sent without one.
+        /// There is no trailing carriage return here, unlike the other commands; SubmitCommand
+        /// appends it.
         /// </summary>
         internal static String CMD_GET_MOTOR_SPEED = "GET_VELOCITY {0},{1}";
         internal static String PARSE_GET_MOTOR_SPEED = "GET_VELOCITY"; //HVMotor GET_VELOCITY 1,1,150.000000,
@@ -83,8 +83,8 @@ namespace IVISDevices
         internal static String CMD_START_MOTORS = "START_MOTORS {0}\r";
         internal static String PARSE_START_MOTORS = "START_MOTORS";
 
-        // START_MOTOR_SCAN    <motor_number>
-        internal static String CMD_START_MOTOR_SCAN = "START_MOTOR_SCAN {0}\r";
+        // START_MOTOR_SCAN    <motor_number>,<steps>,<ms_delay>,<count>
+        internal static String CMD_START_MOTOR_SCAN = "START_MOTOR_SCAN {0},{1},{2},{3}\r";
         internal static String PARSE_START_MOTOR_SCAN = "START_MOTOR_SCAN";
 
         // STOP_MOTOR <motor_number>
@@ -192,9 +192,9 @@ namespace IVISDevices
                 string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
                 {
-                    // The value is read at index 5 but the length check only requires 5 tokens, so
-                    // a 5-token reply throws IndexOutOfRangeException, which is not caught here.
-                    if (tokens.Length >= 5)
+                    // The value is read at index 5, so a reply needs 6 tokens; a shorter one
+                    // leaves the speed at 0.
+                    if (tokens.Length >= 6)
                         if (MotorCommandConstants.PARSE_GET_MOTOR_SPEED == tokens[2])
                         {
                             // Rounds to the nearest int; for example, 150.6 becomes 151. A parse
@@ -245,7 +245,7 @@ namespace IVISDevices
                 string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
                 {
-                    if (tokens.Length >= 5)
+                    if (tokens.Length >= 6)
                         if (MotorCommandConstants.PARSE_GET_MOTOR_ACCEL == tokens[2])
                         {
                             // Same token layout as speed: the acceleration is read at index 5 and
@@ -296,7 +296,7 @@ namespace IVISDevices
                 string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
                 {
-                    if (tokens.Length >= 5)
+                    if (tokens.Length >= 6)
                         if (MotorCommandConstants.PARSE_GET_MOTOR_DECEL == tokens[2])
                         {
                             // Same token layout as speed: the deceleration is read at index 5 and

@@ -39,8 +39,8 @@ namespace IVISDevices
             }
         }
         /// <summary>
-        /// The null test sits outside the lock, so two threads that both see null can each
-        /// construct an instance, and the last assignment wins.
+        /// The null test sits outside the lock and is repeated inside it, so of two threads that
+        /// both see null only the first constructs an instance.
         /// </summary>
         public static void CreateOnlyInstance()
         {
@@ -50,6 +50,8 @@ namespace IVISDevices
             {
                 lock (syncRoot)
                 {
+                    if (_singleton != null)
+                        return;
                     _singleton = new SystemDevice();
                     if (_singleton != null)
                     {

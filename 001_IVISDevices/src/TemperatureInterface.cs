@@ -37,8 +37,8 @@ namespace IVISDevices
         }
 
         /// <summary>
-        /// The null check runs before the lock, so two threads racing here could each build an
-        /// instance and the last one wins.
+        /// The null check runs before the lock and again inside it, so of two threads racing here
+        /// only the first builds an instance.
         /// </summary>
         public static void CreateOnlyInstance()
         {
@@ -46,6 +46,8 @@ namespace IVISDevices
             {
                 lock (syncRoot)
                 {
+                    if (_tempInterface != null)
+                        return;
                     _tempInterface = new TemperatureInterface();
 
                     if (_tempInterface != null)
@@ -136,8 +138,10 @@ namespace IVISDevices
                                         {
                                             data = br.ReadByte();
                                             // While bytes are being skipped, savedPosition moves
-                                            // past them so they are dropped from the kept tail.
-                                            savedPosition = br.BaseStream.Position;
+                                            // past them (not past the byte just read, which may
+                                            // start the marker) so they are dropped from the kept
+                                            // tail.
+                                            savedPosition = br.BaseStream.Position - 1;
                                         }
                                     }
                                     // found "SD" in the starting bytes

@@ -45,7 +45,8 @@ namespace IVISDevices
         /// <summary>
         /// This is the only way to construct an instance, because the constructor is private. If
         /// this is never called, GetXRayInterfaceInstance returns null. The null test is done
-        /// outside the lock, so two racing callers can each construct an instance.
+        /// outside the lock and again inside it, so of two racing callers only the first
+        /// constructs an instance.
         /// </summary>
         public static void CreateOnlyInstance()
         {
@@ -53,6 +54,8 @@ namespace IVISDevices
             {
                 lock (syncRoot)
                 {
+                    if (_xrayInterface != null)
+                        return;
                     _xrayInterface = new XRayInterface();
                     if (_xrayInterface != null)
                     {
@@ -146,10 +149,12 @@ namespace IVISDevices
                                         {
                                             rbyte = strm.ReadByte();
                                             // Bytes skipped while hunting for 'S' are counted as
-                                            // consumed so they are dropped on trim. After an 'S',
-                                            // the position is not advanced, so a partial "S" at
-                                            // the end of a chunk is kept for the next call.
-                                            lastGoodread = strm.BaseStream.Position;
+                                            // consumed so they are dropped on trim; the byte just
+                                            // read is not, so a header starting with it is kept.
+                                            // After an 'S', the position is not advanced, so a
+                                            // partial "S" at the end of a chunk is kept for the
+                                            // next call.
+                                            lastGoodread = strm.BaseStream.Position - 1;
                                         }
                                     }
 

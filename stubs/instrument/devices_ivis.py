@@ -273,7 +273,12 @@ class MotorDevice(IvisDevice):
         return []
 
     def cmd_START_MOTOR_SCAN(self, args):
-        return self.cmd_START_MOTOR(args)
+        # count moves of steps each, ms_delay apart, run here as one move of steps * count
+        n, steps, ms_delay, count = int(args[0]), num(args[1]), num(args[2]), int(args[3])
+        m = self.motor(n)
+        m.target = self.now_position(m, time.time()) + steps * count
+        self.start_move(n, m.target, "motionDone")
+        return []
 
     def cmd_STOP_MOTOR(self, args):
         now = time.time()

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using IVISDevices;
+using MileVia.MultiPortDevice;
 using Xunit;
 
 namespace IVISDevices.Tests
@@ -28,10 +29,32 @@ namespace IVISDevices.Tests
             Assert.Equal(0, motor.StartMotors(2, 5000));
             Assert.Equal(500, motor.GetPosition(1));
 
-            // The scan starts motor 1 itself, not the start mask 1 (motor 0).
-            Assert.Equal(0, motor.SetAbsPosition(1, 650));
+            // The scan moves motor 1 itself (not the start mask 1, motor 0) count times by steps.
             Assert.Equal(0, motor.StartMotorScan(1, 10, 5, 3));
-            Assert.True(InstrumentFixture.Within(3000, () => motor.GetPosition(1) == 650));
+            Assert.True(InstrumentFixture.Within(3000, () => motor.GetPosition(1) == 530));
+        }
+
+        [Fact]
+        public void StartMotorsWaitsForMotor1WhenMotor10EndsFirst()
+        {
+            // Mask bit 0 is "Motor1" in the events, bit 9 "Motor10"; motor 9's short move ends first.
+            int start = motor.GetPosition(0);
+            Assert.Equal(0, motor.SetAbsPosition(0, start + 1000));
+            Assert.Equal(0, motor.SetRelPosition(9, 100));
+            Assert.Equal(0, motor.StartMotors(1 | 1 << 9, 5000));
+            Assert.Equal(start + 1000, motor.GetPosition(0));
+        }
+
+        [Fact]
+        public void ADeviceThatReportsItselfReadyIsInitialized()
+        {
+            DAIOInterface.GetDAIOInterfaceInstance().Disconnect();
+            DAIOInterface.CreateOnlyInstance();
+            DAIOInterface daio = DAIOInterface.GetDAIOInterfaceInstance();
+            Assert.True(daio.Connect());
+            Assert.True(InstrumentFixture.Within(2000, () => daio.IsInitialized()));
+            daio.SetIO(3, true);
+            Assert.Equal(0, daio.GetCommandStatus());
         }
 
         [Fact]
@@ -133,6 +156,31 @@ namespace IVISDevices.Tests
             daio.EnableDoorLock(false);
             Assert.False(daio.GetDoorStatus());
             Assert.True(InstrumentFixture.Within(2000, () => !(bool)streamed.GetValue(null)));
+        }
+
+        [Fact]
+        public void RdRecordSplitAfterANoiseByteIsKept()
+        {
+            // A noise byte and the header in one chunk, the record's rest in the next.
+            Assert.Equal(true, StreamedAfterNoise(DAIOInterface.GetDAIOInterfaceInstance(), "bDoorStatus", false, BitConverter.GetBytes(0)));
+            Assert.Equal(0x7, StreamedAfterNoise(XRayInterface.GetXRayInterfaceInstance(), "xrayInterlockStatusReg", 0, BitConverter.GetBytes(0x7)));
+            Assert.Equal(42.5f, StreamedAfterNoise(TemperatureInterface.GetTemperatureInterfaceInstance(), "dCurrentTemperature", 0f, BitConverter.GetBytes(42.5f)));
+        }
+
+        private static object StreamedAfterNoise(DeviceBase device, string field, object before, byte[] payload)
+        {
+            MethodInfo process = device.GetType().GetMethod("ProcessRDPacket", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo value = device.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Static);
+            byte[] first = { 0x7F, (byte)'S', (byte)'D', 1, 0, 0, 0 };
+            byte[] second = new byte[4 + payload.Length];
+            payload.CopyTo(second, 4);
+            lock (device) // the device's own RD records wait meanwhile
+            {
+                value.SetValue(null, before);
+                process.Invoke(device, new object[] { new CPacket(null, ref first) });
+                process.Invoke(device, new object[] { new CPacket(null, ref second) });
+                return value.GetValue(null);
+            }
         }
 
         [Fact]

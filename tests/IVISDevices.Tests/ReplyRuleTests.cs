@@ -39,5 +39,18 @@ namespace IVISDevices.Tests
             Assert.Equal(EnumHardwareStatus.failure, cmd.Status);
             Assert.Equal("No reply received for Command \"SET_VOLTAGE 40,0\".\n", cmd.ErrorMessage);
         }
+
+        [Fact]
+        public void MotorProfileReplyWithoutItsValueReadsZero()
+        {
+            MotorInterface motor = MotorInterface.GetMotorInterfaceInstance();
+            CGetMotorSpeed speed = new CGetMotorSpeed(1, 1);
+            speed.ParseReply(motor, "RA 0 GET_VELOCITY 1,1");
+            CGetAcceleration accel = new CGetAcceleration(1, 1);
+            accel.ParseReply(motor, "RA 0 GET_ACCELERATION 1,1");
+            CGetDeceleration decel = new CGetDeceleration(1, 1);
+            decel.ParseReply(motor, "RA 0 GET_DECELERATION 1,1");
+            Assert.Equal(new[] { 0, 0, 0 }, new[] { speed.Speed, accel.Acceleration, decel.Deceleration });
+        }
     }
 }
