@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using MileVia.MultiPortDevice;
 using MileVia.UtilDebugTracer;
 
@@ -29,7 +30,7 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device as IVISDevices.MotorInterface != null)
+            if (strReply != null && device as IVISDevices.MotorInterface != null)
             {
                 string[] parts = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -37,13 +38,13 @@ namespace IVISDevices
                 {
                     // The current is read from the seventh field, parts[6], so the reply must
                     // carry at least seven fields for the read to happen.
-                    if (parts.Length >= 5)
+                    if (parts.Length >= 7)
                     {
                         // Third item in reply string should be the command string:
                         if (MotorCommandConstants.PARSE_GET_CURRENT == parts[2])
                         {
                             // Seventh item in reply string should be the current
-                            m_holdingCurrent = float.Parse(parts[6]);
+                            m_holdingCurrent = float.Parse(parts[6], CultureInfo.InvariantCulture);
                         }
                     }
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using MileVia.MultiPortDevice;
 using MileVia.UtilDebugTracer;
 
@@ -28,24 +29,23 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device as IVISDevices.MotorInterface != null)
+            if (strReply != null && device as IVISDevices.MotorInterface != null)
             {
                 string[] parts = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
                 try
                 {
-                    // Five fields pass this check, but the max is read from parts[5], so a sixth
-                    // field is needed as well.
-                    if (parts.Length >= 5)
+                    // The max is read from parts[5], so a sixth field is needed as well.
+                    if (parts.Length >= 6)
                     {
                         // Third item in reply string should be the command string:
                         if (MotorCommandConstants.PARSE_GET_MOTOR_MIN_MAX_LIMITS == parts[2])
                         {
                             // Fifth item in reply string should be the min value
-                            m_minLimit = float.Parse(parts[4]);
+                            m_minLimit = float.Parse(parts[4], CultureInfo.InvariantCulture);
 
                             // Sixth item in reply string should be the max value
-                            m_maxLimit = float.Parse(parts[5]);
+                            m_maxLimit = float.Parse(parts[5], CultureInfo.InvariantCulture);
                         }
                     }
                 }

@@ -32,7 +32,7 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device as IVISDevices.MotorInterface != null)
+            if (strReply != null && device as IVISDevices.MotorInterface != null)
             {
                 // Commas and spaces both split fields, and empty entries are dropped, so "a, b"
                 // gives two fields rather than three.

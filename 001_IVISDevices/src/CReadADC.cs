@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using MileVia.MultiPortDevice;
 
@@ -29,7 +30,7 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device as SystemDevice != null)
+            if (strReply != null && device as SystemDevice != null)
             {
                 // Splitting on both commas and spaces and dropping empty entries makes the command
                 // name the third token and the value the sixth, so a reply must have at least six
@@ -43,7 +44,7 @@ namespace IVISDevices
                         // A reply that is too short, names another command or holds a value that
                         // does not parse leaves the previous value in place, which is 0 until a
                         // reading succeeds.
-                        m_adcValue = float.Parse(parms[5]);
+                        m_adcValue = float.Parse(parms[5], CultureInfo.InvariantCulture);
                     }
                 }
                 catch (System.FormatException)

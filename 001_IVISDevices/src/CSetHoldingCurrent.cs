@@ -1,3 +1,4 @@
+using System.Globalization;
 using MileVia.MultiPortDevice;
 
 namespace IVISDevices
@@ -16,7 +17,7 @@ namespace IVISDevices
             // The argument order is motor, flag1, value, flag2, the same as in CSetRunningCurrent.
             string strCommand = string.Format(
                 MotorCommandConstants.CMD_SET_CURRENT,
-                motorNum.ToString(), flag1.ToString(), value.ToString(), flag2.ToString());
+                motorNum.ToString(), flag1.ToString(), value.ToString(CultureInfo.InvariantCulture), flag2.ToString());
 
             byte[] command = CCommand.FromStringToByteArray(strCommand);
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using MileVia.MultiPortDevice;
 
 namespace IVISDevices
@@ -14,11 +15,11 @@ namespace IVISDevices
             // than the holding current on the same command.
             int flag1 = bIsRunningCurrent ? 0x1 : 0x0;
 
-            // The argument order is motor, flag1, value, flag2, and the float is written with its
-            // default ToString.
+            // The argument order is motor, flag1, value, flag2, and the float is written in the
+            // invariant culture.
             string strCommand = string.Format(
                 MotorCommandConstants.CMD_SET_CURRENT,
-                motorNum.ToString(), flag1.ToString(), value.ToString(), flag2.ToString());
+                motorNum.ToString(), flag1.ToString(), value.ToString(CultureInfo.InvariantCulture), flag2.ToString());
 
             byte[] command = CCommand.FromStringToByteArray(strCommand);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using MileVia.MultiPortDevice;
 using MileVia.UtilDebugTracer;
@@ -55,7 +56,7 @@ namespace IVISDevices
         public static CCommand CreateCommand(string strFormat, bool bSynchronous, params object[] parameters)
         {
             string strCommand;
-            if (parameters != null)
+            if (parameters != null && parameters.Length > 0)
             {
                 StringBuilder sb = new StringBuilder();
                 sb.AppendFormat(strFormat, parameters);
@@ -148,9 +149,9 @@ namespace IVISDevices
         public CmdSetTemperatureSetpoint(float setpoint)
             : base(true)
         {
-            // float.ToString follows the current culture, so the decimal separator depends on the
-            // machine's locale.
-            byte[] cmdArray = FromStringToByteArray(string.Format(TempCommandConstants.CMD_SET_TEMP_SETPOINT, setpoint.ToString()));
+            // float.ToString uses the invariant culture, so the decimal separator does not depend
+            // on the machine's locale.
+            byte[] cmdArray = FromStringToByteArray(string.Format(TempCommandConstants.CMD_SET_TEMP_SETPOINT, setpoint.ToString(CultureInfo.InvariantCulture)));
             Append(cmdArray);
         }
     }
@@ -177,9 +178,9 @@ namespace IVISDevices
                     {
                         if (TempCommandConstants.PARSE_GET_TEMP_SETPOINT == words[2])
                         {
-                            // float.Parse follows the current culture; on a failure the setpoint
+                            // float.Parse uses the invariant culture; on a failure the setpoint
                             // stays 0.
-                            m_setPoint = float.Parse(words[3]);
+                            m_setPoint = float.Parse(words[3], CultureInfo.InvariantCulture);
                         }
                     }
                 }
@@ -225,9 +226,9 @@ namespace IVISDevices
                     {
                         if (TempCommandConstants.PARSE_GET_TEMP == words[2])
                         {
-                            // The value is parsed with the current culture; on a failure it stays
+                            // The value is parsed with the invariant culture; on a failure it stays
                             // 0.
-                            m_tempValue = float.Parse(words[3]);
+                            m_tempValue = float.Parse(words[3], CultureInfo.InvariantCulture);
                         }
                     }
                 }

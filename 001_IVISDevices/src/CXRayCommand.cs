@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using MileVia.MultiPortDevice;
 
@@ -96,9 +97,9 @@ namespace IVISDevices
             : base(true)
         {
             Int32 calValue = (calibrated ? 1 : 0);
-            // The value is formatted with the current culture, so a comma decimal separator would
-            // be sent as an extra comma and seen as a separate field.
-            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_VOLTAGE, value.ToString(), ((UInt32)(calValue)).ToString()));
+            // The value is formatted with the invariant culture, so a comma decimal separator is
+            // never sent as an extra comma and seen as a separate field.
+            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_VOLTAGE, value.ToString(CultureInfo.InvariantCulture), ((UInt32)(calValue)).ToString()));
             base.Append(Addition);
        }
     }
@@ -108,9 +109,9 @@ namespace IVISDevices
             : base(true)
         {
             Int32 calValue = (calibrated ? 1 : 0);
-            // The current is formatted in the current culture, as the voltage is, so the same
+            // The current is formatted in the invariant culture, as the voltage is, so the same
             // decimal separator rule applies.
-            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_CURRENT, value.ToString(), ((UInt32)(calValue)).ToString()));
+            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_CURRENT, value.ToString(CultureInfo.InvariantCulture), ((UInt32)(calValue)).ToString()));
             base.Append(Addition);
         }
     }
@@ -126,7 +127,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 // After splitting on commas and spaces, the command name must be the third token
                 // and the voltage the fifth.
@@ -159,7 +160,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -194,7 +195,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -237,7 +238,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -271,7 +272,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -305,7 +306,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -337,7 +338,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -368,7 +369,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -398,7 +399,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -428,7 +429,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -459,7 +460,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
@@ -484,9 +485,9 @@ namespace IVISDevices
         internal CmdSetVoltageCal(float slope, float offset)
             : base(true)
         {
-            // Slope and offset are formatted in the current culture, so the device receives
-            // whichever decimal separator the host is set to use.
-            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_VOLTAGE_CAL, slope.ToString(), offset.ToString()));
+            // Slope and offset are formatted in the invariant culture, so the device always
+            // receives a decimal point, whatever the host is set to use.
+            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_VOLTAGE_CAL, slope.ToString(CultureInfo.InvariantCulture), offset.ToString(CultureInfo.InvariantCulture)));
             base.Append(Addition);
         }
     }
@@ -495,7 +496,7 @@ namespace IVISDevices
         internal CmdSetCurrentCal(float slope, float offset)
             : base(true)
         {
-            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_CURRENT_CAL, slope.ToString(), offset.ToString()));
+            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_CURRENT_CAL, slope.ToString(CultureInfo.InvariantCulture), offset.ToString(CultureInfo.InvariantCulture)));
             base.Append(Addition);
         }
     }
@@ -522,7 +523,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, string strReply)
         {
             base.ParseReply(device, strReply);
-            if (device as XRayInterface != null)
+            if (strReply != null && device as XRayInterface != null)
             {
                 String[] parms = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try

@@ -25,7 +25,7 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device as IVISDevices.MotorInterface != null)
+            if (strReply != null && device as IVISDevices.MotorInterface != null)
             {
                 string[] parts = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 

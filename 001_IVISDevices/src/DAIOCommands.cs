@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using MileVia.MultiPortDevice;
 using MileVia.UtilDebugTracer;
@@ -103,8 +104,8 @@ namespace IVISDevices
             : base(true)
         {
             int calibration = calibrated ? 1 : 0;
-            // powerLevel uses the current culture's decimal separator.
-            byte[] cmdArray = FromStringToByteArray(string.Format(DAIOCommandConstants.CMD_SET_LIGHT_PWR_LVL, dac.ToString(), powerLevel.ToString(), calibration.ToString()));
+            // powerLevel uses the invariant culture's decimal separator.
+            byte[] cmdArray = FromStringToByteArray(string.Format(DAIOCommandConstants.CMD_SET_LIGHT_PWR_LVL, dac.ToString(), powerLevel.ToString(CultureInfo.InvariantCulture), calibration.ToString()));
             Append(cmdArray);
         }
     }

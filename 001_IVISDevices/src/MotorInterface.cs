@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using MileVia;
 using MileVia.MultiPortDevice;
@@ -186,7 +187,7 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device is MotorInterface)
+            if (strReply != null && device is MotorInterface)
             {
                 // parse out the m_speed
                 string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -239,7 +240,7 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device is MotorInterface)
+            if (strReply != null && device is MotorInterface)
             {
                 // parse out the m_Accel
                 string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -250,7 +251,7 @@ namespace IVISDevices
                         {
                             // Same token layout as speed: the acceleration is read at index 5 and
                             // rounded to an int.
-                            float fAccel = float.Parse(tokens[5]);
+                            float fAccel = float.Parse(tokens[5], CultureInfo.InvariantCulture);
                             m_Accel = (int)Math.Round(fAccel);
                         }
                 }
@@ -290,7 +291,7 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device is MotorInterface)
+            if (strReply != null && device is MotorInterface)
             {
                 // parse out the m_Decel
                 string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -301,7 +302,7 @@ namespace IVISDevices
                         {
                             // Same token layout as speed: the deceleration is read at index 5 and
                             // rounded to an int.
-                            float fDecel = float.Parse(tokens[5]);
+                            float fDecel = float.Parse(tokens[5], CultureInfo.InvariantCulture);
                             m_Decel = (int)Math.Round(fDecel);
                         }
                 }
@@ -341,7 +342,7 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device is MotorInterface)
+            if (strReply != null && device is MotorInterface)
             {
                 // parse out the m_steppingMode
                 string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -402,7 +403,7 @@ namespace IVISDevices
         {
             base.ParseReply(device, strReply);
 
-            if (device is MotorInterface)
+            if (strReply != null && device is MotorInterface)
             {
                 // parse out the m_position
                 string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);

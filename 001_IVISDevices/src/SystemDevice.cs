@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using MileVia.MultiPortDevice;
 using MileVia.UtilDebugTracer;
@@ -95,7 +96,7 @@ namespace IVISDevices
             base.ParseReply(device, strReply);
             // The cast throws if device is not a SystemDevice, and the null test only passes
             // through a null device.
-            if ((SystemDevice)device != null)
+            if (strReply != null && (SystemDevice)device != null)
             {
                 String[] sizeTokens = strReply.Split(
                     new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -130,7 +131,7 @@ namespace IVISDevices
         public override void ParseReply(CDebugTracerDevice device, String strReply)
         {
             base.ParseReply(device, strReply);
-            if ((SystemDevice)device != null)
+            if (strReply != null && (SystemDevice)device != null)
             {
                 String[] sizeTokens = strReply.Split(
                     new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -169,7 +170,7 @@ namespace IVISDevices
             // The firmware takes the calibrated flag as 1 or 0.
             int temp = calibrated ? 1 : 0;
             Byte[] Additioninfo = CCommand.FromStringToByteArray(
-                String.Format(SystemCommandConstants.CMD_WRITE_DAC, dacNum.ToString(), dacChannel.ToString(), value.ToString(), temp.ToString()));
+                String.Format(SystemCommandConstants.CMD_WRITE_DAC, dacNum.ToString(), dacChannel.ToString(), value.ToString(CultureInfo.InvariantCulture), temp.ToString()));
             base.Append(Additioninfo);
         }
     }
