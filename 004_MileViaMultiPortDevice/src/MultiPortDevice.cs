@@ -604,7 +604,7 @@ namespace MileVia.MultiPortDevice
         						    else
         						    {
             						    ch = binReader.ReadByte();
-								        nLastReadPos = binReader.BaseStream.Position;
+								        nLastReadPos = binReader.BaseStream.Position - 1;
         						    }
     						    };
     						

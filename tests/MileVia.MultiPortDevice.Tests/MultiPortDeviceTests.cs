@@ -145,6 +145,24 @@ namespace MileVia.MultiPortDevice.Tests
         }
 
         [Fact]
+        public void DataPacketSplitAfterANoiseByteIsKept()
+        {
+            CCirBufferPos pos = null;
+            m_Device.AllocateReaderForParsedBuffer(0, ref pos);
+            // A noise byte, the header and the mask of channel 0 in one chunk; time and value in the next.
+            byte[] first = { 0x7F, (byte)'R', (byte)'D', 1, 0 };
+            byte[] second = new byte[12];
+            BitConverter.GetBytes(2.5f).CopyTo(second, 8);
+            var process = typeof(MultiPortDevice).GetMethod("ProcessRDPacket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            process.Invoke(m_Device, new object[] { new CPacket(null, ref first) });
+            process.Invoke(m_Device, new object[] { new CPacket(null, ref second) });
+
+            float[] data;
+            m_Device.ReadParsedDataBuffer(0, ref pos, out data);
+            Assert.Equal(new[] { 1f, 2.5f }, new[] { data[0], data[3] });
+        }
+
+        [Fact]
         public void ConnectionLossRaisesNetworkErrorAndDisposeEndsCleanly()
         {
             var network = new List<int>();
