@@ -9,10 +9,10 @@ namespace NIDAQHTX
 
         private static NiDaqHtx _xrayInterface;
 
-        private const double ConvertVoltageSettingToKiloVolts = 5.0;                 // X-Ray HV: 0-5 Volts, 0-50 KeV
+        private const double ConvertVoltageSettingToKiloVolts = 10.0;                // X-Ray HV: 0-5 Volts, 0-50 KeV
         private const double ConvertKiloVoltsToVoltageSetting = 0.1;                 // X-Ray HV: 0-5 Volts, 0-50 KeV
         private const double ConvertMicroAmpsToVoltageSetting = (1.0 / 200.0);       // X-Ray Current: 0-5 Volts, 0-1000 uA
-        private const double ConvertVoltageSettingToMicroAmps = 100.0;               // X-Ray Current: 0-5 Volts, 0-1000 uA
+        private const double ConvertVoltageSettingToMicroAmps = 200.0;               // X-Ray Current: 0-5 Volts, 0-1000 uA
         private const double ConvertVoltageSettingToGrid2Volts = 50.0;               // X-Ray Grid2: 0-5 Volts, 0-250 V
 
         private const int Failure = 1;
@@ -69,7 +69,7 @@ namespace NIDAQHTX
         #region "GET Routines"
 
         /// <summary>
-        /// Example: a 2 V reading * 5 gives 10 kV.
+        /// Example: a 2 V reading * 10 gives 20 kV.
         /// </summary>
         public double GetHighVoltageKiloVolts()
         {
@@ -79,7 +79,7 @@ namespace NIDAQHTX
         }
 
         /// <summary>
-        /// Example: a 2 V reading * 100 gives 200 uA.
+        /// Example: a 2 V reading * 200 gives 400 uA.
         /// </summary>
         public double GetCurrentMicroAmps()
         {
@@ -214,7 +214,7 @@ namespace NIDAQHTX
         /// </summary>
         private void DigitalOutput(int portnumber, int portvalue)
         {
-            var digitalWriteTask = new Task();
+            using var digitalWriteTask = new Task();
             digitalWriteTask.DOChannels.CreateChannel(_digitalOutputChannelList[portnumber],
                LuminaHtxDigitalOutputChannelName, ChannelLineGrouping.OneChannelForAllLines);
             digitalWriteTask.DOChannels.All.OutputDriveType = DOOutputDriveType.OpenCollector;
@@ -230,7 +230,7 @@ namespace NIDAQHTX
         /// </summary>
         private double[] AnalogInput(int channel)
         {
-            var readADChan0Task = new Task();
+            using var readADChan0Task = new Task();
             readADChan0Task.AIChannels.CreateVoltageChannel(_analogInputChannelList[channel], string.Empty, AITerminalConfiguration.Rse, MinimumInputRangeVoltage, MaximumInputRangeVoltage, AIVoltageUnits.Volts);
             var ADChan0Reader = new AnalogMultiChannelReader(readADChan0Task.Stream) { };
 
@@ -248,7 +248,7 @@ namespace NIDAQHTX
         private void AnalogOutput(int channel, double outputData)
         {
 
-            var writeADTask = new Task();
+            using var writeADTask = new Task();
             writeADTask.AOChannels.CreateVoltageChannel(_analogOutputChannelList[channel], LuminaHtxAnalogOutputChannelName, MinimumOutputRangeVoltage, MaximumOutputRangeVoltage, AOVoltageUnits.Volts);
 
             var writeADChannelWriter = new AnalogSingleChannelWriter(writeADTask.Stream) { };

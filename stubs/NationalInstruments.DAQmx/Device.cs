@@ -16,13 +16,13 @@ namespace NationalInstruments.DAQmx
 
         // The wiring here: ao0 programs the HV supply (0-5 V for 0-50 kV) and ao1 the tube current
         // (0-5 V for 0-1000 uA). Port 1 line 0 high switches HV off, line 1 high disables the filament
-        // (X-ray off). The supply's monitors come back on ai0 (0-10 V for 0-50 kV), ai1 (0-10 V for
+        // (X-ray off). The supply's monitors come back on ai0 (0-5 V for 0-50 kV), ai1 (0-5 V for
         // 0-1000 uA) and ai2 (grid 2, 0-5 V for 0-250 V). Nothing is output while HV is off, and no
         // tube current flows while the filament is off. The other inputs are not connected.
         private const double KiloVoltsPerProgramVolt = 10.0;
-        private const double KiloVoltsPerMonitorVolt = 5.0;
+        private const double KiloVoltsPerMonitorVolt = 10.0;
         private const double MicroAmpsPerProgramVolt = 200.0;
-        private const double MicroAmpsPerMonitorVolt = 100.0;
+        private const double MicroAmpsPerMonitorVolt = 200.0;
         private const double Grid2VoltsPerMonitorVolt = 50.0;
         private const double Grid2SupplyVolts = 150.0;   // grid 2 bias the source holds while HV is on
         private const int HighVoltageOffLine = 0x1;

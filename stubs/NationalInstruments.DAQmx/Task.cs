@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace NationalInstruments.DAQmx
 {
-    public class Task
+    public class Task : IDisposable
     {
         public Task()
         {
@@ -22,6 +22,11 @@ namespace NationalInstruments.DAQmx
         public DOChannelCollection DOChannels { get; private set; }
 
         public DaqStream Stream { get; private set; }
+
+        /// <summary>Releases the task; the simulated devices reserve nothing for it.</summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class DaqStream
