@@ -110,6 +110,8 @@ namespace MileVia.UtilDebugTracer
         {
             if (m_MessageProcessThread == null || !m_MessageProcessThread.IsAlive)
             {
+                // A Terminate before this left the termination event set
+                m_ThreadTerminationEvent.Reset();
                 m_MessageProcessThread = new Thread(new ParameterizedThreadStart(MessageProcessThread));
                 m_MessageProcessThread.Start(this);
             }
@@ -488,8 +490,8 @@ namespace MileVia.UtilDebugTracer
                     logFile = File.CreateText(LogFileName);
                 }
 
-                // Log a starting
-                logFile.WriteLine(@"------------------ Start of Log --------------");
+                // Log a starting; the writer stays null when no file could be opened
+                logFile?.WriteLine(@"------------------ Start of Log --------------");
             }
 
             // Check if we need to close the display tracer

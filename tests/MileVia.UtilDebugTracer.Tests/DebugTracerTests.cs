@@ -57,6 +57,37 @@ public class DebugTracerTests
     }
 
     [Fact]
+    public void TracingGoesOnAfterALogThatCouldNotBeOpenedAndAfterTerminate()
+    {
+        string log = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "trace.txt");
+        string numbered = log;
+        for (int i = 1; i <= 5; i++)
+        {
+            Directory.CreateDirectory(numbered += " " + i); // the numbered fallbacks are folders
+        }
+        DebugTracer tracer = new DebugTracer { LogFileName = log, MaxLogFileSize = 1000000, Mask = LogOnly(DebugTrace.DEVICE_FUNC) };
+        using (new FileStream(log, FileMode.Create, FileAccess.Write, FileShare.None))
+        {
+            tracer.Begin();
+            Thread.Sleep(500);
+        }
+        tracer.LogFileName = log;
+        tracer.UpdateTracer();
+        tracer.TraceMessage(new DebugTracerMask(7), "reopened");
+        Thread.Sleep(1500); // Terminate drops what is still queued
+        tracer.Terminate();
+        tracer.Begin();
+        tracer.TraceMessage(new DebugTracerMask(7), "again");
+        Thread.Sleep(1500);
+        tracer.Terminate();
+        string[] lines = File.ReadAllLines(log);
+        Assert.EndsWith("] reopened", lines[1]);
+        Assert.Equal("------------------ Start of Log --------------", lines[3]);
+        Assert.EndsWith("] again", lines[4]);
+        Directory.Delete(Path.GetDirectoryName(log), true);
+    }
+
+    [Fact]
     public void WindowGetsMessagesMeetingShowBitsAndKeepsItsPlaceInRegistry()
     {
         string regPath = @"SOFTWARE\MileVia\UtilDebugTracer.Tests";
