@@ -236,9 +236,8 @@ namespace MouseSpinner
                         // An echo of the command itself is ignored.
                         if (response.Equals(Command.TrimEnd('\r'), StringComparison.OrdinalIgnoreCase))
                             return;
-                        // Throws if ExpectedCompletion is null, which only happens for operations
-                        // expecting an ack first.
-                        if (response.StartsWith(ExpectedCompletion, StringComparison.OrdinalIgnoreCase))
+                        // An operation with no completion string ends only on its ack.
+                        if (ExpectedCompletion != null && response.StartsWith(ExpectedCompletion, StringComparison.OrdinalIgnoreCase))
                             CommandComplete();
                         else if (response.Contains("busy"))
                             CommandBusy();

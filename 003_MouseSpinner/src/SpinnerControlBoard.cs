@@ -122,12 +122,13 @@ namespace MouseSpinner
                 // initialization.
                 SetMotorStepMode(_muviConfig["SM"]);
                 // Each setting waits on its own result; a failure from one ends initialization.
-                _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HoldingCurrent, Convert.ToUInt32(_muviConfig["HC"]))).Wait(CommandTimeoutDefault);
-                _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.RunningCurrent, _muviConfig["RC"])).Wait(CommandTimeoutDefault);
-                _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HomingAcceleration, _muviConfig["HA"])).Wait(CommandTimeoutDefault);
-                _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HomingVelocity, _muviConfig["HV"])).Wait(CommandTimeoutDefault);
-                _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.Acceleration, _muviConfig["A"])).Wait(CommandTimeoutDefault);
-                _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.Velocity, _muviConfig["V"])).Wait(CommandTimeoutDefault);
+                if (!(_port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HoldingCurrent, Convert.ToUInt32(_muviConfig["HC"]))).Wait(CommandTimeoutDefault)
+                    && _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.RunningCurrent, _muviConfig["RC"])).Wait(CommandTimeoutDefault)
+                    && _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HomingAcceleration, _muviConfig["HA"])).Wait(CommandTimeoutDefault)
+                    && _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HomingVelocity, _muviConfig["HV"])).Wait(CommandTimeoutDefault)
+                    && _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.Acceleration, _muviConfig["A"])).Wait(CommandTimeoutDefault)
+                    && _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.Velocity, _muviConfig["V"])).Wait(CommandTimeoutDefault)))
+                    throw new SpinnerHardwareException("Could not set up the MVI-2 motor.");
                 // Ends with homing, so a successful initialization leaves the table at zero.
                 Home();
                 _initDone = true;
@@ -161,7 +162,8 @@ namespace MouseSpinner
                     _motorStepMode = SetMicroStepMode.StepMode.Sixteenth;
                     break;
             }
-            _port.SendCommand(new SetMicroStepMode(_motorStepMode)).Wait(CommandTimeoutDefault);
+            if (!_port.SendCommand(new SetMicroStepMode(_motorStepMode)).Wait(CommandTimeoutDefault))
+                throw new SpinnerHardwareException("Could not set the MVI-2 step mode.");
         }
 
         public void Home()

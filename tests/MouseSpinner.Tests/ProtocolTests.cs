@@ -12,6 +12,8 @@ namespace MouseSpinner.Tests
     {
         internal readonly List<string> Sent = new List<string>();
         internal Action<string> Reply;
+        /// <summary>When set, Write answers each command as the board does, except those starting so.</summary>
+        internal string Unanswered;
         private bool _open;
 
         public string PortName { get; set; } = "MVI-2";
@@ -20,7 +22,20 @@ namespace MouseSpinner.Tests
         public bool IsOpen() => _open;
         public Exception Error => null;
         public void Dispose() => Close();
-        public void Write(string command) => Sent.Add(command);
+        public void Write(string command)
+        {
+            Sent.Add(command);
+            string op = command.TrimEnd('\r').Split(',')[0];
+            if (Unanswered == null || op.StartsWith(Unanswered))
+                return;
+            if (op == "")
+                Reply("e0");
+            else
+            {
+                Reply("ack" + op.Substring(2).PadLeft(3, '0'));
+                Reply(op + ",0,0");
+            }
+        }
     }
 
     /// <summary>
@@ -70,6 +85,24 @@ namespace MouseSpinner.Tests
             _board.Reply(reply);
             Assert.Equal(message, (await Assert.ThrowsAsync<Exception>(() => task)).Message);
             Assert.Equal(state, home.CurrentState.ToString());
+        }
+
+        [Fact]
+        public async Task ABusyReplyFaultsTheClear()
+        {
+            var task = _manager.SendCommand(new ClearBoard());
+            _board.Reply("busy");
+            Assert.Equal("Busy", (await Assert.ThrowsAsync<Exception>(() => task)).Message);
+        }
+
+        [Theory]
+        [InlineData("us", "Could not set the MVI-2 step mode.")]
+        [InlineData("mv", "Could not set up the MVI-2 motor.")]
+        public void ASettingTheBoardDoesNotAnswerFailsInitialize(string unanswered, string message)
+        {
+            _board.Unanswered = unanswered;
+            Assert.False(new SpinnerControlBoard(_manager).Initialize(null, out var error));
+            Assert.Equal(message, error);
         }
 
         [Fact]
