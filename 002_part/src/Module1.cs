@@ -1016,17 +1016,9 @@ internal partial class Module1
         {
             return IOGetConnectionStatus(t);
         }
-        // The door state is first taken from the X-ray interlock door switch (closed gives 0),
-        // even though only the I/O connection was checked.
-        bool doorSwitchClosed = global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().GetInterlockDoorSwitchStatus();
-        *openClosed = doorSwitchClosed ? 0u : 1u;
-        // Only when the cached cr differs from the switch reading is the I/O board queried; cr is
-        // refreshed, and its value replaces the result, with true giving 1.
-        if (cr != doorSwitchClosed)
-        {
-            cr = global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetDoorStatus();
-            *openClosed = cr ? 1u : 0u;
-        }
+        // The door state comes from the I/O board whose connection was checked; closed gives 1.
+        cr = global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetDoorStatus();
+        *openClosed = cr ? 1u : 0u;
         return (Status)global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetCommandStatus();
     }
 

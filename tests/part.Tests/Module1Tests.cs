@@ -118,6 +118,18 @@ namespace part.Tests
         }
 
         [Fact]
+        public void DoorStatusFollowsTheIOBoardsDoor()
+        {
+            uint openClosed;
+            Assert.Equal(Status.Ok, Module1.IOEnableDoorLock(null, true));
+            Assert.Equal(Status.Ok, Module1.IOGetDoorStatus(null, &openClosed));
+            Assert.Equal(1u, openClosed); // closed
+            Assert.Equal(Status.Ok, Module1.IOEnableDoorLock(null, false));
+            Assert.Equal(Status.Ok, Module1.IOGetDoorStatus(null, &openClosed));
+            Assert.Equal(0u, openClosed);
+        }
+
+        [Fact]
         public void GatesAnswer49WithoutADeviceAnd50WhenInitializedButNotConnected()
         {
             // Before any device existed: 49, except MoveAbsolute, which always answers 50; the I/O
