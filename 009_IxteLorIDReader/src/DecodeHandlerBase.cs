@@ -151,8 +151,9 @@ namespace IxteLor.IDReader
                     // Swap the secondary ID with the active chip ID
                     //
                     Swap(ref m_uPrimaryRepeatCount, ref m_uSecondaryRepeatCount);
-                    // Counts, times and tracked flags move with the chip, so the returning chip
-                    // gets back its own history.
+                    // IDs, counts, times and tracked flags move with the chip, so the returning chip
+                    // gets back its own history and the other chip keeps its own.
+                    Swap(ref m_uLastID, ref m_uSecondToLastID);
                     Swap(ref m_dwLastReadTime, ref m_dwSecondaryLastReadTime);
                     Swap(ref m_bPrimaryTracked, ref m_bSecondaryTracked);
 

@@ -77,7 +77,7 @@ namespace IxteLor.IDReader
             uint valuesLen = length / 4;
             // A trailing partial word is not stored; 10 bytes gives 2 words and 2 extra bytes.
             uint extraBytes = length - valuesLen * 4;
-            if (extraBytes > 0)
+            if (extraBytes > 0 && Debugger.IsAttached)
                 Debugger.Break();
             for (uint i = 0; i < valuesLen; ++i)
             {

@@ -77,13 +77,11 @@ namespace IxteLor.IDReader
             var deviceVersion = this.device.DeviceFeaturesReadRegister;
             deviceVersion.Read();
             // Upper power levels need device version 3.3 or later. On older devices the flag is
-            // always cleared. On newer devices it is only set when the laser settings are within
-            // the upper limits, and it is otherwise left as it was.
+            // always cleared. On newer devices it is set when the laser settings are within the
+            // upper limits, and cleared otherwise.
             if ((deviceVersion.MajorVersion == 3 && deviceVersion.MinorVersion >= 3)
                 || (deviceVersion.MajorVersion > 3)) {
-                if (this.device.LaserParamsWithinUpperPowerLimits()) {
-                    csrWriteRegPulsingFeatures.UpperPowerLevelsEnable = true;
-                }
+                csrWriteRegPulsingFeatures.UpperPowerLevelsEnable = this.device.LaserParamsWithinUpperPowerLimits();
             }
             else {
                 csrWriteRegPulsingFeatures.UpperPowerLevelsEnable = false;

@@ -86,6 +86,25 @@ namespace IxteLor.IDReader.Tests
         }
 
         [Fact]
+        public unsafe void BadCrcLogsOnlyTheWordsOfItsBuffer()
+        {
+            var log = new log4net.Appender.MemoryAppender();
+            log4net.Config.BasicConfigurator.Configure(log);
+            var parser = new IDReaderPacketParser();
+            parser.RegisterReceiver(224, new DecodePacketParser(p => { }, p => { }, () => { }).TimeStampUpdateReceiver);
+
+            // One buffer holding a frame with a bad CRC; the words behind it are not the buffer's.
+            ushort[] words = Frame(false, TimeStampUpdate()).Concat(Enumerable.Repeat((ushort)0xBEEF, 16)).ToArray();
+            fixed (ushort* p = words)
+            {
+                parser.HandleReadData((byte*)p, (uint)(words.Length - 16) * 2);
+            }
+
+            Assert.Contains(log.GetEvents(), e => e.RenderedMessage.StartsWith("Bad CRC"));
+            Assert.DoesNotContain(log.GetEvents(), e => e.RenderedMessage.Contains("BEEF"));
+        }
+
+        [Fact]
         public unsafe void V1DecodeWordsAreReadOnceEachUnderTheRepeatFilter()
         {
             // The decode handler only needs the device for its read event.
@@ -120,6 +139,20 @@ namespace IxteLor.IDReader.Tests
             filter.TrackRead(2000, 9000, 1);
 
             Assert.Equal(new long[] { 20, 1020, 2020 }, reads.Select(r => r.Time.Ticks / TimeSpan.TicksPerMillisecond));
+        }
+
+        [Fact]
+        public void RepeatFilterKeepsTheCountsOfTwoAlternatingChips()
+        {
+            var reads = new List<PChipRead>();
+            var filter = new DecodeHandlerBase(reads.Add);
+            // Each chip reaches its third sighting while the other one is the second-to-last.
+            foreach (ulong id in new ulong[] { 5, 5, 7, 5, 7, 7 })
+            {
+                filter.TrackRead(id, 0, 1);
+            }
+
+            Assert.Equal(new ulong[] { 5, 7 }, reads.Select(r => r.ID));
         }
 
         [Fact]

@@ -4,7 +4,9 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using IxteLor.IDReader.IDReaderV3;
 using IxteLor.IDReader.Public;
+using IxteLor.RFID.Capture;
 using IxteLor.ZenlaVio;
 using Xunit;
 
@@ -38,6 +40,12 @@ namespace IxteLor.IDReader.Tests
             var found = new List<IDReaderFoundEventArgs>();
             Plug(reader, found, tags, dwellMs);
             return Assert.Single(found).Open();
+        }
+
+        static IDReaderDeviceBase Device(IDReaderConnection connection)
+        {
+            return (IDReaderDeviceBase)typeof(IDReaderConnection)
+                .GetField("idReaderDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
         }
 
         /// <summary>The lParam Windows gives WM_DEVICECHANGE for a device interface.</summary>
@@ -88,6 +96,19 @@ namespace IxteLor.IDReader.Tests
         }
 
         [Fact]
+        public void ClosingOnClosedOrDisconnectedLetsTheUnplugFinish()
+        {
+            var found = new List<IDReaderFoundEventArgs>();
+            IDReaderDeviceFinder finder = Plug("V3:33", found);
+            IDReaderConnection connection = Assert.Single(found).Open();
+            var closed = new List<ulong>();
+            connection.ClosedOrDisconnected += (s, e) => { closed.Add(e.UnitID); connection.Close(); };
+            Environment.SetEnvironmentVariable("IDREADER_READERS", "");
+            finder.Handle_WM_DEVICECHANGE((IntPtr)DBT_DEVICEREMOVECOMPLETE, Broadcast());
+            Assert.Equal(new ulong[] { 33, 33 }, closed); // DeviceRemoved comes after Close
+        }
+
+        [Fact]
         public void LaserStartAndStopReachTheRegistersAndDacs()
         {
             Environment.SetEnvironmentVariable("IDREADER_LASER", "2400,1000,800,3000");
@@ -98,6 +119,48 @@ namespace IxteLor.IDReader.Tests
                 Assert.Equal(new uint[] { 2400, 3000, 1000, 800 }, Enumerable.Range(0, 4).Select(i => IDReaderSim_State(51, true, (uint)i)));
                 connection.StopLaser();
                 Assert.Equal(0u, IDReaderSim_State(51, false, 1) & 0x8600u);
+            }
+        }
+
+        [Fact]
+        public void UpperPowerLevelsFollowTheStoredLaserSettings()
+        {
+            Environment.SetEnvironmentVariable("IDREADER_LASER", "2400,1000,800,3000");
+            using (IDReaderConnection connection = OpenOnly("V3:52"))
+            {
+                ILaser laser = Device(connection).Laser;
+                laser.PulsingSettingsInterface.SetFeatures();
+                Assert.Equal(0x10u, IDReaderSim_State(52, false, 9) & 0x10u);
+                laser.SettingsInterface.Recall();
+                laser.SettingsInterface.Settings.Offset = 3100; // above the upper power limit
+                laser.SettingsInterface.Store();
+                laser.PulsingSettingsInterface.SetFeatures();
+                Assert.Equal(0u, IDReaderSim_State(52, false, 9) & 0x10u);
+            }
+        }
+
+        [Fact]
+        public void V3CaptureGivesThePulsesStreamedAfterStart()
+        {
+            using (IDReaderConnection connection = OpenOnly("V3:53"))
+            {
+                IDReaderDeviceBase device = Device(connection);
+                var captures = new List<IADCCapture>();
+                device.CaptureComplete += (s, c) => captures.Add(c);
+                Assert.True(device.StartCapture(8, 32));
+                var parser = (CaptureStreamParser)typeof(IDReaderDeviceV3)
+                    .GetField("captureStreamParser", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+
+                // Start sub-packet, one pulse of 32 8-bit samples (0..31) in 16 words, termination.
+                parser.StartPacket(0x0000);
+                for (int w = 0; w < 16; w++)
+                {
+                    parser.Receive((ushort)(w * 0x0202 + 0x0100));
+                }
+                parser.StartPacket(0x1800);
+
+                var pulse = (CaptureStreamParser.Pulse)Assert.Single(Assert.Single(captures).Pulses);
+                Assert.Equal(Enumerable.Range(0, 32), Enumerable.Range(0, 32).Select(pulse.Code));
             }
         }
 

@@ -192,8 +192,9 @@ namespace IxteLor.IDReader.IDReaderV3
 
         public override void Dispose()
 		{
-		    updateTimestampTimer.Change(-1, -1);
+		    updateTimestampTimer.Dispose();
             base.Dispose();
+            heartbeatTimer.Dispose();
 		}
 
         /// <summary>

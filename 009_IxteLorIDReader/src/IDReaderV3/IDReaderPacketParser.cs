@@ -45,7 +45,7 @@ namespace IxteLor.IDReader.IDReaderV3
                 for (uint i = 0; i < numWords; i++) {
                     // Every word is handled one step late. lastDatum is only fed to the CRC and
                     // the receiver once the next word shows it was not the trailing CRC word.
-                    ushort datum = *words++;
+                    ushort datum = words[i];
                     switch (datum) {
                         // An Escape word is not processed itself. It only marks the next word to
                         // be un-flipped; the word before it stays pending in lastDatum.
@@ -196,7 +196,7 @@ namespace IxteLor.IDReader.IDReaderV3
         {
             try
             {
-                // At this point words has already been advanced past the words that were read.
+                // words still points at the start of the buffer.
                 string data = PrintWords(words, numWords);
                 log.ErrorFormat("{0} [[{1}]]", msg, data);
             }

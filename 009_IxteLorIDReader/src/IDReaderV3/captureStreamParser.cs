@@ -161,8 +161,8 @@ namespace IxteLor.IDReader.IDReaderV3
         #region IIDReaderPacketReceiver Members
 
         /// <summary>
-        /// Data words are consumed only while in the Capturing state, and nothing here ever sets
-        /// that state. The return value is always false.
+        /// Data words are consumed only while in the Capturing state, which Start sets. The return
+        /// value is always false.
         /// </summary>
         public bool Receive(ushort datum)
         {
@@ -278,6 +278,7 @@ namespace IxteLor.IDReader.IDReaderV3
             this.samplesPerPulse = samplesPerPulse;
             // Example: 12 bits gives a mask of 0xFFF.
             mask = (uint)(Math.Pow(2, bitsPerSample) - 1);
+            state = State.Capturing;
 
             // Streaming is enabled first, then the format is configured, and start is written
             // last, so the start command meets a configured stream.

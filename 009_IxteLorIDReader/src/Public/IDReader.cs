@@ -77,9 +77,9 @@ namespace IxteLor.IDReader.Public
                 return; // no event handler registered
             }
 
-            // UnitID reads through idReaderDevice, so this throws a null reference if the event
-            // fires after Close has cleared it.
-            handler(this, new IDReaderClosedOrDisconnectedEventArgs(this.UnitID));
+            // The unit ID comes from the device info, as the event may fire after Close has
+            // cleared idReaderDevice.
+            handler(this, new IDReaderClosedOrDisconnectedEventArgs(deviceInfo.UnitId));
         }
 
         /// <summary>
@@ -184,8 +184,11 @@ namespace IxteLor.IDReader.Public
             }
 
             // Stopping the laser before dispose leaves the hardware with the laser off when the
-            // handle is released.
-            this.idReaderDevice.StopLaser();
+            // handle is released; a reader already closed or removed has no laser to stop.
+            if (this.idReaderDevice.DeviceInfo.IsOpen)
+            {
+                this.idReaderDevice.StopLaser();
+            }
             this.idReaderDevice.Dispose();
             // Clearing the reference makes later Close and Dispose calls return without doing
             // anything.
