@@ -214,6 +214,12 @@ namespace IxteLor.IDReader
 			);
 
 
+		[DllImport("setupapi.dll", SetLastError=true)]
+		public static extern bool SetupDiDestroyDeviceInfoList(
+			IntPtr hDevInfo				// IN HDEVINFO  
+			);
+
+
 		/// <summary>
 		/// Pass IntPtr.Zero as lpOverlapped for a synchronous call.
 		/// </summary>

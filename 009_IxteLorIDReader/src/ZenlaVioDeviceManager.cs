@@ -75,6 +75,7 @@ namespace IxteLor.IDReader
                 }
             }// while
 
+            Win32.SetupDiDestroyDeviceInfoList(hDevInfo);
             return devices;
         }
         private ZenlaVioDeviceFoundEventHandler found;

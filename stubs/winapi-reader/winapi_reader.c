@@ -736,6 +736,15 @@ BOOL SetupDiGetDeviceInterfaceDetail(HANDLE hDevInfo, SP_DEVICE_INTERFACE_DATA *
     return ok();
 }
 
+BOOL SetupDiDestroyDeviceInfoList(HANDLE hDevInfo)
+{
+    pthread_mutex_lock(&g_lock);
+    hobj *o = get(hDevInfo, H_DEVINFO);
+    if (o) o->type = H_FREE;
+    pthread_mutex_unlock(&g_lock);
+    return o ? ok() : fail(ERROR_INVALID_HANDLE);
+}
+
 /* ---------------------------------------------------------------- user32 */
 
 typedef struct { DWORD dbcc_size, dbcc_devicetype, dbcc_reserved; GUID dbcc_classguid; } DEV_BROADCAST_DEVICEINTERFACE_HDR;
@@ -880,6 +889,31 @@ BOOL CloseHandle(HANDLE h)
     pthread_cond_broadcast(&g_cond);
     pthread_mutex_unlock(&g_lock);
     return ok();
+}
+
+/* ---------------------------------------------------------------- kernel32: local memory */
+
+/* Fixed memory only (LPTR): the handle is the zeroed block itself. */
+HANDLE LocalAlloc(DWORD flags, size_t bytes)
+{
+    (void)flags;
+    return calloc(1, bytes ? bytes : 1);
+}
+
+HANDLE LocalLock(HANDLE h) { return h; }
+
+BOOL LocalUnlock(HANDLE h)
+{
+    (void)h;
+    ok();
+    return 0; /* fixed memory is never locked */
+}
+
+HANDLE LocalFree(HANDLE h)
+{
+    free(h);
+    ok();
+    return NULL;
 }
 
 /* ---------------------------------------------------------------- kernel32: I/O */

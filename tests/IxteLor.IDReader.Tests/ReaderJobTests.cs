@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -20,6 +21,12 @@ namespace IxteLor.IDReader.Tests
         [DllImport("libwinapi-reader.so")]
         static extern uint IDReaderSim_State(uint unit, bool dac, uint index);
 
+        [DllImport("libwinapi-reader.so")]
+        static extern IntPtr CreateEvent(IntPtr sa, bool manual, bool initial, string name);
+
+        [DllImport("libwinapi-reader.so")]
+        static extern bool CloseHandle(IntPtr h);
+
         const int DBT_DEVICEARRIVAL = 0x8000, DBT_DEVICEREMOVECOMPLETE = 0x8004;
 
         static IDReaderDeviceFinder Plug(string readers, List<IDReaderFoundEventArgs> found, string tags = "", int dwellMs = 500)
@@ -38,6 +45,11 @@ namespace IxteLor.IDReader.Tests
             var found = new List<IDReaderFoundEventArgs>();
             Plug(reader, found, tags, dwellMs);
             return Assert.Single(found).Open();
+        }
+
+        static string PathOf(uint unit)
+        {
+            return @"\\?\usb#vid_6666&pid_7171#" + unit + "#{101cdc60-1b2c-48af-8e2a-4b9d30b96f8d}";
         }
 
         /// <summary>The lParam Windows gives WM_DEVICECHANGE for a device interface.</summary>
@@ -151,6 +163,92 @@ namespace IxteLor.IDReader.Tests
             manager.SetLogInterceptor(new ReplyCorrupter { Offset = offset, Value = value });
             var readReg = new IOP_READ_REG(0x02) { IopManager = manager };
             Assert.Throws(expected, () => readReg.Execute((byte)15));
+            pipe.Dispose();
+        }
+
+        [Fact]
+        public void DeviceScansReleaseTheirDeviceInfoSets()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            IntPtr before = CreateEvent(IntPtr.Zero, false, false, null);
+            CloseHandle(before);
+            new IxteLor.ZenlaVio.ZenlaVioDeviceManager().FindDevices();
+            new IxteLor.IDReader.ZenlaVioDeviceManager().FindDevices();
+            IntPtr after = CreateEvent(IntPtr.Zero, false, false, null);
+            CloseHandle(after);
+            Assert.Equal(before, after); // the stand-in hands out the lowest free handle
+        }
+
+        [Fact]
+        public void InputPipesReportAReaderThatCannotBeOpened()
+        {
+            using (var dual = new ZenlaVioInputPipe(PathOf(92), 1))
+                Assert.False(dual.StartReading());
+            using (var single = new ZenlaVioSingleThreadInputPipe(PathOf(92), 1))
+                Assert.False(single.StartReading());
+        }
+
+        [Theory]
+        [InlineData("DualThreaded", 93u)]
+        [InlineData("SingleThreaded", 94u)]
+        public void ReadingGoesOnAfterFailedReadsAndARestart(string pipeType, uint unit)
+        {
+            ZenlaVioInputPipeProvider.Type = (ZenlaVioInputPipeType)Enum.Parse(typeof(ZenlaVioInputPipeType), pipeType);
+            try
+            {
+                using (IDReaderConnection connection = OpenOnly("V3:" + unit, "101,202,303", 2000))
+                {
+                    var device = (IDReaderDeviceBase)typeof(IDReaderConnection)
+                        .GetField("idReaderDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection);
+                    object pipe = typeof(IDReaderDeviceBase).GetField("inputPipe", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+                    var reads = new List<ulong>();
+                    connection.IDRead += (s, e) => { lock (reads) reads.Add(e.IDRead.ID); };
+                    Func<ulong, bool> read = id => SpinWait.SpinUntil(() => { lock (reads) return reads.Contains(id); }, 5000);
+                    connection.StartLaser();
+                    Assert.True(read(101));
+                    // The stand-in's CancelIo fails every read pending on the pipe.
+                    ZenlaVioPipe.CancelIo((IntPtr)pipe.GetType().GetField("m_hHandleUSB", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pipe));
+                    Assert.True(read(202));
+                    device.RestartInputPipe();
+                    Assert.True(read(303));
+                    connection.StopLaser();
+                }
+            }
+            finally
+            {
+                ZenlaVioInputPipeProvider.Type = ZenlaVioInputPipeType.Native;
+                Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Normal;
+            }
+        }
+
+        [Fact]
+        public unsafe void PoolDisposeFreesOnlyTheBuffersItHolds()
+        {
+            var pool = new SingleReaderSingleWriterPool(256, 2);
+            ReadBufferDesc* held = pool.Get();
+            pool.Release(pool.Get());
+            pool.Dispose();
+            held->Buffer[255] = 1; // still its holder's
+            Assert.Equal(256u, held->BufferSize);
+            held->Dispose();
+            Marshal.FreeHGlobal((IntPtr)held);
+        }
+
+        [Fact]
+        public void LoaderReportsAnImageItCannotStore()
+        {
+            Environment.SetEnvironmentVariable("IDREADER_READERS", "V1:95");
+            var pipe = new ZenlaVioControlPipe(PathOf(95));
+            Assert.True(pipe.DoOpenPipe());
+            using (var loader = new ZenlaVioFX2Loader(pipe))
+            {
+                Assert.False(loader.ReadRomImage(new byte[0]));
+                Assert.True(loader.ReadRomImage(new byte[100]));
+                Assert.True(loader.StoreImage());
+                Plug("", new List<IDReaderFoundEventArgs>()); // unplugged
+                Assert.False(loader.StoreImage());
+            }
             pipe.Dispose();
         }
 

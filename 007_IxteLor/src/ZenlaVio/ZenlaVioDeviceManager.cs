@@ -93,6 +93,7 @@ namespace IxteLor.ZenlaVio
                 }
             }
 
+            Win32.SetupDiDestroyDeviceInfoList(hardwareDevices);
             return devicePaths;
         }
 

@@ -170,11 +170,11 @@ namespace IxteLor.ZenlaVio
         {
             if (items != null)
             {
-                // Frees every slot by position, whether or not the descriptor is currently handed
-                // out.
-                for (uint i = 0; i < CacheSize; i++)
+                // Frees only the descriptors held between readIdx and writeIdx; those handed out
+                // belong to their holders.
+                while (readIdx != writeIdx)
                 {
-                    ReadBufferDesc* p = items[i];
+                    ReadBufferDesc* p = items[readIdx++ & Mask];
                     Dispose(p);
                 }
                 base.Dispose();

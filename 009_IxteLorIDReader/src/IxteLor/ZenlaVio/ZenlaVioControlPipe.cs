@@ -564,15 +564,16 @@ namespace IxteLor.ZenlaVio
             byte byDescriptorLength = sDesc.bLength;
 
             // bLength comes from the device, so a reply shorter than the length it claims is
-            // rejected rather than reading stale buffer bytes.
-            if(uBytesRead < byDescriptorLength)
+            // rejected rather than reading stale buffer bytes, and so is one without the 2-byte
+            // header.
+            if(uBytesRead < byDescriptorLength || byDescriptorLength < 2)
             {
                 return null; // We didn't receive what we expected?!
             }
 
             // The string starts after the 2-byte header (bLength, bDescriptorType) and is UTF-16,
             // so the character count is (bLength/2)-1; e.g. bLength 18 gives 16 payload bytes, 8
-            // characters. A bLength below 2 would give a negative count.
+            // characters.
             return(Marshal.PtrToStringUni(new IntPtr(sDesc.Buffer+2), (byDescriptorLength/2)-1));
         }
 

@@ -288,7 +288,11 @@ namespace IxteLor.ZenlaVio
                     uChunkSize = m_uHighMark - uOffset + 1;
                 }
 
-                this.WriteEEPROM(m_pDataBufOrg + uOffset, uChunkSize, uOffset);
+                if (!this.WriteEEPROM(m_pDataBufOrg + uOffset, uChunkSize, uOffset))
+                {
+                    return false;
+                }
+
                 uOffset += uChunkSize;
             }
 
@@ -304,7 +308,8 @@ namespace IxteLor.ZenlaVio
         public unsafe bool RunImage()
         {
             // The chip is held in reset before any RAM write and released only after the last
-            // block. It therefore restarts on the complete image, not on a half-written one.
+            // block. It therefore restarts on the complete image, not on a half-written one; a
+            // failed block leaves it held in reset.
             if (!ResetFX2(true))
             {
                 return false;
@@ -326,10 +331,13 @@ namespace IxteLor.ZenlaVio
                     uChunkSize = m_uHighMark - uOffset + 1;
                 }
 
-                this.WriteOnChipRAM(
+                if (!this.WriteOnChipRAM(
                     m_pDataBufOrg + uOffset,
                     uChunkSize,
-                    (ushort)uOffset);
+                    (ushort)uOffset))
+                {
+                    return false;
+                }
 
                 uOffset += uChunkSize;
             }
@@ -397,6 +405,13 @@ namespace IxteLor.ZenlaVio
             if (uDataLength >= m_uTotalDasLen)
             {
                 this.LogString("Image is too large");
+                return false;
+            }
+
+            // An empty image has no last byte for the high mark.
+            if (0 == uDataLength)
+            {
+                this.LogString("Image is empty");
                 return false;
             }
 

@@ -228,6 +228,22 @@ namespace IxteLor.ZenlaVio
             // Stopping first means a repeated StartReading never leaves a second pair of threads
             // or open handles.
             StopReading();
+
+            // The stop leaves the cancelled reads' buffers queued and never completed; a new queue
+            // keeps them from holding back the reads started below.
+            bufferQueue.Dispose();
+            bufferQueue = new SingleReaderSingleWriterQueue(16/*QUEUE_SIZE*/);
+
+            m_hHandleUSB = ZenlaVioPipe.CreateFile( this.deviceName, GENERIC_READ | GENERIC_WRITE,
+                        0, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
+            // CreateFile reports failure as -1. A device that cannot be opened is reported here,
+            // and no thread is started.
+            if (-1 == ((IntPtr)m_hHandleUSB).ToInt32())
+            {
+                int error = Marshal.GetLastWin32Error();
+                return false;
+            }
+
             StartProcessThread();
 
             // This raises the whole process to real-time priority. StopReading does not lower it
@@ -259,16 +275,6 @@ namespace IxteLor.ZenlaVio
         unsafe private void ReadThreadProc()
         {
             // the thread will handle the USB read operations (previously there was another ZenlaVioInputPipe class solely for this purpose)
-            m_hHandleUSB = ZenlaVioPipe.CreateFile( this.deviceName, GENERIC_READ | GENERIC_WRITE,
-                        0, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
-            // CreateFile reports failure as -1. On that path the thread returns before the
-            // completion port is created, so StopReadThread posts no wake-up.
-            if (-1 == ((IntPtr)m_hHandleUSB).ToInt32())
-            {
-                int error = Marshal.GetLastWin32Error();
-                return;
-            }
-            
             m_hReadCompletionPort = CreateIoCompletionPort(m_hHandleUSB, IntPtr.Zero, CompletionKey, 0);
 
             // issue 8 overlapped reads in advance
@@ -303,8 +309,9 @@ namespace IxteLor.ZenlaVio
                     break;
                 }
 
-                // A failed completion is skipped, and no replacement read is issued for it.
-                if (!result)
+                // A failed wait without a packet is skipped. A failed read still returns its buffer;
+                // it is handled below as an empty one, so a replacement read is issued for it.
+                if (!result && bufferPtr == IntPtr.Zero)
                 {
                     int error = Marshal.GetLastWin32Error();
                     continue;

@@ -224,6 +224,29 @@ namespace IxteLor.ZenlaVio
             // Stop any present read cycle
             this.StopReading();
 
+            // The stop leaves the cancelled reads' buffers queued and never completed; a new queue
+            // keeps them from holding back the reads started below.
+            bufferQueue.Dispose();
+            bufferQueue = new SingleReaderSingleWriterQueue(16);
+
+            // Open device for reading and writing.
+            m_hHandleUSB = ZenlaVioPipe.CreateFile(
+                        deviceName,
+                        ZenlaVioPipe.GENERIC_READ | ZenlaVioPipe.GENERIC_WRITE, // access (read-write) mode
+                        0, // share mode
+                        IntPtr.Zero, // pointer to security attributes
+                        ZenlaVioPipe.OPEN_EXISTING,  // how to create
+                        ZenlaVioPipe.FILE_FLAG_OVERLAPPED,   // file attributes, including overlap
+                        IntPtr.Zero   // handle to file with attributes to copy
+                        );
+
+            // A device that cannot be opened is reported here; no read thread is started.
+            if (-1 == m_hHandleUSB.ToInt32())
+            {
+                int LastError = Marshal.GetLastWin32Error();
+                return false;
+            }
+
             // This raises the priority of the whole process, not only this pipe.
             Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.RealTime;
 
@@ -259,25 +282,6 @@ namespace IxteLor.ZenlaVio
 
         unsafe void ReadThreadProc()
         {
-            // Open device for reading and writing.
-            m_hHandleUSB = ZenlaVioPipe.CreateFile(
-                        deviceName,
-                        ZenlaVioPipe.GENERIC_READ | ZenlaVioPipe.GENERIC_WRITE, // access (read-write) mode
-                        0, // share mode
-                        IntPtr.Zero, // pointer to security attributes
-                        ZenlaVioPipe.OPEN_EXISTING,  // how to create
-                        ZenlaVioPipe.FILE_FLAG_OVERLAPPED,   // file attributes, including overlap
-                        IntPtr.Zero   // handle to file with attributes to copy
-                        );
-
-            // On failure the thread ends without clearing readThread, so the next stop waits the
-            // full 1.5 s in KillThread.
-            if (-1 == m_hHandleUSB.ToInt32())
-            {
-                int LastError = Marshal.GetLastWin32Error();
-                return;
-            }
-
             // Create the associated port, letting the system choose the number of concurrent threads.
             m_hReadCompletionPort = CreateIoCompletionPort(m_hHandleUSB, System.IntPtr.Zero, CompletionKey, 0);
 
@@ -324,8 +328,9 @@ namespace IxteLor.ZenlaVio
                 }
 
                 // The wake-up packet posted on stop uses key zero, so it never passes the key test
-                // below.
-                if (!success)
+                // below. A failed read still returns its buffer; it is handled below as an empty
+                // one, so its read is reissued.
+                if (!success && lpOverLapped == IntPtr.Zero)
                 {
                     // The port gives a null packet on shutdown, so this is not necessarily an error
                     int lastError = Marshal.GetLastWin32Error();
