@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.CodeDom.Compiler;
 using System.ComponentModel;
@@ -30,11 +32,14 @@ namespace IxteLor
 		/// Enumerates an object as a string, recursively (if any props are complex)
 		/// </summary>
 		/// <param name="obj"></param>
+		/// <param name="path">The objects being enumerated above this one; a property referring back to one prints only its name</param>
 		/// <returns></returns>
-		public static string Enumerate(object obj)
+		public static string Enumerate(object obj, Stack<object> path = null)
 		{
 			string s = "";
 			Type type = obj.GetType();
+			path = path ?? new Stack<object>();
+			path.Push(obj);
 			s += type.Name + "( ";
 			bool first = true;
 			
@@ -51,23 +56,22 @@ namespace IxteLor
 					s += "[]";
 				}
 				else {
-					// A null property value makes GetType throw on the next line.
-					object value = property.GetValue(obj, null);
+					// A null property value prints as an empty string.
+					object value = property.GetValue(obj, null) ?? "";
 					Type ptype = value.GetType();
 					// Value types that are not primitive, enum or DateTime, such as decimal or
 					// other structs, print only the name and no value.
 					if(ptype.IsPrimitive || value is string || ptype.IsEnum || value is DateTime) {
 						s += "=" + value;
 					}
-					else if(ptype.IsClass) {
+					else if(ptype.IsClass && !path.Any(o => ReferenceEquals(o, value))) {
 						s += "=";
-						// Recurses without tracking visited objects, so a reference cycle leads to
-						// a stack overflow.
-						s += Enumerate(value);
+						s += Enumerate(value, path);
 					}
 				}
 				first = false;
 			}
+			path.Pop();
 			s += " ) ";
 			return s;
 		}

@@ -221,8 +221,8 @@ namespace IxteLor
             {
                 object val = args.Arguments[0];
                 // A null argument would throw here. Booleans are stored as 0 or 1 so that they fit
-                // a DWord value.
-                if (val.GetType().Equals(typeof(Boolean)))
+                // a DWord value; as a String they stay "True"/"False", which the getter parses.
+                if (valueKind != RegistryValueKind.String && val.GetType().Equals(typeof(Boolean)))
                     val = Convert.ToUInt32((bool)val);
                 if (valueKind == RegistryValueKind.String)
                     val = Convert.ToString(val, regCulture);

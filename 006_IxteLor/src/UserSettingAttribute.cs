@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.ComponentModel;
 using PostSharp.Aspects;
 using PostSharp.Aspects.Serialization;
@@ -13,10 +15,10 @@ namespace IxteLor {
 	[AttributeUsage(AttributeTargets.Property)]
 	public class UserSettingAttribute : OnMethodBoundaryAspect {
 		/// <summary>
-		/// This flag belongs to the aspect instance, so once any getter call has run the
-		/// initialization, later getter calls skip it.
+		/// The aspect instance is shared by all objects of the class, so the properties already
+		/// initialized or set are kept per object.
 		/// </summary>
-		private bool initialized = false;
+		private static readonly ConditionalWeakTable<object, HashSet<string>> initialized = new ConditionalWeakTable<object, HashSet<string>>();
 		
 		public Type DefaultType { get; set; }
 		public string Key { get; set; }
@@ -36,7 +38,7 @@ namespace IxteLor {
 			if(!isGetter && !isSetter) return;
 			
 			if(isGetter) {
-				if(initialized) return;
+				if(initialized.GetOrCreateValue(obj).Contains(name.Substring("get_".Length))) return;
 				
 				var type = this.DefaultType;
 				if(type == null)
@@ -62,13 +64,14 @@ namespace IxteLor {
 				// setter also run.
 				property.SetValue(obj, value, null);
 				
-				this.initialized = true;
+				initialized.GetOrCreateValue(obj).Add(propertyName);
 			}
 			else {
+				// A value set before the first get is kept.
+				initialized.GetOrCreateValue(obj).Add(name.Substring("set_".Length));
 				INotifyPropertyChanged notify = obj as INotifyPropertyChanged;
 				if(notify != null) {
-					// The setter branch computes the property name and then does nothing with it;
-					// setter calls have no effect here.
+					// The setter branch computes the property name and then does nothing with it.
 					string propertyName = name.Substring("set_".Length);
 				}
 			}

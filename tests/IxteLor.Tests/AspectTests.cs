@@ -17,6 +17,9 @@ namespace IxteLor.Tests
         [RegistrySetting(RegistryValueKind.String, "Monday", SubKey = "IxteLor.Tests")]
         public DayOfWeek Day { get; set; }
 
+        [RegistrySetting(RegistryValueKind.String, false, SubKey = "IxteLor.Tests")]
+        public bool Enabled { get; set; }
+
         [Range(0, 10)]
         public double Level { get; set; }
 
@@ -69,6 +72,9 @@ namespace IxteLor.Tests
                 Assert.Equal("Friday", key.GetValue("Day"));
                 Assert.Equal(9, new Settings().Count);
                 Assert.Equal(DayOfWeek.Friday, new Settings().Day);
+                key.DeleteValue("Enabled", false);
+                s.Enabled = true;
+                Assert.True(new Settings().Enabled);
             }
         }
 
@@ -87,10 +93,13 @@ namespace IxteLor.Tests
         [Fact]
         public void UserSettingCreatesTheDefaultOnFirstGet()
         {
+            var assigned = new List<string>();
+            Assert.Same(assigned, new Settings { Items = assigned }.Items);
             var s = new Settings();
             var items = s.Items;
             Assert.NotNull(items);
             Assert.Same(items, s.Items);
+            Assert.NotNull(new Settings().Items);
         }
 
         [Fact]

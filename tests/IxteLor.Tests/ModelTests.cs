@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using IxteLor.Collections;
 using IxteLor.DataSource;
 using IxteLor.RFID;
@@ -11,6 +12,12 @@ using Xunit;
 
 namespace IxteLor.Tests
 {
+    public class Link
+    {
+        public string Name { get; set; }
+        public Link Next { get; set; }
+    }
+
     public class ModelTests
     {
         static DataSource.DataSource Source(params int[] codes)
@@ -50,6 +57,22 @@ namespace IxteLor.Tests
             Assert.True(q.IsEmpty);
         }
 
+        [Fact]
+        public void RingBufferHandsEveryItemToAConcurrentPuller()
+        {
+            const int count = 100000;
+            var q = new LockFreeRingBufferQueue<int>(1);
+            var producer = new Thread(() => { for (int i = 1; i <= count; i++) while (!q.Push(i)) { } }) { IsBackground = true };
+            producer.Start();
+            int v = 0, wrong = 0;
+            for (int i = 1; i <= count; i++)
+            {
+                while (!q.Pull(ref v)) { }
+                if (v != i) wrong++;
+            }
+            Assert.Equal(0, wrong);
+        }
+
         [Theory]
         [InlineData(16u, 14u, new uint[] { 0xFFFF, 0x0000 }, new ulong[] { 0x3FFF, 0x3 })]
         [InlineData(8u, 12u, new uint[] { 0xAB, 0xCD, 0xEF }, new ulong[] { 0xDAB, 0xEFC })]
@@ -71,6 +94,15 @@ namespace IxteLor.Tests
             Assert.Equal("ADCCaptureMetadata( ExpectedMTID=9, ReaderPosition=Unknown, Tags=ReadOnlyCollection`1( Count=0, Item[] )  ) ",
                          PropertyEnumerator.Enumerate(metadata));
             Assert.EndsWith("NumStrobes=2, NativeData ) ", PropertyEnumerator.Enumerate(new StrobeMask(3, 1, 2)));
+        }
+
+        [Fact]
+        public void PropertyEnumeratorPrintsNullsAndStopsAtBackReferences()
+        {
+            Assert.Equal("Link( Name=, Next= ) ", PropertyEnumerator.Enumerate(new Link()));
+            var a = new Link { Name = "a", Next = new Link { Name = "b" } };
+            a.Next.Next = a;
+            Assert.Equal("Link( Name=a, Next=Link( Name=b, Next )  ) ", PropertyEnumerator.Enumerate(a));
         }
 
         [Fact]

@@ -48,7 +48,8 @@ namespace IxteLor.Collections
         }
 
         /// <summary>
-        /// Pushes an item onto the queue, Thread safe for multiple callers
+        /// Pushes an item onto the queue; the slot is stored before the index is committed, so only
+        /// one thread may push
         /// </summary>
         /// <param name="t">Value to push onto the queue</param>
         /// <returns>If unsuccessful (queue full), returns false, true otherwise</returns>
@@ -66,12 +67,9 @@ namespace IxteLor.Collections
                 // step 2: check buffer available
                 if (originalWriteIdx - size == Interlocked.Read(ref readIdx)) return false;
 
-                // step 3: Try to commit our new position
+                // step 3: Store the item, then try to commit our new position
+                items[desiredWriteIdx & mask] = t;
             } while (Interlocked.CompareExchange(ref writeIdx, desiredWriteIdx, originalWriteIdx) != originalWriteIdx);
-
-            // The slot is written after the index is published, so a puller can see the new
-            // writeIdx before this store lands.
-            items[desiredWriteIdx & mask] = t;
 
             return true;
         }
@@ -94,12 +92,10 @@ namespace IxteLor.Collections
                 // Equal indices mean nothing is queued to read.
                 if (originalReadIdx == Interlocked.Read(ref writeIdx)) return false;
 
-                // Verify that no one else has changed our original
-                // read pointer location and return it if so
+                // Copy the slot before readIdx hands it back to the producer, then verify that
+                // no one else has changed our original read pointer location
+                t = items[desiredReadIdx & mask];
             } while (Interlocked.CompareExchange(ref readIdx, desiredReadIdx, originalReadIdx) != originalReadIdx);
-
-            // The slot is read after readIdx has moved on, so a producer may already reuse it.
-            t = items[desiredReadIdx & mask];
 
             return true;
         }

@@ -43,9 +43,8 @@ namespace IxteLor.WinForms
             }
             catch(Exception ex)
             {
-                // Instance is null for static methods, so an aspect placed on a static method
-                // would throw inside this catch block.
-                ReportException(ex, e.Instance.GetType());
+                // Instance is null for static methods, which report under their declaring type.
+                ReportException(ex, e.Instance != null ? e.Instance.GetType() : e.Method.DeclaringType);
             }
         }
     }

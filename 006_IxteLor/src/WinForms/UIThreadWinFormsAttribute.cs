@@ -62,9 +62,8 @@ namespace IxteLor.WinForms
 
             catch (Exception ex)
             {
-                // Instance is null for static methods, so a static target would throw inside this
-                // catch block.
-                ReportException(ex, e.Instance.GetType());
+                // Instance is null for static methods, which report under their declaring type.
+                ReportException(ex, e.Instance != null ? e.Instance.GetType() : e.Method.DeclaringType);
             }
         }
     }
