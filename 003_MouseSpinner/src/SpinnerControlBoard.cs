@@ -105,8 +105,9 @@ namespace MouseSpinner
             {
                 if (!_initDone)
                 {
-                    // The clear result is not checked; it only resets the board's input before the
-                    // first real command.
+                    // Whether the clear is answered in time is not checked; it only resets the
+                    // board's input before the first real command. An error or busy reply to it
+                    // ends initialization.
                     _port.SendCommand(new ClearBoard()).Wait(CommandTimeoutDefault);
 
                     var fw = new GetFirmwareRevision(GetFirmwareRevision.FirmwareType.Application);

@@ -1012,18 +1012,18 @@ namespace MileVia.MultiPortDevice
                 // the following loop will last until ManualResetEvent termination is set
                 Int32 nStatusCount = 0;
                 // StatusTimeout is reread on every pass, so a change takes effect after the
-                // current wait. Zero, like -1, waits for termination alone (no polling), and other
-                // negative values throw. The count passed to OnQueryStatus advances only on polls
-                // made while Ready.
+                // current wait. Zero means no polling: the thread then wakes each second only to
+                // reread it. -1 waits for termination alone, and other negative values throw. The
+                // count passed to OnQueryStatus advances only on polls made while Ready.
                 while (bRunning)
                 {
-                    if (device.m_eventTermination.WaitOne(0 == device.m_nStatusTimeout ? Timeout.Infinite : device.m_nStatusTimeout, false))
+                    if (device.m_eventTermination.WaitOne(0 == device.m_nStatusTimeout ? 1000 : device.m_nStatusTimeout, false))
                     {
                         bRunning = false;
                     }
                     else
                     {
-                        if (true == device.Ready)
+                        if (0 != device.m_nStatusTimeout && true == device.Ready)
                         {
                             device.OnQueryStatus(nStatusCount++);
                         }

@@ -484,10 +484,17 @@ namespace MileVia.UtilDebugTracer
                 }
                 else
                 {
-                    // Create the path if it doesn't exist
-                    FileInfo fileInfo = new FileInfo(LogFileName);
-                    Directory.CreateDirectory(fileInfo.DirectoryName);
-                    logFile = File.CreateText(LogFileName);
+                    try
+                    {
+                        // Create the path if it doesn't exist
+                        FileInfo fileInfo = new FileInfo(LogFileName);
+                        Directory.CreateDirectory(fileInfo.DirectoryName);
+                        logFile = File.CreateText(LogFileName);
+                    }
+                    catch
+                    {
+                        // The log could not be created, so the writer stays null.
+                    }
                 }
 
                 // Log a starting; the writer stays null when no file could be opened

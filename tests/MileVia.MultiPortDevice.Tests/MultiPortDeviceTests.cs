@@ -204,6 +204,9 @@ namespace MileVia.MultiPortDevice.Tests
             int nPolls = m_Device.Polls;
             System.Threading.Thread.Sleep(300);
             Assert.Equal(nPolls, m_Device.Polls);
+            m_Device.StatusTimeout = 100;           // polling resumes after the current wait
+            System.Threading.Thread.Sleep(1500);
+            Assert.True(m_Device.Polls > nPolls);
         }
     }
 }

@@ -71,6 +71,8 @@ public class DebugTracerTests
             tracer.Begin();
             Thread.Sleep(500);
         }
+        tracer.UpdateTracer(); // the last numbered name is a folder too, so no log is created
+        Thread.Sleep(500);
         tracer.LogFileName = log;
         tracer.UpdateTracer();
         tracer.TraceMessage(new DebugTracerMask(7), "reopened");
