@@ -150,7 +150,10 @@ namespace IxteLor.ZenlaVio
             {
                 return CreateNew();
             }
-            return items[readIdx++ & Mask];
+            // The slot is copied before readIdx hands it back to the releasing thread.
+            ReadBufferDesc* p = items[readIdx & Mask];
+            readIdx++;
+            return p;
         }
 
         public unsafe void Release(ReadBufferDesc* bufDesc)
@@ -163,7 +166,9 @@ namespace IxteLor.ZenlaVio
                 return;
 			}
             bufDesc->Completed = false;  // don't pull it again until it is actually completed
-            items[writeIdx++ & Mask] = bufDesc;
+            // The slot is stored before writeIdx shows it to the other thread.
+            items[writeIdx & Mask] = bufDesc;
+            writeIdx++;
         }
 
         public override unsafe void Dispose()
@@ -215,7 +220,8 @@ namespace IxteLor.ZenlaVio
             {
                 return false;  // queue is full
             }
-            items[writeIdx++ & Mask] = bufDesc;
+            items[writeIdx & Mask] = bufDesc;
+            writeIdx++;
             return true;
         }
 
