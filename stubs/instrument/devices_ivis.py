@@ -277,8 +277,7 @@ class MotorDevice(IvisDevice):
         n, steps, ms_delay, count = int(args[0]), num(args[1]), num(args[2]), int(args[3])
         m = self.motor(n)
         m.target = self.now_position(m, time.time()) + steps * count
-        self.start_move(n, m.target, "motionDone")
-        return []
+        return self.cmd_START_MOTOR(args)
 
     def cmd_STOP_MOTOR(self, args):
         now = time.time()

@@ -736,13 +736,19 @@ BOOL SetupDiGetDeviceInterfaceDetail(HANDLE hDevInfo, SP_DEVICE_INTERFACE_DATA *
     return ok();
 }
 
-BOOL SetupDiDestroyDeviceInfoList(HANDLE hDevInfo)
+/* Frees a handle of the given type: a device info set or a notification registration. */
+static BOOL free_handle(HANDLE h, int type)
 {
     pthread_mutex_lock(&g_lock);
-    hobj *o = get(hDevInfo, H_DEVINFO);
+    hobj *o = get(h, type);
     if (o) o->type = H_FREE;
     pthread_mutex_unlock(&g_lock);
     return o ? ok() : fail(ERROR_INVALID_HANDLE);
+}
+
+BOOL SetupDiDestroyDeviceInfoList(HANDLE hDevInfo)
+{
+    return free_handle(hDevInfo, H_DEVINFO);
 }
 
 /* ---------------------------------------------------------------- user32 */
@@ -765,11 +771,7 @@ HANDLE RegisterDeviceNotification(HANDLE recipient, const DEV_BROADCAST_DEVICEIN
 
 BOOL UnregisterDeviceNotification(HANDLE h)
 {
-    pthread_mutex_lock(&g_lock);
-    hobj *o = get(h, H_NOTIFY);
-    if (o) o->type = H_FREE;
-    pthread_mutex_unlock(&g_lock);
-    return o ? ok() : fail(ERROR_INVALID_HANDLE);
+    return free_handle(h, H_NOTIFY);
 }
 
 /* ---------------------------------------------------------------- kernel32: handles, events */
