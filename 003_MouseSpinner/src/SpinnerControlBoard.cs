@@ -123,7 +123,7 @@ namespace MouseSpinner
                 // initialization.
                 SetMotorStepMode(_muviConfig["SM"]);
                 // Each setting waits on its own result; a failure from one ends initialization.
-                if (!(_port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HoldingCurrent, Convert.ToUInt32(_muviConfig["HC"]))).Wait(CommandTimeoutDefault)
+                if (!(_port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HoldingCurrent, _muviConfig["HC"])).Wait(CommandTimeoutDefault)
                     && _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.RunningCurrent, _muviConfig["RC"])).Wait(CommandTimeoutDefault)
                     && _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HomingAcceleration, _muviConfig["HA"])).Wait(CommandTimeoutDefault)
                     && _port.SendCommand(new SetMotorFeature(SetMotorFeature.Feature.HomingVelocity, _muviConfig["HV"])).Wait(CommandTimeoutDefault)
