@@ -12,11 +12,11 @@ namespace MouseSpinner
     /// </summary>
     internal class FirmwareOperationManager : IDisposable
     {
+        private readonly IComWrapper _commPort;
+        
         /// <summary>
         /// Only one operation is tracked at a time; a new send replaces the previous one.
         /// </summary>
-        private readonly IComWrapper _commPort;
-        
         private FirmwareOperation _pendingOperation;
         /// <summary>
         /// IDs cycle from 1 to 255 and then to 0.
