@@ -26,7 +26,7 @@ namespace MouseSpinner
         /// <summary>
         /// Log of every sent and received line; it is never trimmed.
         /// </summary>
-        private readonly List<string> _operations = new List<string>();
+        private readonly List<string> _lineLog = new List<string>();
 
         /// <summary>
         /// Create a firmware operation manager connected to the input control port.
@@ -84,7 +84,7 @@ namespace MouseSpinner
             _pendingOperation.Manager = this;
             // The ID must be set before Command is read, because it is formatted into the string.
             command.CommandId = GetNextOperation();
-            _operations.Add("Tx:" + command.Command);
+            _lineLog.Add("Tx:" + command.Command);
             _commPort.Write(command.Command);
             return command.FireCommand();
         }
@@ -94,7 +94,7 @@ namespace MouseSpinner
         /// <param name="response">The data string from the com port</param>
         private void ParseResponse(string response)
         {
-            _operations.Add("Rx:" + response);
+            _lineLog.Add("Rx:" + response);
             // Lines arriving before any command is sent are logged and otherwise dropped.
             _pendingOperation?.ParseResponse(response);
         }
