@@ -39,10 +39,10 @@ namespace MouseSpinner
                     List<ManagementBaseObject> all = searcher.Get().Cast<ManagementBaseObject>().ToList();
                     // Devices without a Name are labelled so the prefix match below skips them
                     // rather than failing.
-                    List<string> fullName = all.Select(p => (p["Name"] != null ? p["Name"].ToString() : "Unnamed Device")).ToList();
+                    List<string> names = all.Select(p => (p["Name"] != null ? p["Name"].ToString() : "Unnamed Device")).ToList();
 
                     // Only the first matching device is used.
-                    foreach (var device in fullName.Where(s => s.StartsWith(description + " (")))
+                    foreach (var device in names.Where(s => s.StartsWith(description + " (")))
                     {
                         var beginParen = device.IndexOf('(');
                         var endParen = device.IndexOf(')');
