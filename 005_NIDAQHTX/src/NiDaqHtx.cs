@@ -230,11 +230,11 @@ namespace NIDAQHTX
         /// </summary>
         private double[] AnalogInput(int channel)
         {
-            using var readADChan0Task = new Task();
-            readADChan0Task.AIChannels.CreateVoltageChannel(_analogInputChannelList[channel], string.Empty, AITerminalConfiguration.Rse, MinimumInputRangeVoltage, MaximumInputRangeVoltage, AIVoltageUnits.Volts);
-            var ADChan0Reader = new AnalogMultiChannelReader(readADChan0Task.Stream) { };
+            using var readADTask = new Task();
+            readADTask.AIChannels.CreateVoltageChannel(_analogInputChannelList[channel], string.Empty, AITerminalConfiguration.Rse, MinimumInputRangeVoltage, MaximumInputRangeVoltage, AIVoltageUnits.Volts);
+            var readADChannelReader = new AnalogMultiChannelReader(readADTask.Stream) { };
 
-            var returnData = ADChan0Reader.ReadSingleSample();
+            var returnData = readADChannelReader.ReadSingleSample();
 
             return returnData;
         }
