@@ -234,9 +234,7 @@ namespace NIDAQHTX
             readADTask.AIChannels.CreateVoltageChannel(_analogInputChannelList[channel], string.Empty, AITerminalConfiguration.Rse, MinimumInputRangeVoltage, MaximumInputRangeVoltage, AIVoltageUnits.Volts);
             var readADChannelReader = new AnalogMultiChannelReader(readADTask.Stream) { };
 
-            var returnData = readADChannelReader.ReadSingleSample();
-
-            return returnData;
+            return readADChannelReader.ReadSingleSample();
         }
         #endregion
 
