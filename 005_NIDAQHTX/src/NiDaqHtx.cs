@@ -218,7 +218,7 @@ namespace NIDAQHTX
             digitalWriteTask.DOChannels.CreateChannel(_digitalOutputChannelList[portnumber],
                LuminaHtxDigitalOutputChannelName, ChannelLineGrouping.OneChannelForAllLines);
             digitalWriteTask.DOChannels.All.OutputDriveType = DOOutputDriveType.OpenCollector;
-            var writer = new DigitalSingleChannelWriter(digitalWriteTask.Stream) { };
+            var writer = new DigitalSingleChannelWriter(digitalWriteTask.Stream);
             writer.WriteSingleSamplePort(true, portvalue);
         }
         #endregion
@@ -232,7 +232,7 @@ namespace NIDAQHTX
         {
             using var readADTask = new Task();
             readADTask.AIChannels.CreateVoltageChannel(_analogInputChannelList[channel], string.Empty, AITerminalConfiguration.Rse, MinimumInputRangeVoltage, MaximumInputRangeVoltage, AIVoltageUnits.Volts);
-            var readADChannelReader = new AnalogMultiChannelReader(readADTask.Stream) { };
+            var readADChannelReader = new AnalogMultiChannelReader(readADTask.Stream);
 
             return readADChannelReader.ReadSingleSample();
         }
@@ -249,7 +249,7 @@ namespace NIDAQHTX
             using var writeADTask = new Task();
             writeADTask.AOChannels.CreateVoltageChannel(_analogOutputChannelList[channel], LuminaHtxAnalogOutputChannelName, MinimumOutputRangeVoltage, MaximumOutputRangeVoltage, AOVoltageUnits.Volts);
 
-            var writeADChannelWriter = new AnalogSingleChannelWriter(writeADTask.Stream) { };
+            var writeADChannelWriter = new AnalogSingleChannelWriter(writeADTask.Stream);
             writeADChannelWriter.WriteSingleSample(true, outputData);
         }
 
