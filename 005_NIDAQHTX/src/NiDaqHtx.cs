@@ -295,7 +295,7 @@ namespace NIDAQHTX
             }
             catch (Exception)
             {
-                _xrayInterface = null;  // apparently a failure path
+                _xrayInterface = null;
             }
         }
         #endregion
