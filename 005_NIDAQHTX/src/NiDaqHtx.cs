@@ -218,7 +218,7 @@ namespace NIDAQHTX
             digitalWriteTask.DOChannels.CreateChannel(_digitalOutputChannelList[portnumber],
                LuminaHtxDigitalOutputChannelName, ChannelLineGrouping.OneChannelForAllLines);
             digitalWriteTask.DOChannels.All.OutputDriveType = DOOutputDriveType.OpenCollector;
-            var writer = new DigitalSingleChannelWriter(digitalWriteTask.Stream) { };
+            var writer = new DigitalSingleChannelWriter(digitalWriteTask.Stream);
             writer.WriteSingleSamplePort(true, portvalue);
         }
         #endregion
@@ -230,13 +230,11 @@ namespace NIDAQHTX
         /// </summary>
         private double[] AnalogInput(int channel)
         {
-            using var readADChan0Task = new Task();
-            readADChan0Task.AIChannels.CreateVoltageChannel(_analogInputChannelList[channel], string.Empty, AITerminalConfiguration.Rse, MinimumInputRangeVoltage, MaximumInputRangeVoltage, AIVoltageUnits.Volts);
-            var ADChan0Reader = new AnalogMultiChannelReader(readADChan0Task.Stream) { };
+            using var readADTask = new Task();
+            readADTask.AIChannels.CreateVoltageChannel(_analogInputChannelList[channel], string.Empty, AITerminalConfiguration.Rse, MinimumInputRangeVoltage, MaximumInputRangeVoltage, AIVoltageUnits.Volts);
+            var readADChannelReader = new AnalogMultiChannelReader(readADTask.Stream);
 
-            var returnData = ADChan0Reader.ReadSingleSample();
-
-            return returnData;
+            return readADChannelReader.ReadSingleSample();
         }
         #endregion
 
@@ -251,7 +249,7 @@ namespace NIDAQHTX
             using var writeADTask = new Task();
             writeADTask.AOChannels.CreateVoltageChannel(_analogOutputChannelList[channel], LuminaHtxAnalogOutputChannelName, MinimumOutputRangeVoltage, MaximumOutputRangeVoltage, AOVoltageUnits.Volts);
 
-            var writeADChannelWriter = new AnalogSingleChannelWriter(writeADTask.Stream) { };
+            var writeADChannelWriter = new AnalogSingleChannelWriter(writeADTask.Stream);
             writeADChannelWriter.WriteSingleSample(true, outputData);
         }
 
@@ -297,7 +295,7 @@ namespace NIDAQHTX
             }
             catch (Exception)
             {
-                _xrayInterface = null;  // apparently a failure path
+                _xrayInterface = null;
             }
         }
         #endregion
