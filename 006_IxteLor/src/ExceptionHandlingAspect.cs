@@ -31,8 +31,7 @@ namespace IxteLor
             {
                 // Wrapping keeps the original exception as InnerException and carries IsMinor, so
                 // the handler can show ErrorMsg to the user.
-                var uex = new UserMessageException(this.ErrorMsg, ex) { IsMinor = this.IsMinor };
-                ex = uex;
+                ex = new UserMessageException(this.ErrorMsg, ex) { IsMinor = this.IsMinor };
             }
 
             // The exception is only reported, never rethrown, so callers of an aspected method

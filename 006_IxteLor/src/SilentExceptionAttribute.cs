@@ -24,8 +24,6 @@ namespace IxteLor
 
         public sealed override void OnException(MethodExecutionArgs args)
         {
-            // Not used; the log call reads args.Exception directly.
-            var exception = args.Exception;
             var logger = LogManager.GetLogger(args.Method.DeclaringType);
 
             logger.Error(ErrorMsg, args.Exception);
