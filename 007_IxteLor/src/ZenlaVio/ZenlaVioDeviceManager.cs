@@ -217,7 +217,7 @@ namespace IxteLor.ZenlaVio
             switch (eventType)
             {
                 // called when the device nodes change (DBT_DEVNODES_CHANGED)
-                case 0x0007:
+                case Win32.DBT_DEVNODES_CHANGED:
                 // called when device is connected
                 case Win32.DBT_DEVICEARRIVAL:
                 // called when device is disconnected
@@ -387,14 +387,14 @@ namespace IxteLor.ZenlaVio
                 // using ints to allow matching with constants from the DBCC macros
                 switch (control)
                 {
-                    case 1: // NOTE: Stop/1 and Shutdown/5
-                    case 5:
+                    case Win32.SERVICE_CONTROL_STOP: // NOTE: Stop/1 and Shutdown/5
+                    case Win32.SERVICE_CONTROL_SHUTDOWN:
                         // Device notifications are unregistered before raising ServiceStop, so no
                         // broadcasts arrive during shutdown.
                         Win32.UnregisterDeviceNotification(deviceEventHandle);
                         Stop();
                         break;
-                    case 0x0000000B: // BDcast/11
+                    case Win32.SERVICE_CONTROL_DEVICEEVENT: // BDcast/11
                         this.deviceManager.HandleDeviceNotification(eventType, eventData);
                         break;
                     case 2: // NOTE: Pause/2 and Continue/3, which are currently ignored.
