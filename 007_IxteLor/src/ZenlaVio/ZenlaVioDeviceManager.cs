@@ -151,10 +151,7 @@ namespace IxteLor.ZenlaVio
         /// </summary>
         public void RegisterHWndNotifications(IntPtr hWnd)
         {
-            IntPtr tmpptr;
-
-            tmpptr = CreateDevBroadcastDeviceInterface();
-            Win32.RegisterDeviceNotification(hWnd, tmpptr, Win32.DEVICE_NOTIFY_WINDOW_HANDLE);
+            Win32.RegisterDeviceNotification(hWnd, CreateDevBroadcastDeviceInterface(), Win32.DEVICE_NOTIFY_WINDOW_HANDLE);
         }
 
         /// <summary>
@@ -370,10 +367,9 @@ namespace IxteLor.ZenlaVio
             {
                 myCallback = new Win32.ServiceControlHandlerEx(this.ServiceControlHandler);
                 Win32.RegisterServiceCtrlHandlerEx(serviceName, myCallback, IntPtr.Zero);
-                IntPtr tmpptr = ZenlaVioDeviceManager.CreateDevBroadcastDeviceInterface();
                 // Registration goes through the service status handle, so the events arrive as
                 // control code 11 in ServiceControlHandler.
-                deviceEventHandle = Win32.RegisterDeviceNotification(serviceHandle, tmpptr, Win32.DEVICE_NOTIFY_SERVICE_HANDLE);
+                deviceEventHandle = Win32.RegisterDeviceNotification(serviceHandle, ZenlaVioDeviceManager.CreateDevBroadcastDeviceInterface(), Win32.DEVICE_NOTIFY_SERVICE_HANDLE);
             }
 
             public ServiceNotificationManager(string serviceName, IntPtr serviceHandle, ZenlaVioDeviceManager deviceManager)
