@@ -46,8 +46,8 @@ namespace IxteLor.RFID.FTDI
                 do
                 {
                     comparand = current;
-                    FTDIDeviceFoundEventHandler value2 = (FTDIDeviceFoundEventHandler) Delegate.Combine(comparand, value);
-                    current = Interlocked.CompareExchange<FTDIDeviceFoundEventHandler>(ref deviceFoundHandler, value2, comparand);
+                    FTDIDeviceFoundEventHandler combined = (FTDIDeviceFoundEventHandler) Delegate.Combine(comparand, value);
+                    current = Interlocked.CompareExchange<FTDIDeviceFoundEventHandler>(ref deviceFoundHandler, combined, comparand);
                 } while (current != comparand);
             }
             // Same compare-exchange retry as add, so a concurrent add or remove cannot undo this
@@ -59,8 +59,8 @@ namespace IxteLor.RFID.FTDI
                 do
                 {
                     comparand = current;
-                    FTDIDeviceFoundEventHandler value2 = (FTDIDeviceFoundEventHandler) Delegate.Remove(comparand, value);
-                    current = Interlocked.CompareExchange<FTDIDeviceFoundEventHandler>(ref deviceFoundHandler, value2, comparand);
+                    FTDIDeviceFoundEventHandler remaining = (FTDIDeviceFoundEventHandler) Delegate.Remove(comparand, value);
+                    current = Interlocked.CompareExchange<FTDIDeviceFoundEventHandler>(ref deviceFoundHandler, remaining, comparand);
                 } while (current != comparand);
             }
         }
