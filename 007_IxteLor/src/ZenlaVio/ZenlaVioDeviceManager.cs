@@ -151,10 +151,7 @@ namespace IxteLor.ZenlaVio
         /// </summary>
         public void RegisterHWndNotifications(IntPtr hWnd)
         {
-            IntPtr tmpptr;
-
-            tmpptr = CreateDevBroadcastDeviceInterface();
-            Win32.RegisterDeviceNotification(hWnd, tmpptr, Win32.DEVICE_NOTIFY_WINDOW_HANDLE);
+            Win32.RegisterDeviceNotification(hWnd, CreateDevBroadcastDeviceInterface(), Win32.DEVICE_NOTIFY_WINDOW_HANDLE);
         }
 
         /// <summary>
@@ -217,7 +214,7 @@ namespace IxteLor.ZenlaVio
             switch (eventType)
             {
                 // called when the device nodes change (DBT_DEVNODES_CHANGED)
-                case 0x0007:
+                case Win32.DBT_DEVNODES_CHANGED:
                 // called when device is connected
                 case Win32.DBT_DEVICEARRIVAL:
                 // called when device is disconnected
@@ -370,10 +367,9 @@ namespace IxteLor.ZenlaVio
             {
                 myCallback = new Win32.ServiceControlHandlerEx(this.ServiceControlHandler);
                 Win32.RegisterServiceCtrlHandlerEx(serviceName, myCallback, IntPtr.Zero);
-                IntPtr tmpptr = ZenlaVioDeviceManager.CreateDevBroadcastDeviceInterface();
                 // Registration goes through the service status handle, so the events arrive as
                 // control code 11 in ServiceControlHandler.
-                deviceEventHandle = Win32.RegisterDeviceNotification(serviceHandle, tmpptr, Win32.DEVICE_NOTIFY_SERVICE_HANDLE);
+                deviceEventHandle = Win32.RegisterDeviceNotification(serviceHandle, ZenlaVioDeviceManager.CreateDevBroadcastDeviceInterface(), Win32.DEVICE_NOTIFY_SERVICE_HANDLE);
             }
 
             public ServiceNotificationManager(string serviceName, IntPtr serviceHandle, ZenlaVioDeviceManager deviceManager)
@@ -387,14 +383,14 @@ namespace IxteLor.ZenlaVio
                 // using ints to allow matching with constants from the DBCC macros
                 switch (control)
                 {
-                    case 1: // NOTE: Stop/1 and Shutdown/5
-                    case 5:
+                    case Win32.SERVICE_CONTROL_STOP: // NOTE: Stop/1 and Shutdown/5
+                    case Win32.SERVICE_CONTROL_SHUTDOWN:
                         // Device notifications are unregistered before raising ServiceStop, so no
                         // broadcasts arrive during shutdown.
                         Win32.UnregisterDeviceNotification(deviceEventHandle);
                         Stop();
                         break;
-                    case 0x0000000B: // BDcast/11
+                    case Win32.SERVICE_CONTROL_DEVICEEVENT: // BDcast/11
                         this.deviceManager.HandleDeviceNotification(eventType, eventData);
                         break;
                     case 2: // NOTE: Pause/2 and Continue/3, which are currently ignored.
