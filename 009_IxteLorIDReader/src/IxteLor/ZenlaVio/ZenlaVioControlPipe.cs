@@ -502,7 +502,7 @@ namespace IxteLor.ZenlaVio
                 m_acParam[i] = 0xFF;
             }
             
-            bool bRc = GetBuffer(ZENLAVIO_CR_ACCESS_EEPROM, m_acParam, PARAM_SIZE, (uint)PARAM_EEROM_ADDRESS);
+            bool bRc = GetBuffer(ZENLAVIO_CR_ACCESS_EEPROM, m_acParam, PARAM_SIZE, PARAM_EEROM_ADDRESS);
 
             if(bRc)
             {
@@ -510,7 +510,7 @@ namespace IxteLor.ZenlaVio
             }
 
             // Retry once, because this command fails when the instrument has just been powered on
-            bRc = GetBuffer(ZENLAVIO_CR_ACCESS_EEPROM, m_acParam, PARAM_SIZE, (uint)PARAM_EEROM_ADDRESS);
+            bRc = GetBuffer(ZENLAVIO_CR_ACCESS_EEPROM, m_acParam, PARAM_SIZE, PARAM_EEROM_ADDRESS);
 
             return bRc;
         }

@@ -653,7 +653,7 @@ namespace IxteLor.ZenlaVio
             bool fRet = m_sPipeMain.IoControl(
                 ZenlaVioControlPipe.IOCTL_ZENLAVIO_GET_DEBUG_INFO,
                 (byte *)&uInput,
-                (uint)sizeof(uint),
+                sizeof(uint),
                 pBuf,
                 uLen,
                 out uDebugInfo);

@@ -94,7 +94,7 @@ namespace IxteLor.ZenlaVio
             
             // This creates 10 buffers of 256 bytes each. Eight of them are kept in flight as
             // outstanding reads.
-            bufferPool = new SingleReaderSingleWriterPool(READ_BUFFER_SIZE, (uint)10 /*NUMBER_OF_POOL_BUFFERS*/);
+            bufferPool = new SingleReaderSingleWriterPool(READ_BUFFER_SIZE, 10 /*NUMBER_OF_POOL_BUFFERS*/);
             bufferQueue = new SingleReaderSingleWriterQueue(16/*QUEUE_SIZE*/);
         }
 
@@ -238,7 +238,7 @@ namespace IxteLor.ZenlaVio
                         0, IntPtr.Zero, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
             // CreateFile reports failure as -1. A device that cannot be opened is reported here,
             // and no thread is started.
-            if (-1 == ((IntPtr)m_hHandleUSB).ToInt32())
+            if (-1 == m_hHandleUSB.ToInt32())
             {
                 int error = Marshal.GetLastWin32Error();
                 return false;
@@ -320,7 +320,7 @@ namespace IxteLor.ZenlaVio
                 if (completionKey.Equals(CompletionKey))
                 {
                     // retrieve the buffer of the completed read
-                    ReadBufferDesc.OverlappedEx * pOvEx = (ReadBufferDesc.OverlappedEx * )(void*)(IntPtr)bufferPtr;
+                    ReadBufferDesc.OverlappedEx * pOvEx = (ReadBufferDesc.OverlappedEx * )(void*)bufferPtr;
                     // bufferPtr is the address of OverlapEx.NativeOverlapped that was passed to
                     // ReadFile. Casting it to OverlappedEx relies on NativeOverlapped being that
                     // struct's first field.
