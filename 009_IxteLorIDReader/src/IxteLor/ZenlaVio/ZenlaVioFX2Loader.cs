@@ -165,7 +165,7 @@ namespace IxteLor.ZenlaVio
             uint uLen,
             uint uOffset)
         {
-            return m_sPipeMain.GetBuffer(0xA2, pBuf, uLen, uOffset);
+            return m_sPipeMain.GetBuffer(ZenlaVioControlPipe.ZENLAVIO_CR_ACCESS_EEPROM, pBuf, uLen, uOffset);
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace IxteLor.ZenlaVio
             uint uOffset)
         {
             this.LogString(string.Format("Write EEPROM at {0:x}", uOffset));
-            return m_sPipeMain.LoadBuffer(0xA2, pBuf, uLen, uOffset);
+            return m_sPipeMain.LoadBuffer(ZenlaVioControlPipe.ZENLAVIO_CR_ACCESS_EEPROM, pBuf, uLen, uOffset);
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace IxteLor.ZenlaVio
             ZENLAVIO_CONTROL_REQUEST req = new ZENLAVIO_CONTROL_REQUEST
             {
                 // the data is allocated in the endpoint
-                bRequest = 0xA0,
+                bRequest = (byte)ZenlaVioControlPipe.ZENLAVIO_CR_ACCESS_SRAM,
                 wOffset = uAddress
             };
             bool fRet = m_sPipeMain.IoControl(
@@ -588,12 +588,12 @@ namespace IxteLor.ZenlaVio
 
             uint idLong = m_uUnitID;
             byte *pPramRec = m_sPipeMain.GetParamBuffer();
-            uint *pIdLast = (uint*)(pPramRec + 28);
+            uint *pIdLast = (uint*)(pPramRec + ZenlaVioControlPipe.ZENLAVIO_UNIT_ID_OFFSET);
             *pIdLast = idLong;
 
             // The offset is 0xFFFFFFE0, the value 32 below the 32-bit wraparound, and is passed
             // unchanged to the pipe.
-            return this.WriteEEPROM(pPramRec, 32, unchecked(0u - 0x20));
+            return this.WriteEEPROM(pPramRec, ZenlaVioControlPipe.PARAM_SIZE, ZenlaVioControlPipe.PARAM_EEROM_ADDRESS);
         }
 
 
@@ -613,7 +613,7 @@ namespace IxteLor.ZenlaVio
             ZENLAVIO_CONTROL_REQUEST req = new ZENLAVIO_CONTROL_REQUEST
             {
                 // the data is allocated in the endpoint
-                bRequest = 0xA3,
+                bRequest = (byte)ZenlaVioControlPipe.ZENLAVIO_CR_ACCESS_XRAM,
                 wOffset = uAddress
             };
             // Reading uses request 0xA3 with the get control code, unlike the 0xA0 put request
@@ -637,7 +637,7 @@ namespace IxteLor.ZenlaVio
             uint uLen,
             uint uOffset)
         {
-            return m_sPipeMain.GetBuffer(0xB0, pBuf, uLen, uOffset);
+            return m_sPipeMain.GetBuffer(ZenlaVioControlPipe.ZENLAVIO_CR_ACCESS_IDATA, pBuf, uLen, uOffset);
         }
 
         public unsafe bool GetDebugInfo(
