@@ -1,7 +1,7 @@
 #pragma warning disable 1591
 namespace IxteLor.IDReader {
     internal class DeviceFeaturesReadRegister : FpgaReadRegister {
-        public DeviceFeaturesReadRegister() : base(14) {
+        public DeviceFeaturesReadRegister() : base(IDReaderRegisters.UTR_RREG_DEV_FEATURES) {
         }
 
         public bool DeviceUnlocked

@@ -30,7 +30,7 @@ namespace IxteLor.IDReader
 		/// Index 15 equals UTR_RREG_VERSION. The constructor registers it, so no other read
 		/// register may use 15.
 		/// </summary>
-		readonly VersionReadRegister versionReadRegister = new VersionReadRegister(15);
+		readonly VersionReadRegister versionReadRegister = new VersionReadRegister(UTR_RREG_VERSION);
 		#region Events
 		private CaptureCompletionHandler onCaptureComplete;
 		public event CaptureCompletionHandler CaptureComplete
@@ -136,7 +136,7 @@ namespace IxteLor.IDReader
 			ZenlaVioControlPipe controlPipe = devInterface.DeviceInfo.ControlPipe;
 			uint pipeNum = controlPipe.GetPipeNum(ENDPOINT_DIR_ENUM.EP_DIR_IN, 6u);
 			// A return of 255 is treated as no pipe, and inputPipe then stays null.
-			if (pipeNum != 255u)
+			if (pipeNum != ZenlaVioControlPipe.NO_PIPENUM)
 			{
 				inputPipe = ZenlaVioInputPipeProvider.Create(devInterface.DeviceInfo.DevicePath, pipeNum);
 			}

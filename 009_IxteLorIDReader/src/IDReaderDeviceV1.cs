@@ -193,7 +193,7 @@ namespace IxteLor.IDReader
                 const String message = "bitDepth {0} not supported by this device";
                 throw new ArgumentException(String.Format(message, bitDepth), "bitDepth");
             }
-            return 512;
+            return IDReaderCaptureHandlerV1.MaxCaptureLength;
         }
 
         #region decoding
@@ -390,7 +390,7 @@ namespace IxteLor.IDReader
         /// <summary>
         /// The register addresses are 1, 16, 2 and 8. The base class uses 0, 4 to 6 and 20 to 22.
         /// </summary>
-        private readonly CsrWriteRegBlockRead csrWriteRegBlockRead = new CsrWriteRegBlockRead(16);
+        private readonly CsrWriteRegBlockRead csrWriteRegBlockRead = new CsrWriteRegBlockRead(IDReaderRegisters.UTR_WREG_READ_BLOCK);
         private readonly CsrWriteRegStartCapture csrWriteRegStartCapture = new CsrWriteRegStartCapture(2);
 
         // reads

@@ -42,13 +42,13 @@ namespace IxteLor.IDReader
       }
 
       // 0 number is offset value
-      ControlInterface.IOP_WRITE_DAC.Execute(0, laserParameters.Offset);
+      ControlInterface.IOP_WRITE_DAC.Execute((byte)DACIndexEnum.DACX_LASER_OFFSET, laserParameters.Offset);
       // 2 number is mod value
-      ControlInterface.IOP_WRITE_DAC.Execute(2, laserParameters.Mod);
+      ControlInterface.IOP_WRITE_DAC.Execute((byte)DACIndexEnum.DACX_LASER_MOD, laserParameters.Mod);
       // 3 number is mod2 value
-      ControlInterface.IOP_WRITE_DAC.Execute(3, laserParameters.Mod2);
+      ControlInterface.IOP_WRITE_DAC.Execute((byte)DACIndexEnum.DACX_LASER_MOD2, laserParameters.Mod2);
       // 1 number is the diode reference
-      ControlInterface.IOP_WRITE_DAC.Execute(1, laserParameters.DiodeRef);
+      ControlInterface.IOP_WRITE_DAC.Execute((byte)DACIndexEnum.DACX_MONITOR_DIODE, laserParameters.DiodeRef);
     }
 
     public override bool Recall()

@@ -18,7 +18,7 @@ namespace IxteLor.IDReader
       userFlagsParameterHost = laserV1Host.UserFlagsParameterHost;
       devInterface = laserV1Host.FX2Interface;
       // Laser settings live at device memory offset 56 and span LaserParameters.ByteCount bytes.
-      laserParameterHost = new LaserParameterHost(devInterface, userFlagsParameterHost, 56u);
+      laserParameterHost = new LaserParameterHost(devInterface, userFlagsParameterHost, IDReaderDeviceV1.LASER_PARAM_USER_OFFSET);
       stats = new LaserStatsV1(devInterface);
     }
 

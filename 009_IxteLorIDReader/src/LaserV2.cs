@@ -14,7 +14,7 @@ namespace IxteLor.IDReader
     {
       // Pulsing settings live at offset 80.
       pulsingParameterHost = new PulsingParameterHost(device, device.FX2Interface, userFlagsParameterHost,
-        80u);
+        IDReaderDeviceV1.PULSING_PARAM_USER_OFFSET);
     }
 
     public override PulsingParameterHost PulsingSettingsInterface

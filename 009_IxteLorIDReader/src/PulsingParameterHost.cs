@@ -23,7 +23,7 @@ namespace IxteLor.IDReader
         internal PulsingParameterHost(ILaserV2Host device, IDReaderFX2Interface controlInterface,
             UserFlagsParameterHost userFlagsInterface,
             uint offset)
-            : base(controlInterface, offset, 24)
+            : base(controlInterface, offset, PulsingParameters.ByteCount)
         {
             // Initialize with device configuration.
 

@@ -8,7 +8,7 @@ namespace IxteLor.IDReader
     /// Flags start true, and the repeat counts start at whatever value the base class gives four
     /// zeroed bytes.
     /// </summary>
-    public UserFlags() : base(4)
+    public UserFlags() : base(ByteCount)
     {
       LaserParamsNotSet = true;
       PulsingParamsNotSet = true;

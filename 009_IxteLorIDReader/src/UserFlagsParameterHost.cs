@@ -8,7 +8,7 @@ namespace IxteLor.IDReader
 	class UserFlagsParameterHost : ParameterHost<UserFlags>
 	{
 		public UserFlagsParameterHost(IDReaderFX2Interface controlInterface,uint offset)
-			: base(controlInterface, offset, 4)
+			: base(controlInterface, offset, UserFlags.ByteCount)
 		{
 		}
 

@@ -63,7 +63,7 @@ namespace IxteLor.IDReader.IDReaderV3
 		/// The number passed to each register constructor is its address on the device.
 		/// </summary>
 		readonly CsrWriteRegFeatures csrWriteRegFeatures = new CsrWriteRegFeatures(1);
-		readonly CsrWriteRegBlockRead csrWriteRegBlockRead = new CsrWriteRegBlockRead(16);
+		readonly CsrWriteRegBlockRead csrWriteRegBlockRead = new CsrWriteRegBlockRead(IDReaderRegisters.UTR_WREG_READ_BLOCK);
 		readonly CsrWriteRegPulsingFeatures csrWriteRegPulsingFeatures = new CsrWriteRegPulsingFeatures(9);
 		readonly CsrWriteRegDetectDuty csrWriteRegDetectDuty = new CsrWriteRegDetectDuty(55);
 		readonly CsrWriteRegDecodeDuty csrWriteRegDecodeDuty = new CsrWriteRegDecodeDuty(56);
@@ -98,7 +98,7 @@ namespace IxteLor.IDReader.IDReaderV3
 			// updates and 4064 to repeat packets.
 			DataHandler.RegisterReceiver(0, DecodePacketParser);
 			DataHandler.RegisterReceiver(224, DecodePacketParser.TimeStampUpdateReceiver);
-			DataHandler.RegisterReceiver(4064, DecodePacketParser.RepeatPacketParser);
+			DataHandler.RegisterReceiver(DecodeRepeatPacketParser.PacketID, DecodePacketParser.RepeatPacketParser);
 
             InitWriteRegister(csrWriteRegFeatures);
 			InitWriteRegister(csrWriteRegBlockRead);
@@ -135,7 +135,7 @@ namespace IxteLor.IDReader.IDReaderV3
 
 			decodeTracker = new DecodeHandlerV3(this);
 
-			userFlagsParameterHost = new UserFlagsParameterHostV2(this.FX2Interface, 84u, csrWriteRegDecodeControl, decodeTracker);
+			userFlagsParameterHost = new UserFlagsParameterHostV2(this.FX2Interface, IDReaderDeviceV1.USER_FLAGS_USER_OFFSET, csrWriteRegDecodeControl, decodeTracker);
 			laser = new LaserV2(this);
 			// The feature register is read first because pulsing parameters are only recalled when
 			// the minor version is 2 or higher. Older devices keep the tracker's default minimum
