@@ -40,7 +40,7 @@ namespace IxteLor.IDReader
                 manager.PutU16(dacValue, "dacValue");
 
                 manager.SendCmd();
-                // The shown code passes 5 to CheckRsp before the result byte is read.
+                // The reply must report at least 5 bytes, header included.
                 manager.CheckRsp(5);
 
                 byte uResCode = manager.GetU8("uResCode");
