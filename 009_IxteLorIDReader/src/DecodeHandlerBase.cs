@@ -45,11 +45,11 @@ namespace IxteLor.IDReader
         /// <summary>
         /// Event signifying a chip has been read
         /// </summary>
-        void OnRead(UInt64 uID, uint mUPrimaryRepeatCount, double dwTimeMilliseconds)
+        void OnRead(UInt64 uID, uint repeatCount, double dwTimeMilliseconds)
         {
             // The ticks count from midnight of 1 January 0001, so the time passed in must be
             // milliseconds since then to give a real date.
-            PChipRead pChipRead = new PChipRead(uID, mUPrimaryRepeatCount, new DateTime((long)(dwTimeMilliseconds * TicksPerMillisecond), DateTimeKind.Local));
+            PChipRead pChipRead = new PChipRead(uID, repeatCount, new DateTime((long)(dwTimeMilliseconds * TicksPerMillisecond), DateTimeKind.Local));
 
             if (pChipReadHandler != null)
                 pChipReadHandler(pChipRead);

@@ -268,10 +268,10 @@ namespace IxteLor.IDReader
         {
             // Copied to a local so that a concurrent remove cannot null the field between the
             // check and the call.
-            IDReadEventHandler read1 = this.mtidRead;
-            if (read1 != null)
+            IDReadEventHandler handler = this.mtidRead;
+            if (handler != null)
             {
-                read1(this, read);
+                handler(this, read);
             }
         }
 

@@ -179,14 +179,14 @@ namespace IxteLor.ZenlaVio
                 System.Threading.Thread.Sleep(100);
 
             // Copied to a local so the null check and the abort use the same reference.
-            var thread2 = thread;
-            if (thread2 != null)
+            var threadToStop = thread;
+            if (threadToStop != null)
             {
                 // this should do nothing as we're already exiting...
-                thread2.Priority = ThreadPriority.Lowest;
+                threadToStop.Priority = ThreadPriority.Lowest;
 
                 // kill it
-                thread2.Abort();
+                threadToStop.Abort();
 
                 // we're done. Bye!
                 thread = null;
