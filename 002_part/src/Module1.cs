@@ -1123,15 +1123,16 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        // True when iz() holds and ds is not yet set, or when ja() holds, dy is not set and the
-        // native startup state is still 0.
-        return ((iz() && !ds) || (ja() && !dy && (int)__scrt_current_native_startup_state == 0)) ? true : false;
+        // True when HasPerProcess() holds and perProcessInitialized is not yet set, or when
+        // HasNative() holds, nativeInitializedFromCctor is not set and the native startup state is
+        // still 0.
+        return ((HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitializedFromCctor && (int)__scrt_current_native_startup_state == 0)) ? true : false;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
     {
-        return dq;
+        return defaultDomainInitialized;
     }
 
     internal static void ResetDomainInitialized()
@@ -1172,9 +1173,10 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* t)
     {
-        // Set before jd runs, so a failure inside jd reports this text.
+        // Set before DefaultDomainInitialize runs, so a failure inside DefaultDomainInitialize
+        // reports this text.
         SetString((c*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        jd();
+        DefaultDomainInitialize();
     }
 
     [SecurityCritical]
@@ -1195,17 +1197,18 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int ExitCallbackHandler(void* cookie)
     {
-        // Resets ds and dy after the exit callbacks; _cexit and the startup-state reset run only
-        // while dv is set, and clearing dv stops a second run.
+        // Resets perProcessInitialized and nativeInitializedFromCctor after the exit callbacks;
+        // _cexit and the startup-state reset run only while nativeCrtInitialized is set, and
+        // clearing nativeCrtInitialized stops a second run.
         _exit_callback();
-        ds = false;
-        if (dv)
+        perProcessInitialized = false;
+        if (nativeCrtInitialized)
         {
             _cexit();
             __scrt_current_native_startup_state = (__scrt_native_startup_state)0;
-            dv = false;
+            nativeCrtInitialized = false;
         }
-        dy = false;
+        nativeInitializedFromCctor = false;
         return 0;
     }
 
@@ -1218,13 +1221,13 @@ internal partial class Module1
         // repeated events see 1 and do nothing.
         if (domainInitialized != 0 && Interlocked.Exchange(ref domainUnloadHandled, 1) == 0)
         {
-            // The decrement happens before the exit callbacks; ju runs afterwards and only if this
-            // was the last reference counted in dt.
-            bool flag = Interlocked.Decrement(ref dt) == 0;
+            // The decrement happens before the exit callbacks; UninitializeDefaultDomain runs
+            // afterwards and only if this was the last reference counted in domainCount.
+            bool flag = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallbacks();
             if (flag)
             {
-                ju();
+                UninitializeDefaultDomain();
             }
         }
     }
@@ -1236,13 +1239,13 @@ internal partial class Module1
     {
         try
         {
-            // Only the caller that brings dt to zero runs ju; the app-exit callbacks run on every
-            // call either way.
-            bool num = Interlocked.Decrement(ref dt) == 0;
+            // Only the caller that brings domainCount to zero runs UninitializeDefaultDomain; the
+            // app-exit callbacks run on every call either way.
+            bool num = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallbacks();
             if (num)
             {
-                ju();
+                UninitializeDefaultDomain();
             }
         }
         catch (Exception nestedException)
@@ -1289,18 +1292,18 @@ internal partial class Module1
                 // The increment sits in a finally of a constrained region, so it either runs fully
                 // and sets flag or not at all; Cleanup then undoes exactly one increment only when
                 // this one took place.
-                Interlocked.Increment(ref dt);
+                Interlocked.Increment(ref domainCount);
                 flag = true;
             }
             // Any exception from here on is caught below, and the message last written by
             // SetString (for example by InitializeDefaultDomain or InitializeUninitializer)
             // becomes the ModuleLoadException text.
-            jr(t);
+            LanguageSupportInitializeCore(t);
         }
         catch (Exception ex)
         {
-            // Cleanup runs only if dt was incremented, so a failure before the increment does not
-            // decrement a count it never raised.
+            // Cleanup runs only if domainCount was incremented, so a failure before the increment
+            // does not decrement a count it never raised.
             if (flag)
             {
                 Cleanup(t, ex);
@@ -1379,9 +1382,9 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static void SetLockObject(object value)
     {
-        // The stored handle is cleared before kg stores the new lock object.
+        // The stored handle is cleared before SetLockTarget stores the new lock object.
         lockHandle = null;
-        kg(value);
+        SetLockTarget(value);
     }
 
     [SecurityCritical]
@@ -1389,8 +1392,8 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockInitialized()
     {
-        // Readiness depends only on kh returning a non-null object.
-        return (kh() != null) ? true : false;
+        // Readiness depends only on GetLockTarget returning a non-null object.
+        return (GetLockTarget() != null) ? true : false;
     }
 
     [DebuggerStepThrough]
@@ -1411,12 +1414,13 @@ internal partial class Module1
     [SecurityCritical]
     internal static void RemoveLockReference()
     {
-        // The count is a plain field, not interlocked; when it reaches exactly 0, ki runs. A call
-        // with no matching AddLockReference drives it below zero, and ki is not reached again.
+        // The count is a plain field, not interlocked; when it reaches exactly 0, DestructLock
+        // runs. A call with no matching AddLockReference drives it below zero, and DestructLock is
+        // not reached again.
         lockCount--;
         if (lockCount == 0)
         {
-            ki();
+            DestructLock();
         }
     }
 
@@ -1450,9 +1454,9 @@ internal partial class Module1
             IntPtr intPtr = Marshal.AllocHGlobal(256);
             // The table pointer is kept encoded, so readers must call DecodePointer before using
             // it.
-            ek = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            eo = ek;
-            el = 32uL;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32uL;
             result = 1;
         }
         return result;

@@ -71,47 +71,47 @@ internal enum __scrt_native_startup_state
 internal partial class Module1
 {
     internal static bool cr;
-    internal static bool ds;
-    internal static bool dy;
-    internal static bool dq;
-    internal static bool dv;
-    internal static int dt;
-    internal unsafe static delegate*<void>* ek;
-    internal unsafe static delegate*<void>* eo;
-    internal static ulong el;
+    internal static bool perProcessInitialized;
+    internal static bool nativeInitializedFromCctor;
+    internal static bool defaultDomainInitialized;
+    internal static bool nativeCrtInitialized;
+    internal static int domainCount;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
+    internal unsafe static delegate*<void>* __onexitend_m;
+    internal static ulong __exit_list_size;
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
     private static object lockObject;
 
-    internal static bool iz() => AppDomain.CurrentDomain.IsDefaultAppDomain();
+    internal static bool HasPerProcess() => AppDomain.CurrentDomain.IsDefaultAppDomain();
 
-    internal static bool ja() => false;
+    internal static bool HasNative() => false;
 
-    internal static void jd()
+    internal static void DefaultDomainInitialize()
     {
-        ds = true;
+        perProcessInitialized = true;
     }
 
-    internal static void ju()
+    internal static void UninitializeDefaultDomain()
     {
-        dq = false;
+        defaultDomainInitialized = false;
     }
 
-    internal unsafe static void jr(b.LanguageSupport* t)
+    internal unsafe static void LanguageSupportInitializeCore(b.LanguageSupport* t)
     {
         InitializeDefaultDomain(t);
         InitializeUninitializer(t);
-        dq = true;
+        defaultDomainInitialized = true;
     }
 
-    internal static void kg(object value)
+    internal static void SetLockTarget(object value)
     {
         lockObject = value;
     }
 
-    internal static object kh() => lockObject;
+    internal static object GetLockTarget() => lockObject;
 
-    internal static void ki()
+    internal static void DestructLock()
     {
         lockObject = null;
     }
