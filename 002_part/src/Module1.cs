@@ -92,10 +92,9 @@ internal partial class Module1
     /// </summary>
     internal unsafe static Status MotorConnect(MotorControl* t)
     {
-        bool flag = true;
         Status result = (Status)1;
         global::IVISDevices.MotorInterface.CreateOnlyInstance();
-        if (global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Connect() == flag)
+        if (global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Connect())
         {
             global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Initialize(true);
             result = (Status)0;
@@ -113,12 +112,11 @@ internal partial class Module1
     /// </summary>
     internal unsafe static Status MotorDisconnect(MotorControl* t)
     {
-        bool flag = true;
         if (global::IVISDevices.MotorInterface.GetMotorInterfaceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)(global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Disconnect() == flag ? 0 : 1);
+        return (Status)(global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Disconnect() ? 0 : 1);
     }
 
     internal unsafe static void MotorInitialize(MotorControl* t)
@@ -176,7 +174,7 @@ internal partial class Module1
         }
         // When disconnected, both MotorIsMoving and MotorIsStopped return false, so "not moving"
         // does not mean stopped.
-        return (global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().GetState(motor) != 0) ? true : false;
+        return global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().GetState(motor) != 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -186,8 +184,7 @@ internal partial class Module1
         {
             return false;
         }
-        bool result = false;
-        return global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().GetState(motor) == 0 || result;
+        return global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().GetState(motor) == 0;
     }
 
     internal unsafe static int MotorGetFirstValue(MotorControl* t, int nMotor)
@@ -416,12 +413,11 @@ internal partial class Module1
 
     internal unsafe static Status SystemDisconnect(SystemDevice* t)
     {
-        Status result = (Status)1;
         if (global::IVISDevices.SystemDevice.GetSystemDeviceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)((!global::IVISDevices.SystemDevice.GetSystemDeviceInstance().Disconnect()) ? result : ((Status)0));
+        return (Status)(global::IVISDevices.SystemDevice.GetSystemDeviceInstance().Disconnect() ? 0 : 1);
     }
 
     internal unsafe static void SystemInitialize(SystemDevice* t)
@@ -496,10 +492,9 @@ internal partial class Module1
 
     internal unsafe static Status TemperatureConnect(TemperatureControl* t)
     {
-        bool flag = true;
         Status result = (Status)1;
         global::IVISDevices.TemperatureInterface.CreateOnlyInstance();
-        if (global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Connect() == flag)
+        if (global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Connect())
         {
             global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Initialize(true);
             result = (Status)0;
@@ -514,12 +509,11 @@ internal partial class Module1
 
     internal unsafe static Status TemperatureDisconnect(TemperatureControl* t)
     {
-        bool flag = true;
         if (global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)(global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Disconnect() == flag ? 0 : 1);
+        return (Status)(global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Disconnect() ? 0 : 1);
     }
 
     internal unsafe static void TemperatureInitialize(TemperatureControl* t)
@@ -638,10 +632,9 @@ internal partial class Module1
 
     internal unsafe static Status XRayConnect(XRayControl* t)
     {
-        bool flag = true;
         Status result = (Status)1;
         global::IVISDevices.XRayInterface.CreateOnlyInstance();
-        if (global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Connect() == flag)
+        if (global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Connect())
         {
             global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Initialize(true);
             result = (Status)0;
@@ -656,12 +649,11 @@ internal partial class Module1
 
     internal unsafe static Status XRayDisconnect(XRayControl* t)
     {
-        bool flag = true;
         if (global::IVISDevices.XRayInterface.GetXRayInterfaceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)(global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Disconnect() == flag ? 0 : 1);
+        return (Status)(global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Disconnect() ? 0 : 1);
     }
 
     internal unsafe static void XRayInitialize(XRayControl* t)
@@ -912,10 +904,9 @@ internal partial class Module1
 
     internal unsafe static Status IOConnect(IOControl* t)
     {
-        bool flag = true;
         Status result = (Status)1;
         global::IVISDevices.DAIOInterface.CreateOnlyInstance();
-        if (global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Connect() == flag)
+        if (global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Connect())
         {
             global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Initialize(true);
             result = (Status)0;
@@ -930,12 +921,11 @@ internal partial class Module1
 
     internal unsafe static Status IODisconnect(IOControl* t)
     {
-        bool flag = true;
         if (global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)(global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Disconnect() == flag ? 0 : 1);
+        return (Status)(global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Disconnect() ? 0 : 1);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1017,8 +1007,7 @@ internal partial class Module1
             return IOGetConnectionStatus(t);
         }
         // The door state comes from the I/O board whose connection was checked; closed gives 1.
-        cr = global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetDoorStatus();
-        *openClosed = cr ? 1u : 0u;
+        *openClosed = global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetDoorStatus() ? 1u : 0u;
         return (Status)global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetCommandStatus();
     }
 
@@ -1126,7 +1115,7 @@ internal partial class Module1
         // True when HasPerProcess() holds and perProcessInitialized is not yet set, or when
         // HasNative() holds, nativeInitializedFromCctor is not set and the native startup state is
         // still 0.
-        return ((HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitializedFromCctor && (int)__scrt_current_native_startup_state == 0)) ? true : false;
+        return (HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitializedFromCctor && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1393,7 +1382,7 @@ internal partial class Module1
     internal static bool IsLockInitialized()
     {
         // Readiness depends only on GetLockTarget returning a non-null object.
-        return (GetLockTarget() != null) ? true : false;
+        return GetLockTarget() != null;
     }
 
     [DebuggerStepThrough]
@@ -1444,10 +1433,9 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
         // Returns 0 and leaves the list untouched when the lock could not be set up.
-        if (InitializeLock() == flag)
+        if (InitializeLock())
         {
             // 256 bytes holds 32 pointer-sized entries on a 64-bit process, which matches the size
             // of 32 stored next; begin and end start equal, meaning an empty list.
@@ -1466,8 +1454,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (InitializeLock() == flag)
+        if (InitializeLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(256);
             __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());

@@ -70,7 +70,6 @@ internal enum __scrt_native_startup_state
 
 internal partial class Module1
 {
-    internal static bool cr;
     internal static bool perProcessInitialized;
     internal static bool nativeInitializedFromCctor;
     internal static bool defaultDomainInitialized;
