@@ -1089,11 +1089,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool __scrt_is_safe_for_managed_code()
     {
-        uint num = __scrt_native_dllmain_reason;
-        uint num2 = num;
-        // Unsigned subtraction makes this true only for reason values 0 and 1; any other value,
+        // The unsigned comparison makes this true only for reason values 0 and 1; any other value,
         // including larger ones, counts as safe.
-        if (num2 - 0 <= 1u)
+        if (__scrt_native_dllmain_reason <= 1u)
         {
             return false;
         }
@@ -1141,22 +1139,22 @@ internal partial class Module1
 
     internal static void ResetNativeProgress()
     {
-        nativeProgress = (b.Progress)0;
+        nativeProgress = b.Progress.NotStarted;
     }
 
     internal static void ResetVtablesProgress()
     {
-        vtablesProgress = (b.Progress)0;
+        vtablesProgress = b.Progress.NotStarted;
     }
 
     internal static void ResetProcessProgress()
     {
-        processProgress = (b.Progress)0;
+        processProgress = b.Progress.NotStarted;
     }
 
     internal static void ResetAppDomainProgress()
     {
-        appDomainProgress = (b.Progress)0;
+        appDomainProgress = b.Progress.NotStarted;
     }
 
     [SecuritySafeCritical]
@@ -1194,7 +1192,7 @@ internal partial class Module1
         if (nativeCrtInitialized)
         {
             _cexit();
-            __scrt_current_native_startup_state = (__scrt_native_startup_state)0;
+            __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
             nativeCrtInitialized = false;
         }
         nativeInitializedFromCctor = false;
@@ -1212,9 +1210,9 @@ internal partial class Module1
         {
             // The decrement happens before the exit callbacks; UninitializeDefaultDomain runs
             // afterwards and only if this was the last reference counted in domainCount.
-            bool flag = Interlocked.Decrement(ref domainCount) == 0;
+            bool lastReference = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallbacks();
-            if (flag)
+            if (lastReference)
             {
                 UninitializeDefaultDomain();
             }
@@ -1230,9 +1228,9 @@ internal partial class Module1
         {
             // Only the caller that brings domainCount to zero runs UninitializeDefaultDomain; the
             // app-exit callbacks run on every call either way.
-            bool num = Interlocked.Decrement(ref domainCount) == 0;
+            bool lastReference = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallbacks();
-            if (num)
+            if (lastReference)
             {
                 UninitializeDefaultDomain();
             }
