@@ -92,10 +92,9 @@ internal partial class Module1
     /// </summary>
     internal unsafe static Status MotorConnect(MotorControl* t)
     {
-        bool flag = true;
         Status result = (Status)1;
         global::IVISDevices.MotorInterface.CreateOnlyInstance();
-        if (global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Connect() == flag)
+        if (global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Connect())
         {
             global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Initialize(true);
             result = (Status)0;
@@ -113,12 +112,11 @@ internal partial class Module1
     /// </summary>
     internal unsafe static Status MotorDisconnect(MotorControl* t)
     {
-        bool flag = true;
         if (global::IVISDevices.MotorInterface.GetMotorInterfaceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)(global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Disconnect() == flag ? 0 : 1);
+        return (Status)(global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().Disconnect() ? 0 : 1);
     }
 
     internal unsafe static void MotorInitialize(MotorControl* t)
@@ -176,7 +174,7 @@ internal partial class Module1
         }
         // When disconnected, both MotorIsMoving and MotorIsStopped return false, so "not moving"
         // does not mean stopped.
-        return (global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().GetState(motor) != 0) ? true : false;
+        return global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().GetState(motor) != 0;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -186,8 +184,7 @@ internal partial class Module1
         {
             return false;
         }
-        bool result = false;
-        return global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().GetState(motor) == 0 || result;
+        return global::IVISDevices.MotorInterface.GetMotorInterfaceInstance().GetState(motor) == 0;
     }
 
     internal unsafe static int MotorGetFirstValue(MotorControl* t, int nMotor)
@@ -416,12 +413,11 @@ internal partial class Module1
 
     internal unsafe static Status SystemDisconnect(SystemDevice* t)
     {
-        Status result = (Status)1;
         if (global::IVISDevices.SystemDevice.GetSystemDeviceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)((!global::IVISDevices.SystemDevice.GetSystemDeviceInstance().Disconnect()) ? result : ((Status)0));
+        return (Status)(global::IVISDevices.SystemDevice.GetSystemDeviceInstance().Disconnect() ? 0 : 1);
     }
 
     internal unsafe static void SystemInitialize(SystemDevice* t)
@@ -496,10 +492,9 @@ internal partial class Module1
 
     internal unsafe static Status TemperatureConnect(TemperatureControl* t)
     {
-        bool flag = true;
         Status result = (Status)1;
         global::IVISDevices.TemperatureInterface.CreateOnlyInstance();
-        if (global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Connect() == flag)
+        if (global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Connect())
         {
             global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Initialize(true);
             result = (Status)0;
@@ -514,12 +509,11 @@ internal partial class Module1
 
     internal unsafe static Status TemperatureDisconnect(TemperatureControl* t)
     {
-        bool flag = true;
         if (global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)(global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Disconnect() == flag ? 0 : 1);
+        return (Status)(global::IVISDevices.TemperatureInterface.GetTemperatureInterfaceInstance().Disconnect() ? 0 : 1);
     }
 
     internal unsafe static void TemperatureInitialize(TemperatureControl* t)
@@ -638,10 +632,9 @@ internal partial class Module1
 
     internal unsafe static Status XRayConnect(XRayControl* t)
     {
-        bool flag = true;
         Status result = (Status)1;
         global::IVISDevices.XRayInterface.CreateOnlyInstance();
-        if (global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Connect() == flag)
+        if (global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Connect())
         {
             global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Initialize(true);
             result = (Status)0;
@@ -656,12 +649,11 @@ internal partial class Module1
 
     internal unsafe static Status XRayDisconnect(XRayControl* t)
     {
-        bool flag = true;
         if (global::IVISDevices.XRayInterface.GetXRayInterfaceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)(global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Disconnect() == flag ? 0 : 1);
+        return (Status)(global::IVISDevices.XRayInterface.GetXRayInterfaceInstance().Disconnect() ? 0 : 1);
     }
 
     internal unsafe static void XRayInitialize(XRayControl* t)
@@ -912,10 +904,9 @@ internal partial class Module1
 
     internal unsafe static Status IOConnect(IOControl* t)
     {
-        bool flag = true;
         Status result = (Status)1;
         global::IVISDevices.DAIOInterface.CreateOnlyInstance();
-        if (global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Connect() == flag)
+        if (global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Connect())
         {
             global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Initialize(true);
             result = (Status)0;
@@ -930,12 +921,11 @@ internal partial class Module1
 
     internal unsafe static Status IODisconnect(IOControl* t)
     {
-        bool flag = true;
         if (global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance() == null)
         {
             return (Status)50;
         }
-        return (Status)(global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Disconnect() == flag ? 0 : 1);
+        return (Status)(global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().Disconnect() ? 0 : 1);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1017,8 +1007,7 @@ internal partial class Module1
             return IOGetConnectionStatus(t);
         }
         // The door state comes from the I/O board whose connection was checked; closed gives 1.
-        cr = global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetDoorStatus();
-        *openClosed = cr ? 1u : 0u;
+        *openClosed = global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetDoorStatus() ? 1u : 0u;
         return (Status)global::IVISDevices.DAIOInterface.GetDAIOInterfaceInstance().GetCommandStatus();
     }
 
@@ -1100,11 +1089,9 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool __scrt_is_safe_for_managed_code()
     {
-        uint num = __scrt_native_dllmain_reason;
-        uint num2 = num;
-        // Unsigned subtraction makes this true only for reason values 0 and 1; any other value,
+        // The unsigned comparison makes this true only for reason values 0 and 1; any other value,
         // including larger ones, counts as safe.
-        if (num2 - 0 <= 1u)
+        if (__scrt_native_dllmain_reason <= 1u)
         {
             return false;
         }
@@ -1123,15 +1110,16 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        // True when iz() holds and ds is not yet set, or when ja() holds, dy is not set and the
-        // native startup state is still 0.
-        return ((iz() && !ds) || (ja() && !dy && (int)__scrt_current_native_startup_state == 0)) ? true : false;
+        // True when HasPerProcess() holds and perProcessInitialized is not yet set, or when
+        // HasNative() holds, nativeInitializedFromCctor is not set and the native startup state is
+        // still 0.
+        return (HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitializedFromCctor && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetInitializedFlag()
     {
-        return dq;
+        return defaultDomainInitialized;
     }
 
     internal static void ResetDomainInitialized()
@@ -1151,30 +1139,31 @@ internal partial class Module1
 
     internal static void ResetNativeProgress()
     {
-        nativeProgress = (b.Progress)0;
+        nativeProgress = b.Progress.NotStarted;
     }
 
     internal static void ResetVtablesProgress()
     {
-        vtablesProgress = (b.Progress)0;
+        vtablesProgress = b.Progress.NotStarted;
     }
 
     internal static void ResetProcessProgress()
     {
-        processProgress = (b.Progress)0;
+        processProgress = b.Progress.NotStarted;
     }
 
     internal static void ResetAppDomainProgress()
     {
-        appDomainProgress = (b.Progress)0;
+        appDomainProgress = b.Progress.NotStarted;
     }
 
     [SecuritySafeCritical]
     internal unsafe static void InitializeDefaultDomain(b.LanguageSupport* t)
     {
-        // Set before jd runs, so a failure inside jd reports this text.
+        // Set before DefaultDomainInitialize runs, so a failure inside DefaultDomainInitialize
+        // reports this text.
         SetString((c*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        jd();
+        DefaultDomainInitialize();
     }
 
     [SecurityCritical]
@@ -1195,17 +1184,18 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int ExitCallbackHandler(void* cookie)
     {
-        // Resets ds and dy after the exit callbacks; _cexit and the startup-state reset run only
-        // while dv is set, and clearing dv stops a second run.
+        // Resets perProcessInitialized and nativeInitializedFromCctor after the exit callbacks;
+        // _cexit and the startup-state reset run only while nativeCrtInitialized is set, and
+        // clearing nativeCrtInitialized stops a second run.
         _exit_callback();
-        ds = false;
-        if (dv)
+        perProcessInitialized = false;
+        if (nativeCrtInitialized)
         {
             _cexit();
-            __scrt_current_native_startup_state = (__scrt_native_startup_state)0;
-            dv = false;
+            __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
+            nativeCrtInitialized = false;
         }
-        dy = false;
+        nativeInitializedFromCctor = false;
         return 0;
     }
 
@@ -1218,13 +1208,13 @@ internal partial class Module1
         // repeated events see 1 and do nothing.
         if (domainInitialized != 0 && Interlocked.Exchange(ref domainUnloadHandled, 1) == 0)
         {
-            // The decrement happens before the exit callbacks; ju runs afterwards and only if this
-            // was the last reference counted in dt.
-            bool flag = Interlocked.Decrement(ref dt) == 0;
+            // The decrement happens before the exit callbacks; UninitializeDefaultDomain runs
+            // afterwards and only if this was the last reference counted in domainCount.
+            bool lastReference = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallbacks();
-            if (flag)
+            if (lastReference)
             {
-                ju();
+                UninitializeDefaultDomain();
             }
         }
     }
@@ -1236,13 +1226,13 @@ internal partial class Module1
     {
         try
         {
-            // Only the caller that brings dt to zero runs ju; the app-exit callbacks run on every
-            // call either way.
-            bool num = Interlocked.Decrement(ref dt) == 0;
+            // Only the caller that brings domainCount to zero runs UninitializeDefaultDomain; the
+            // app-exit callbacks run on every call either way.
+            bool lastReference = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallbacks();
-            if (num)
+            if (lastReference)
             {
-                ju();
+                UninitializeDefaultDomain();
             }
         }
         catch (Exception nestedException)
@@ -1289,18 +1279,18 @@ internal partial class Module1
                 // The increment sits in a finally of a constrained region, so it either runs fully
                 // and sets flag or not at all; Cleanup then undoes exactly one increment only when
                 // this one took place.
-                Interlocked.Increment(ref dt);
+                Interlocked.Increment(ref domainCount);
                 flag = true;
             }
             // Any exception from here on is caught below, and the message last written by
             // SetString (for example by InitializeDefaultDomain or InitializeUninitializer)
             // becomes the ModuleLoadException text.
-            jr(t);
+            LanguageSupportInitializeCore(t);
         }
         catch (Exception ex)
         {
-            // Cleanup runs only if dt was incremented, so a failure before the increment does not
-            // decrement a count it never raised.
+            // Cleanup runs only if domainCount was incremented, so a failure before the increment
+            // does not decrement a count it never raised.
             if (flag)
             {
                 Cleanup(t, ex);
@@ -1379,9 +1369,9 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static void SetLockObject(object value)
     {
-        // The stored handle is cleared before kg stores the new lock object.
+        // The stored handle is cleared before SetLockTarget stores the new lock object.
         lockHandle = null;
-        kg(value);
+        SetLockTarget(value);
     }
 
     [SecurityCritical]
@@ -1389,8 +1379,8 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockInitialized()
     {
-        // Readiness depends only on kh returning a non-null object.
-        return (kh() != null) ? true : false;
+        // Readiness depends only on GetLockTarget returning a non-null object.
+        return GetLockTarget() != null;
     }
 
     [DebuggerStepThrough]
@@ -1411,12 +1401,13 @@ internal partial class Module1
     [SecurityCritical]
     internal static void RemoveLockReference()
     {
-        // The count is a plain field, not interlocked; when it reaches exactly 0, ki runs. A call
-        // with no matching AddLockReference drives it below zero, and ki is not reached again.
+        // The count is a plain field, not interlocked; when it reaches exactly 0, DestructLock
+        // runs. A call with no matching AddLockReference drives it below zero, and DestructLock is
+        // not reached again.
         lockCount--;
         if (lockCount == 0)
         {
-            ki();
+            DestructLock();
         }
     }
 
@@ -1440,19 +1431,18 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
         // Returns 0 and leaves the list untouched when the lock could not be set up.
-        if (InitializeLock() == flag)
+        if (InitializeLock())
         {
             // 256 bytes holds 32 pointer-sized entries on a 64-bit process, which matches the size
             // of 32 stored next; begin and end start equal, meaning an empty list.
             IntPtr intPtr = Marshal.AllocHGlobal(256);
             // The table pointer is kept encoded, so readers must call DecodePointer before using
             // it.
-            ek = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            eo = ek;
-            el = 32uL;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32uL;
             result = 1;
         }
         return result;
@@ -1462,8 +1452,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (InitializeLock() == flag)
+        if (InitializeLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(256);
             __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
