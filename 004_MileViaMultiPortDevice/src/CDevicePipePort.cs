@@ -337,7 +337,7 @@ namespace MileVia.MultiPortDevice
                 }
 
                 // Explicit Method, Open handle per Read, Write
-                m_hPipe = new SafeFileHandle(NativePipeApI.OpenPipe(
+                m_hPipe = new SafeFileHandle(NativePipeApi.OpenPipe(
                   strPipeFullName,          // pipe name 
                   0xC0000000,               // read and write access 
                   0,                              // no sharing 
@@ -352,7 +352,7 @@ namespace MileVia.MultiPortDevice
                 }
                 else
                 {
-                  m_Stream = NativePipeApI.OpenStream(m_hPipe);
+                  m_Stream = NativePipeApi.OpenStream(m_hPipe);
                   pipePort.IsConnected = true;
                   // Commands queued before this connection are discarded on every successful open.
                   pipePort.m_commandQueue.RemoveAll();

@@ -41,7 +41,7 @@ namespace MileVia.MultiPortDevice
         /// <summary>
         /// Runs each BeginRead and BeginWrite on a thread of its own (not the pool, where blocked reads
         /// of other ports may hold every thread) over the port's synchronous stream. The device pipes
-        /// use it too, with no port (NativePipeApI.OpenStream).
+        /// use it too, with no port (NativePipeApi.OpenStream).
         /// </summary>
         internal sealed class PortStream : Stream
         {

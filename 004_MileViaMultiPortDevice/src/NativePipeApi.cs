@@ -13,7 +13,7 @@ namespace MileVia.MultiPortDevice
     /// here and never finalized, so the handle belongs to the caller alone. OpenStream gives the
     /// stream over that handle.
     /// </summary>
-    internal static class NativePipeApI
+    internal static class NativePipeApi
     {
         private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
         private static readonly List<FileStream> m_OpenedStreams = new List<FileStream>();
