@@ -104,7 +104,7 @@ namespace MileVia.MultiPortDevice
 
                     // The size is stored in bytes and shown in whole megabytes, so a partial
                     // megabyte is dropped. For example, 5767168 bytes shows as "5".
-                    uint logSize = (uint)(m_Device.DebugTracer.MaxLogFileSize / 0x100000);
+                    uint logSize = m_Device.DebugTracer.MaxLogFileSize / 0x100000;
 
                     LogFileLimit.Text = logSize.ToString();
                     cb_Simulation.Checked = m_Device.Simulation;

@@ -327,7 +327,7 @@ namespace MileVia.MultiPortDevice
                     // attempt that fails, including the first one, raises nothing.
                     if (pipePort.m_device.Ready && (pipePort.OnConnectLost != null))
                     {
-                      pipePort.OnConnectLost((int) pipePort.Port);
+                      pipePort.OnConnectLost(pipePort.Port);
                     }
                   }
                   catch (NullReferenceException e)
@@ -394,7 +394,7 @@ namespace MileVia.MultiPortDevice
                     }
                     if (pipePort.OnConnect != null)
                     {
-                      pipePort.OnConnect((int) pipePort.Port, pipePort.m_strPipeName);
+                      pipePort.OnConnect(pipePort.Port, pipePort.m_strPipeName);
                     }
                   }
                   catch (Exception ex)
@@ -632,7 +632,7 @@ namespace MileVia.MultiPortDevice
                     pendingCmd.ReplyString = ""; 
                     if (pipePort.m_device.Ready && (pipePort.OnCommunicationTimeOut != null))
                     {
-                      pipePort.OnCommunicationTimeOut((int) pipePort.Port, pendingCmd);
+                      pipePort.OnCommunicationTimeOut(pipePort.Port, pendingCmd);
                     }
                   }
 
@@ -653,7 +653,7 @@ namespace MileVia.MultiPortDevice
                         pipePort.m_device.Ready = false;
                         if (pipePort.OnConnectLost != null)
                         {
-                          pipePort.OnConnectLost((int) pipePort.Port);
+                          pipePort.OnConnectLost(pipePort.Port);
                         }
                       }
                     }
@@ -672,7 +672,7 @@ namespace MileVia.MultiPortDevice
                       }
                       if ((pipePort.OnConnect) != null)
                       {
-                        pipePort.OnConnect((int) pipePort.Port, pipePort.m_strPipeName);
+                        pipePort.OnConnect(pipePort.Port, pipePort.m_strPipeName);
                       }
                     }
                     catch (NullReferenceException e)
@@ -778,7 +778,7 @@ namespace MileVia.MultiPortDevice
               {
                 if (pkt != null)
                 {
-                  pipePort.OnProcessPortData((int) pipePort.Port, pkt);
+                  pipePort.OnProcessPortData(pipePort.Port, pkt);
                   // This is the only place that releases the port thread's wait on a pending
                   // command before its ReadTimeout. It happens only if the OnProcessPortData
                   // handler set IsCompleted on the command.
@@ -791,7 +791,7 @@ namespace MileVia.MultiPortDevice
               pkt = null;
               break;
 
-            case (int)WaitHandle.WaitTimeout: // device idle timeout
+            case WaitHandle.WaitTimeout: // device idle timeout
               if ((pipePort.OnIdleTimeout != null) && (pipePort.IsConnected))
               {
                 // The trace mask here is fixed at 11, separate from the port's data and function

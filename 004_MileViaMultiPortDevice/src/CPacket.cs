@@ -39,7 +39,7 @@ namespace MileVia.MultiPortDevice
         /// <summary>Copy constructor.</summary>
         /// <param name="src">The source to copy from.</param>
         public CPacket(CPacket src)
-            : base((CCommand)src)
+            : base(src)
         {
             // The copy shares the same carrying command object as the source; the command itself
             // is not duplicated.

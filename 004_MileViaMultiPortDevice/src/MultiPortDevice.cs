@@ -160,7 +160,7 @@ namespace MileVia.MultiPortDevice
             {
                 // The data buffers are created before the ports connect, because RD data can
                 // arrive as soon as a port is connected.
-                m_pDataBuffer = new CCircularBuffer<CParsedDataPacket, MultiPortDevice>[(int)nCircularBufferCount];
+                m_pDataBuffer = new CCircularBuffer<CParsedDataPacket, MultiPortDevice>[nCircularBufferCount];
                 if (null != m_pDataBuffer)
                 {
                     for (Int32 n = 0; n < nCircularBufferCount; n++)
@@ -569,12 +569,12 @@ namespace MileVia.MultiPortDevice
                 }
                 else
                 {
-                    m_UnFinishedPacket.Append(pkt.CommandBytes, (int)pkt.CommandLength);
+                    m_UnFinishedPacket.Append(pkt.CommandBytes, pkt.CommandLength);
                 }
 
                 if (0 < m_UnFinishedPacket.CommandLength)
                 {
-    				BinaryReader binReader = new BinaryReader(new MemoryStream(m_UnFinishedPacket.CommandBytes, 0, (int)m_UnFinishedPacket.CommandLength));
+    				BinaryReader binReader = new BinaryReader(new MemoryStream(m_UnFinishedPacket.CommandBytes, 0, m_UnFinishedPacket.CommandLength));
                     Int64 nLastReadPos = 0;
 
     				if (null != binReader)
@@ -729,7 +729,7 @@ namespace MileVia.MultiPortDevice
                 {
                     case PortType.Port_IN:
                         {
-                            m_INBuffer.Append(ascii.GetString(pkt.CommandBytes, 0, (int)pkt.CommandLength));
+                            m_INBuffer.Append(ascii.GetString(pkt.CommandBytes, 0, pkt.CommandLength));
                             if (0 < m_INBuffer.Length)
                             {
                                 string strCommands = m_INBuffer.ToString();
@@ -758,7 +758,7 @@ namespace MileVia.MultiPortDevice
 
                     case PortType.Port_EV:
                         {
-                            m_EVBuffer.Append(ascii.GetString(pkt.CommandBytes, 0, (int)pkt.CommandLength));
+                            m_EVBuffer.Append(ascii.GetString(pkt.CommandBytes, 0, pkt.CommandLength));
                             if (0 < m_EVBuffer.Length)
                             {
                                 string strEvents = m_EVBuffer.ToString();
@@ -1173,7 +1173,7 @@ namespace MileVia.MultiPortDevice
 
         public void DeallocateReaderForParsedBuffer(int nDataType, ref CCirBufferPos posBuffer)
         {
-            if (nDataType < (int)m_pDataBuffer.GetLength(0))
+            if (nDataType < m_pDataBuffer.GetLength(0))
             {
                 m_pDataBuffer[nDataType].DeAllocateReader(ref posBuffer);
             }
@@ -1227,7 +1227,7 @@ namespace MileVia.MultiPortDevice
                                 int index = 0;
                                 data[index++] = (T)Convert.ChangeType(numPackets, typeof(T));
 
-                                for (int cbPacketCount = 0; cbPacketCount < (int)numPackets; cbPacketCount++)
+                                for (int cbPacketCount = 0; cbPacketCount < numPackets; cbPacketCount++)
                                 {
                                     // Read first packet that contains bunch of data and time information in usec resolution
                                     CParsedDataPacket pPacket;
