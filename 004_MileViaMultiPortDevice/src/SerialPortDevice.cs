@@ -855,7 +855,7 @@ namespace MileVia.MultiPortDevice
                                 }
                                 break;
 
-                            case 258: // Timeout for pending reply
+                            case WaitHandle.WaitTimeout: // Timeout for pending reply
                                 {
                                     if (CommandPending != null)
                                     {
@@ -1009,7 +1009,7 @@ namespace MileVia.MultiPortDevice
                                 packet = null;
                             }
                             break;
-                        case 258:  // WaitHandle::WaitTimeout (WaitHandle::WaitTimeout)
+                        case WaitHandle.WaitTimeout:
                             {
                                 // When connected but not Ready, OnConnect is raised again on every
                                 // timeout until a handler sets Ready. It receives DeviceName, not
