@@ -190,25 +190,25 @@ namespace MileVia.MultiPortDevice
         // index -- Event object sharing number
         const    int     eventTerminate     = 0;
         const    int     eventConnect       = 1;
-        const    int     eventTimeout       = 2;
+        const    int     eventWriteComplete = 2;
         const    int     eventReceive       = 3;
-        const    int     eventCommandSent   = 4;
+        const    int     eventCommandReply  = 4;
         const    int     eventCommandNQueue = 5;
 
         // Array initialize, Loop / Synchronous
         AutoResetEvent eventConnectWait =  new AutoResetEvent(true);
-        AutoResetEvent eventTimeoutWait =  new AutoResetEvent(false);
+        AutoResetEvent eventWriteCompleteWait =  new AutoResetEvent(false);
         AutoResetEvent eventReceiveWait =  new AutoResetEvent(false);
         // The order of this array must match the index constants above. WaitAny returns the lowest
         // index among the signalled handles, so termination always wins, then reconnect, then
         // write completion, then read completion, then reply, then new commands. eventConnectWait
         // starts signalled, so the first pass opens the pipe.
         WaitHandle[] loopWaitHandles =  new WaitHandle[] 
-        { pipePort.m_EventTermination, eventConnectWait,  eventTimeoutWait,  eventReceiveWait,  pipePort.CommandRepliedEvent,  pipePort.m_commandQueue.QueueNotEmptyEvent};
+        { pipePort.m_EventTermination, eventConnectWait,  eventWriteCompleteWait,  eventReceiveWait,  pipePort.CommandRepliedEvent,  pipePort.m_commandQueue.QueueNotEmptyEvent};
         // This is the same set without the queue event. While a command is pending, no further
         // command is taken from the queue until its reply arrives or its ReadTimeout elapses.
         WaitHandle[] syncWaitHandles = new WaitHandle[] 
-        { pipePort.m_EventTermination, eventConnectWait,  eventTimeoutWait,  eventReceiveWait,  pipePort.CommandRepliedEvent};
+        { pipePort.m_EventTermination, eventConnectWait,  eventWriteCompleteWait,  eventReceiveWait,  pipePort.CommandRepliedEvent};
         //                                  0                   1                   2                   3               4
         #endregion
 
@@ -432,7 +432,7 @@ namespace MileVia.MultiPortDevice
               #endregion
 
               #region overlapped write complete, reset write variables
-              case (eventTimeout):
+              case (eventWriteComplete):
                 if (pipePort.IsDebugAvailable())
                 {
                   pipePort.m_DebugTracer.TraceMessage(pipePort.DebugDataMask, pipePort.m_strPipeName + " PortProcessingThread WriteIO completed"); 
@@ -550,7 +550,7 @@ namespace MileVia.MultiPortDevice
               #endregion
 
               #region m_eventCommandRepliedSended
-              case (eventCommandSent):
+              case (eventCommandReply):
                 // The data thread sets CommandRepliedEvent when a handler marks a command
                 // completed. The IsCompleted check keeps a signal meant for an earlier command
                 // from releasing the current one.
@@ -595,9 +595,9 @@ namespace MileVia.MultiPortDevice
                       // A reply signal left over from an earlier command must not release this
                       // one, so the event is cleared before the write starts.
                       pipePort.CommandRepliedEvent.Reset();
-                      // eventTimeoutWait is passed as the async state, so write completion arrives
-                      // through the eventTimeout case rather than through a timer.
-                      m_iaResultWrite = m_Stream.BeginWrite(pendingCmd.CommandBytes, 0,  pendingCmd.CommandLength, pipePort.SignalIOCompletionCallback, eventTimeoutWait );
+                      // eventWriteCompleteWait is passed as the async state, so write completion
+                      // arrives through the eventWriteComplete case.
+                      m_iaResultWrite = m_Stream.BeginWrite(pendingCmd.CommandBytes, 0,  pendingCmd.CommandLength, pipePort.SignalIOCompletionCallback, eventWriteCompleteWait );
                       if (pipePort.IsDebugAvailable())
                       {
                         string debugMsg2 = string.Format("Send>[{0:0},{1:00000},TO={2}]",pipePort.Port, pendingCmd.CommandLength, pendingCmd.ReadTimeout );
