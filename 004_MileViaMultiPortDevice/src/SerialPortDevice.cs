@@ -212,12 +212,12 @@ namespace MileVia.MultiPortDevice
                 try
                 {
                     // Only ASCII is sent; characters outside it are encoded as '?'.
-                    Encoding utf8 = Encoding.ASCII;
-                    byte[] utfBytes = utf8.GetBytes(strCommand);
+                    Encoding ascii = Encoding.ASCII;
+                    byte[] asciiBytes = ascii.GetBytes(strCommand);
 
                     // Create our command that has no timeout,
                     //  but we are simply waiting for a reply.
-                    CCommand cmd = new CCommand(ref utfBytes, true);
+                    CCommand cmd = new CCommand(ref asciiBytes, true);
                     cmd.ReadTimeout = nTimeOut;
                     CCommand reply = SubmitCommand(cmd);
                     // SubmitCommand returns a command only for synchronous commands; otherwise the
