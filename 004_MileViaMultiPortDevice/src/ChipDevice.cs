@@ -1,5 +1,0 @@
-using System.IO.Ports;
-using MileVia.UtilDebugTracer;
-namespace MileVia.MultiPortDevice
-{
-}

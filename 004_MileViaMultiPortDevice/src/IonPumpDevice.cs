@@ -1,4 +1,0 @@
-using System.IO.Ports;
-namespace MileVia.MultiPortDevice
-{
-}
