@@ -23,10 +23,6 @@ namespace MileVia.MultiPortDevice
         Data_Buffer_Empty                        = 11,
         Data_Buffer_Full                         = 12,
         Processor_Overload                       = 13,
-        /// <summary>
-        /// Motion_Completed is the general completion code; 42 to 47 report completion of specific
-        /// plate transfers between stacker and sip.
-        /// </summary>
         Parameter_Out_Of_Bounds                  = 14,
         Invalid_Mode                             = 15,
         Invalid_Command                          = 16,
@@ -37,7 +33,8 @@ namespace MileVia.MultiPortDevice
         Cartridge_Inserted                       = 21,
         Eeprom_Data_Not_Valid                    = 22,
         /// <summary>
-        /// Home events come as Complete/Failed pairs: 32/33, 39/40 and 48/49.
+        /// Motion_Completed is the general completion code; 42 to 47 report completion of specific
+        /// plate transfers between stacker and sip.
         /// </summary>
         Motion_Completed                         = 23,
         Hard_Limit_Reached                       = 24,
@@ -48,6 +45,9 @@ namespace MileVia.MultiPortDevice
         Plate_Not_Defined                        = 29,
         Out_Of_Hard_Limit                        = 30,
         Motion_Not_Complete                      = 31,
+        /// <summary>
+        /// Home events come as Complete/Failed pairs: 32/33, 39/40 and 48/49.
+        /// </summary>
         AutoFocus_Home_Complete                  = 32,
         AutoFocus_Home_Failed                    = 33,
         Plate_Not_Present                        = 34,
@@ -62,10 +62,6 @@ namespace MileVia.MultiPortDevice
         Motion_Completed_PltSipToStk             = 43,
         Motion_Completed_UnLdPltFrmStk           = 44,
         Motion_Completed_UnLdPltFrmSip           = 45,
-        /// <summary>
-        /// Codes 55 to 67 report self-test failures: memory data and address patterns first, then
-        /// pressure, priming, thermocouple and heater.
-        /// </summary>
         Motion_Completed_LdPltToStk              = 46,
         Motion_Completed_LdPltToSip              = 47,
         System_Home_All_Completed                = 48,
@@ -75,6 +71,10 @@ namespace MileVia.MultiPortDevice
         Command_Aborted                          = 52,
         StkSwpStopped                            = 53,
         Peltier_Temp_Out_of_Range                = 54,
+        /// <summary>
+        /// Codes 55 to 67 report self-test failures: memory data and address patterns first, then
+        /// pressure, priming, thermocouple and heater.
+        /// </summary>
         Post_Write_Zero_Fail                     = 55,
         Post_Write_AllOnes_Fail                  = 56,
         Post_Write_Fives_Fail                    = 57,
