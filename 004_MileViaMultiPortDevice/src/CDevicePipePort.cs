@@ -190,25 +190,25 @@ namespace MileVia.MultiPortDevice
         // index -- Event object sharing number
         const    int     eventTerminate     = 0;
         const    int     eventConnect       = 1;
-        const    int     eventTimeout       = 2;
+        const    int     eventWriteComplete = 2;
         const    int     eventReceive       = 3;
-        const    int     eventCommandSent   = 4;
+        const    int     eventCommandReply  = 4;
         const    int     eventCommandNQueue = 5;
 
         // Array initialize, Loop / Synchronous
         AutoResetEvent eventConnectWait =  new AutoResetEvent(true);
-        AutoResetEvent eventTimeoutWait =  new AutoResetEvent(false);
+        AutoResetEvent eventWriteCompleteWait =  new AutoResetEvent(false);
         AutoResetEvent eventReceiveWait =  new AutoResetEvent(false);
         // The order of this array must match the index constants above. WaitAny returns the lowest
         // index among the signalled handles, so termination always wins, then reconnect, then
         // write completion, then read completion, then reply, then new commands. eventConnectWait
         // starts signalled, so the first pass opens the pipe.
         WaitHandle[] loopWaitHandles =  new WaitHandle[] 
-        { pipePort.m_EventTermination, eventConnectWait,  eventTimeoutWait,  eventReceiveWait,  pipePort.CommandRepliedEvent,  pipePort.m_commandQueue.QueueNotEmptyEvent};
+        { pipePort.m_EventTermination, eventConnectWait,  eventWriteCompleteWait,  eventReceiveWait,  pipePort.CommandRepliedEvent,  pipePort.m_commandQueue.QueueNotEmptyEvent};
         // This is the same set without the queue event. While a command is pending, no further
         // command is taken from the queue until its reply arrives or its ReadTimeout elapses.
         WaitHandle[] syncWaitHandles = new WaitHandle[] 
-        { pipePort.m_EventTermination, eventConnectWait,  eventTimeoutWait,  eventReceiveWait,  pipePort.CommandRepliedEvent};
+        { pipePort.m_EventTermination, eventConnectWait,  eventWriteCompleteWait,  eventReceiveWait,  pipePort.CommandRepliedEvent};
         //                                  0                   1                   2                   3               4
         #endregion
 
@@ -327,7 +327,7 @@ namespace MileVia.MultiPortDevice
                     // attempt that fails, including the first one, raises nothing.
                     if (pipePort.m_device.Ready && (pipePort.OnConnectLost != null))
                     {
-                      pipePort.OnConnectLost((int) pipePort.Port);
+                      pipePort.OnConnectLost(pipePort.Port);
                     }
                   }
                   catch (NullReferenceException e)
@@ -337,7 +337,7 @@ namespace MileVia.MultiPortDevice
                 }
 
                 // Explicit Method, Open handle per Read, Write
-                m_hPipe = new SafeFileHandle(NativePipeApI.OpenPipe(
+                m_hPipe = new SafeFileHandle(NativePipeApi.OpenPipe(
                   strPipeFullName,          // pipe name 
                   0xC0000000,               // read and write access 
                   0,                              // no sharing 
@@ -352,7 +352,7 @@ namespace MileVia.MultiPortDevice
                 }
                 else
                 {
-                  m_Stream = NativePipeApI.OpenStream(m_hPipe);
+                  m_Stream = NativePipeApi.OpenStream(m_hPipe);
                   pipePort.IsConnected = true;
                   // Commands queued before this connection are discarded on every successful open.
                   pipePort.m_commandQueue.RemoveAll();
@@ -394,7 +394,7 @@ namespace MileVia.MultiPortDevice
                     }
                     if (pipePort.OnConnect != null)
                     {
-                      pipePort.OnConnect((int) pipePort.Port, pipePort.m_strPipeName);
+                      pipePort.OnConnect(pipePort.Port, pipePort.m_strPipeName);
                     }
                   }
                   catch (Exception ex)
@@ -432,7 +432,7 @@ namespace MileVia.MultiPortDevice
               #endregion
 
               #region overlapped write complete, reset write variables
-              case (eventTimeout):
+              case (eventWriteComplete):
                 if (pipePort.IsDebugAvailable())
                 {
                   pipePort.m_DebugTracer.TraceMessage(pipePort.DebugDataMask, pipePort.m_strPipeName + " PortProcessingThread WriteIO completed"); 
@@ -550,7 +550,7 @@ namespace MileVia.MultiPortDevice
               #endregion
 
               #region m_eventCommandRepliedSended
-              case (eventCommandSent):
+              case (eventCommandReply):
                 // The data thread sets CommandRepliedEvent when a handler marks a command
                 // completed. The IsCompleted check keeps a signal meant for an earlier command
                 // from releasing the current one.
@@ -595,9 +595,9 @@ namespace MileVia.MultiPortDevice
                       // A reply signal left over from an earlier command must not release this
                       // one, so the event is cleared before the write starts.
                       pipePort.CommandRepliedEvent.Reset();
-                      // eventTimeoutWait is passed as the async state, so write completion arrives
-                      // through the eventTimeout case rather than through a timer.
-                      m_iaResultWrite = m_Stream.BeginWrite(pendingCmd.CommandBytes, 0,  pendingCmd.CommandLength, pipePort.SignalIOCompletionCallback, eventTimeoutWait );
+                      // eventWriteCompleteWait is passed as the async state, so write completion
+                      // arrives through the eventWriteComplete case.
+                      m_iaResultWrite = m_Stream.BeginWrite(pendingCmd.CommandBytes, 0,  pendingCmd.CommandLength, pipePort.SignalIOCompletionCallback, eventWriteCompleteWait );
                       if (pipePort.IsDebugAvailable())
                       {
                         string debugMsg2 = string.Format("Send>[{0:0},{1:00000},TO={2}]",pipePort.Port, pendingCmd.CommandLength, pendingCmd.ReadTimeout );
@@ -632,7 +632,7 @@ namespace MileVia.MultiPortDevice
                     pendingCmd.ReplyString = ""; 
                     if (pipePort.m_device.Ready && (pipePort.OnCommunicationTimeOut != null))
                     {
-                      pipePort.OnCommunicationTimeOut((int) pipePort.Port, pendingCmd);
+                      pipePort.OnCommunicationTimeOut(pipePort.Port, pendingCmd);
                     }
                   }
 
@@ -653,7 +653,7 @@ namespace MileVia.MultiPortDevice
                         pipePort.m_device.Ready = false;
                         if (pipePort.OnConnectLost != null)
                         {
-                          pipePort.OnConnectLost((int) pipePort.Port);
+                          pipePort.OnConnectLost(pipePort.Port);
                         }
                       }
                     }
@@ -672,7 +672,7 @@ namespace MileVia.MultiPortDevice
                       }
                       if ((pipePort.OnConnect) != null)
                       {
-                        pipePort.OnConnect((int) pipePort.Port, pipePort.m_strPipeName);
+                        pipePort.OnConnect(pipePort.Port, pipePort.m_strPipeName);
                       }
                     }
                     catch (NullReferenceException e)
@@ -778,7 +778,7 @@ namespace MileVia.MultiPortDevice
               {
                 if (pkt != null)
                 {
-                  pipePort.OnProcessPortData((int) pipePort.Port, pkt);
+                  pipePort.OnProcessPortData(pipePort.Port, pkt);
                   // This is the only place that releases the port thread's wait on a pending
                   // command before its ReadTimeout. It happens only if the OnProcessPortData
                   // handler set IsCompleted on the command.
@@ -791,7 +791,7 @@ namespace MileVia.MultiPortDevice
               pkt = null;
               break;
 
-            case (int)WaitHandle.WaitTimeout: // device idle timeout
+            case WaitHandle.WaitTimeout: // device idle timeout
               if ((pipePort.OnIdleTimeout != null) && (pipePort.IsConnected))
               {
                 // The trace mask here is fixed at 11, separate from the port's data and function
