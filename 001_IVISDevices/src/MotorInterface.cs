@@ -1,444 +1,772 @@
 using System;
-using System.Globalization;
-using System.Text;
-using MileVia;
+using System.Threading;
 using MileVia.MultiPortDevice;
 using MileVia.UtilDebugTracer;
 
-
 namespace IVISDevices
 {
-    // Commands constants
-    class MotorCommandConstants
-    {
-        internal const int DEVICE_ID = 100;
-        internal const String DEVICE_NAME = "MotorDevice";
-        internal const String NAMED_PIPE_IN_PORT = "MotorDevice_in_pipe";
-        internal const String NAMED_PIPE_EV_PORT = "MotorDevice_ev_pipe";
-        internal const String NAMED_PIPE_RD_PORT = "MotorDevice_rd_pipe";
+    #region MotorInterface Class
 
-        // SET_VELOCITY <motor_number>,<velocity_type>,<velocity>
-        // GET_VELOCITY <motor_number>,<velocity_type>
-        internal static String CMD_SET_MOTOR_SPEED = "SET_VELOCITY {0},{1},{2}\r";
+    public class MotorInterface : DeviceBase, IDisposable
+    {
+        #region Singleton implementation
+        private static MotorInterface _singleton = null;
+        private static readonly Object syncRoot = new object();
+       
+        public enum eMotionType
+        {
+            none = 0,
+            motionStart,
+            motionHome,
+            motionStop,
+        };
+        public enum eMotor
+        {
+            turnTableMotor = 0,
+            stageMotor,
+            motor3,
+            motor4,
+            motor5,
+            xMotor,
+            yMotor,
+            motor8,
+            motor9,
+            motor10,
+            motor11,
+            motor12, 
+        };
+
+        protected const string FIRMWARE_COMMANDED_ABORT = "commanded";
+        protected const string FIRMWARE_MOTION_BLOCKED = "motionBlocked";
+        protected const string FIRMWARE_MOTION_DONE = "motionDone";
+        protected const string FIRMWARE_NOT_HOMED = "notHomed";
+        protected const string FIRMWARE_OUT_OF_TOLERANCE = "outOfTolerance";
+        protected const string FIRMWARE_SUCCESS = "success";
+        protected const string USB_ERROR_MESSAGE = "USB error, Check USB cable and power to instrument.";
+        private eMotionType eMotionTypeRequested = eMotionType.none;
+        private int activeMotors = 0;
+        private int requestedMotors = 0;
+        private const int blockingRequestTimeoutMS = 10;
+        private MotorInterface() :
+                 base(100,
+                      "MotorDevice_in_pipe",
+                      "MotorDevice_ev_pipe",
+                      "MotorDevice_rd_pipe") { }
+
         /// <summary>
-        /// There is no trailing carriage return here, unlike the other commands; SubmitCommand
-        /// appends it.
+        /// Returns null until CreateOnlyInstance has run and again after Disconnect; callers must
+        /// check.
         /// </summary>
-        internal static String CMD_GET_MOTOR_SPEED = "GET_VELOCITY {0},{1}";
-        internal static String PARSE_GET_MOTOR_SPEED = "GET_VELOCITY"; //HVMotor GET_VELOCITY 1,1,150.000000,
-
-        // SET_ACCELERATION <motor_number>,<acceleration_type>,<acceleration>
-        // GET_ACCELERATION <motor_number>,<acceleration_type>
-        internal static String CMD_SET_MOTOR_ACCEL = "SET_ACCELERATION {0},{1},{2}\r";
-        internal static String CMD_GET_MOTOR_ACCEL = "GET_ACCELERATION {0},{1}\r";
-        internal static String PARSE_GET_MOTOR_ACCEL = "GET_ACCELERATION"; //HVMotor GET_ACCELERATION 1,1,750.000000
-
-        // SET_DECELERATION <motor_number>,<deceleration_type>,<deceleration>
-        // GET_DECELERATION <motor_number>,<deceleration_type>
-        internal static String CMD_SET_MOTOR_DECEL = "SET_DECELERATION {0},{1},{2}\r";
-        internal static String CMD_GET_MOTOR_DECEL = "GET_DECELERATION {0},{1}\r";
-        internal static String PARSE_GET_MOTOR_DECEL = "GET_DECELERATION"; //HVMotor GET_DECELERATION 1,1,750.000000,
-
-        // SET_STEPS_PER_MM <motor_number>,<steps_per_MM>
-        // GET_STEPS_PER_MM <motor_number>
-        internal static String CMD_SET_STEPS_PER_MM = "SET_STEPS_PER_MM {0},{1}\r";
-        internal static String CMD_GET_STEPS_PER_MM = "GET_STEPS_PER_MM {0}\r";
-        internal static String PARSE_GET_STEPS_PER_MM = "GET_STEPS_PER_MM"; //HVMotor GET_STEPS_PER_MM 1,2500.000000,2500.000000
-
-        // SET_STEPPING_MODE <motor_number>,<stepping_mode>
-        // GET_STEPPING_MODE <motor_number>
-        internal static String CMD_SET_STEPPING_MODE = "SET_STEPPING_MODE {0},{1}\r";
-        internal static String CMD_GET_STEPPING_MODE = "GET_STEPPING_MODE {0}\r";
-        internal static String PARSE_GET_STEPPING_MODE = "GET_STEPPING_MODE"; //HVMotor GET_STEPPING_MODE 0,1
-
-        // SET_REL_POSITION <motor_number>,<target_position>
-        internal static String CMD_SET_REL_POSITION = "SET_REL_POSITION {0},{1}\r";
-        internal static String PARSE_SET_REL_POSITION = "SET_REL_POSITION"; //HVMotor SET_REL_POSITION 1,0.000000,-4360
-
-        // SET_ABS_POSITION <motor_number>,<target_position>
-        internal static String CMD_SET_ABS_POSITION = "SET_ABS_POSITION {0},{1}\r";
-        internal static String PARSE_SET_ABS_POSITION = "SET_ABS_POSITION"; //HVMotor SET_ABS_POSITION 1,0.000000,0
-
-        // GET_POSITION <motor_number>
-        internal static String CMD_GET_POSITION = "GET_POSITION {0}\r";
-        internal static String PARSE_GET_POSITION = "GET_POSITION"; //HVMotor GET_POSITION 1,-0.000000,-4360
-
-        // HOME_MOTOR    <motor_mask>    homes highland motors starting from X to Z (in that order) following the given motor mask
-        // Motor_mask = 0x01 for X axis motor
-        // Motor_mask = 0x02 for Y axis motor
-        // Motor_mask = 0x04 for Z axis motor
-        // values can be combined to home multiple axes simultaneously.
-        internal static String CMD_HOME_MOTOR = "HOME_MOTOR {0}\r";
-        internal static String PARSE_HOME_MOTOR = "HOME_MOTOR";
-
-        // GET_STATE <motor_number>
-        internal static String CMD_GET_STATE = "GET_STATE {0}\r";
-        internal static String PARSE_GET_STATE = "GET_STATE";
-
-        // START_MOTOR <motor_number>
-        internal static String CMD_START_MOTOR = "START_MOTOR {0}\r";
-        internal static String PARSE_START_MOTOR = "START_MOTOR";
-
-        // START_MOTORS <motor_mask> 
-        // Where Motor_mask is defined to be 0x01 for X axis motor, 0x02 for Y axis motor, and 0x04 for Z axis motor. Using a combination, these values can be combined to move multiple axes simultaneously.
-        internal static String CMD_START_MOTORS = "START_MOTORS {0}\r";
-        internal static String PARSE_START_MOTORS = "START_MOTORS";
-
-        // START_MOTOR_SCAN    <motor_number>,<steps>,<ms_delay>,<count>
-        internal static String CMD_START_MOTOR_SCAN = "START_MOTOR_SCAN {0},{1},{2},{3}\r";
-        internal static String PARSE_START_MOTOR_SCAN = "START_MOTOR_SCAN";
-
-        // STOP_MOTOR <motor_number>
-        internal static String CMD_STOP_MOTOR = "STOP_MOTOR {0}\r";
-        internal static String PARSE_STOP_MOTOR = "STOP_MOTOR";
-
-        // GET_HOME_SENSOR_VALUE
-        internal static String CMD_GET_HOME_SENSOR_VALUE = "GET_HOME_SENSOR_VALUE";
-        // Example response: "GET_HOME_SENSOR_VALUE 0,0,0". A value of zero (0) indicates that the sensor is not blocked. A value of 1 indicates that the sensor is blocked. 
-
-        // CLEAR_ERRORS <motor_number>
-        internal static String CMD_CLEAR_ERRORS = "CLEAR_ERRORS {0}\r";
-
-        // SET_CURRENT <motor_number>, <hold_percent>, <run_percent>, <accel_percent>
-        // Expecting only one motor per command.
-        internal static String CMD_SET_CURRENT = "SET_CURRENT {0},{1},{2},{3}\r";
-        internal static String PARSE_SET_CURRENT = "SET_CURRENT";
-
-        // GET_CURRENT <motor_number>,<axis>,<percentage>
-        internal static String CMD_GET_CURRENT = "GET_CURRENT {0},{1},{2}\r";
-        internal static String PARSE_GET_CURRENT = "GET_CURRENT";
-
-        // SET_MOTOR_MIN_MAX_LIMITS <motor_mask>,<source>,<value>
-        internal static String CMD_SET_MOTOR_MIN_MAX_LIMITS = "SET_MOTOR_MIN_MAX_LIMITS {0},{1},{2}\r";
-
-        // GET_MOTOR_MIN_MAX_LIMITS <motor_number>
-        internal static String CMD_GET_MOTOR_MIN_MAX_LIMITS = "GET_MOTOR_MIN_MAX_LIMITS {0}\r";
-        internal static String PARSE_GET_MOTOR_MIN_MAX_LIMITS = "GET_MOTOR_MIN_MAX_LIMITS"; //"HVMotor GET_MOTOR_MIN_MAX_LIMITS 1,-100000.000000,100000.000000"
-
-        // Set the sensor limits to be overridden in case of a sensor failure
-        // SET_OVERRIDE_LIMITS <motor_number>,<setting>
-        internal static String CMD_OVERRIDE_LIMIT_SENSORS = "SET_OVERRIDE_LIMIT_SENSORS {0},{1}\r";
-
-        // Set all motors back to their factory settings
-        // RESET_MOTORS_TO_FACTORY
-        internal static String CMD_RESET_MOTORS_TO_FACTORY = "RESET_MOTORS_TO_FACTORY\r";
-    }
-
-    /// <summary>
-    /// A generic motor command that is built from any format string in MotorCommandConstants.
-    /// </summary>
-    class CMotorCommand : CCommand
-    {
-        public CMotorCommand(ref byte[] Addition, bool bSynchronous)
-            : base(ref Addition, bSynchronous)
+        public static MotorInterface GetMotorInterfaceInstance()
         {
+            lock (syncRoot)
+            {
+                return _singleton;
+            }
         }
-        protected CMotorCommand(bool bSynchronous)
-            : base(bSynchronous)
-        { }
+        #endregion
+
+        #region Public Interface Methods
+
+        private const int MAX_NUM_MOTORS = 10;
+        public override string DeviceName
+        {
+            get
+            {
+                return "MotorDevice";
+            }
+        }
+
+        private float[] motorStepsPerMM = new float[MAX_NUM_MOTORS];
+        public override int GetDeviceNumber()
+        {
+            return 100;
+        }
+
         /// <summary>
-        /// When parameters is null, the format string is sent as-is; otherwise the parameters fill
-        /// its {n} slots.
+        /// Builds the shared instance once; later calls do nothing while an instance exists. Pair
+        /// with Disconnect, which clears it so it can be created again.
         /// </summary>
-        public static CCommand CreateCommand(string strFormat, bool bSynchronous, params object[] parameters)
+        public static void CreateOnlyInstance()
         {
-            string info;
-            if (parameters != null)
+            if (_singleton == null)
             {
-                StringBuilder tempBuilder = new StringBuilder();
-                tempBuilder.AppendFormat(strFormat, parameters);
-                info = tempBuilder.ToString();
-            }
-            else
-            {
-                info = strFormat;
-            }
-            byte[] ba = FromStringToByteArray(info);
-            return new CMotorCommand(ref ba, bSynchronous);
-
-
-        }
-    }
-
-    class CSetMotorSpeed : CCommand
-    {
-        public CSetMotorSpeed(int motorNum, int profileType, float speed)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_SET_MOTOR_SPEED, motorNum.ToString(), profileType.ToString(), speed.ToString()));
-            base.Append(ba);
-        }
-    }
-
-
-    class CGetMotorSpeed : CCommand
-    {
-        private int m_Speed = 0;
-        public CGetMotorSpeed(int motorNum, int profileType)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_GET_MOTOR_SPEED, motorNum.ToString(), profileType.ToString()));
-            base.Append(ba);
-        }
-
-        public override void ParseReply(CDebugTracerDevice device, string strReply)
-        {
-            base.ParseReply(device, strReply);
-
-            if (strReply != null && device is MotorInterface)
-            {
-                // parse out the m_speed
-                string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                try
+                lock (syncRoot)
                 {
-                    // The value is read at index 5, so a reply needs 6 tokens; a shorter one
-                    // leaves the speed at 0.
-                    if (tokens.Length >= 6)
-                        if (MotorCommandConstants.PARSE_GET_MOTOR_SPEED == tokens[2])
-                        {
-                            // Rounds to the nearest int; for example, 150.6 becomes 151. A parse
-                            // failure leaves the previous value of 0.
-                            float fSpeed = float.Parse(tokens[5], CultureInfo.InvariantCulture);
-                            m_Speed = (int)Math.Round(fSpeed);
-                        }
+                    // The null test above is outside the lock, so it is repeated here: of two
+                    // threads racing here only the first constructs an instance.
+                    if (_singleton != null)
+                        return;
+                    _singleton = new MotorInterface();
+                    _singleton.requestedMotors = 0;
+                    // Fresh instance starts with no requested and no moving motors; the bit masks
+                    // use bit n for motor n.
+                    _singleton.activeMotors = 0;       
+                   if (_singleton != null)
+                    {                        
+                        _singleton.UpdateDebugOptions(false);
+                        _singleton.DebugTracer.Begin();
+                    }
                 }
-                catch (FormatException) { }
             }
         }
 
-        internal int Speed
-        {
-            get { return m_Speed; }
-        }
-    }
-
-    class CSetAcceleration : CCommand
-    {
-        public CSetAcceleration(int motorNum, int profileType, float accel)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_SET_MOTOR_ACCEL, motorNum.ToString(), profileType.ToString(), accel.ToString()));
-            base.Append(ba);
-        }
-    }
-
-    class CGetAcceleration : CCommand
-    {
-        private int m_Accel = 0;
-        public CGetAcceleration(int motorNum, int profileType)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_GET_MOTOR_ACCEL, motorNum.ToString(), profileType.ToString()));
-            base.Append(ba);
-        }
-
-        public override void ParseReply(CDebugTracerDevice device, string strReply)
-        {
-            base.ParseReply(device, strReply);
-
-            if (strReply != null && device is MotorInterface)
-            {
-                // parse out the m_Accel
-                string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                try
-                {
-                    if (tokens.Length >= 6)
-                        if (MotorCommandConstants.PARSE_GET_MOTOR_ACCEL == tokens[2])
-                        {
-                            // Same token layout as speed: the acceleration is read at index 5 and
-                            // rounded to an int.
-                            float fAccel = float.Parse(tokens[5], CultureInfo.InvariantCulture);
-                            m_Accel = (int)Math.Round(fAccel);
-                        }
-                }
-                catch (FormatException) { }
-            }
-        }
-
-        internal int Acceleration
-        {
-            get { return m_Accel; }
-        }
-    }
-
-    class CSetDeceleration : CCommand
-    {
-        public CSetDeceleration(int motorNum, int profileType, float decel)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_SET_MOTOR_DECEL, motorNum.ToString(), profileType.ToString(), decel.ToString()));
-            base.Append(ba);
-        }
-    }
-
-    class CGetDeceleration : CCommand
-    {
-        private int m_Decel = 0;
-        public CGetDeceleration(int motorNum, int profileType)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_GET_MOTOR_DECEL, motorNum.ToString(), profileType.ToString()));
-            base.Append(ba);
-        }
-
-        public override void ParseReply(CDebugTracerDevice device, string strReply)
-        {
-            base.ParseReply(device, strReply);
-
-            if (strReply != null && device is MotorInterface)
-            {
-                // parse out the m_Decel
-                string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                try
-                {
-                    if (tokens.Length >= 6)
-                        if (MotorCommandConstants.PARSE_GET_MOTOR_DECEL == tokens[2])
-                        {
-                            // Same token layout as speed: the deceleration is read at index 5 and
-                            // rounded to an int.
-                            float fDecel = float.Parse(tokens[5], CultureInfo.InvariantCulture);
-                            m_Decel = (int)Math.Round(fDecel);
-                        }
-                }
-                catch (FormatException) { }
-            }
-        }
-
-        internal int Deceleration
-        {
-            get { return m_Decel; }
-        }
-    }
-
-    class CSetSteppingMode : CCommand
-    {
-        public CSetSteppingMode(int motorNum, int steppingMode)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_SET_STEPPING_MODE, motorNum.ToString(), steppingMode.ToString()));
-            base.Append(ba);
-        }
-    }
-
-    class CGetSteppingMode : CCommand
-    {
-        private int m_steppingMode = 0;
-        public CGetSteppingMode(int motorNum)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_GET_STEPPING_MODE, motorNum.ToString()));
-            base.Append(ba);
-        }
-
-        public override void ParseReply(CDebugTracerDevice device, string strReply)
-        {
-            base.ParseReply(device, strReply);
-
-            if (strReply != null && device is MotorInterface)
-            {
-                // parse out the m_steppingMode
-                string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                try
-                {
-                    if (tokens.Length >= 5)
-                        if (MotorCommandConstants.PARSE_GET_STEPPING_MODE == tokens[2])
-                        {
-                            // A reply such as "HVMotor GET_STEPPING_MODE 0,1" has fewer than 5
-                            // tokens, so the length check fails and the mode stays 0.
-                            m_steppingMode = Int32.Parse(tokens[4]);
-                        }
-                }
-                catch (FormatException) { }
-            }
-        }
-
-        internal int SteppingMode
-        {
-            get { return m_steppingMode; }
-        }
-    }
-
-    class CSetRelPosition : CCommand
-    {
-        public CSetRelPosition(int motorNum, float steps)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_SET_REL_POSITION, motorNum.ToString(), steps.ToString()));
-            base.Append(ba);
-        }
-    }
-
-    class CSetAbsPosition : CCommand
-    {
-        public CSetAbsPosition(int motorNum, float steps)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_SET_ABS_POSITION, motorNum.ToString(), steps.ToString()));
-            base.Append(ba);
-        }
-    }
-
-    class CGetPosition : CCommand
-    {
-        private int m_position = 0;
-        public CGetPosition(int motorNum)
-            : base(true)	// Synchronous
-        {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_GET_POSITION, motorNum.ToString()));
-            base.Append(ba);
-        }
-
-        public override void ParseReply(CDebugTracerDevice device, string strReply)
-        {
-            base.ParseReply(device, strReply);
-
-            if (strReply != null && device is MotorInterface)
-            {
-                // parse out the m_position
-                string[] tokens = strReply.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                try
-                {
-                    if (tokens.Length >= 6)
-                        if (MotorCommandConstants.PARSE_GET_POSITION == tokens[2])
-                        {
-                            // For "HVMotor 0 GET_POSITION 1,-0.000000,-4360" the step count -4360
-                            // is token 5.
-                            float fPosition = float.Parse(tokens[5]);
-                            m_position = (int)Math.Round(fPosition);
-                        }
-                }
-                catch (FormatException) { }
-            }
-        }
-
-        internal int Position
-        {
-            get { return m_position; }
-        }
-    }
-
-    class CHomeMotors : CCommand
-    {
         /// <summary>
-        /// The mask selects axes: 1 for X, 2 for Y, 4 for Z. For example, 7 homes all three.
+        /// Tears down in order: base link, tracer, dispose, then clears the masks and the shared
+        /// reference. Always reports true, even when there was no instance.
         /// </summary>
-        public CHomeMotors(int motorMask)
-            : base(true)	// Synchronous
+        public override Boolean Disconnect()
         {
-            byte[] ba = FromStringToByteArray(
-                        String.Format(MotorCommandConstants.CMD_HOME_MOTOR, motorMask.ToString()));
-            base.Append(ba);
+            if (_singleton != null)
+            {
+                base.Disconnect();
+                _singleton.DebugTracer.Terminate();
+                _singleton.Dispose();
+                _singleton.requestedMotors = 0;
+                _singleton.activeMotors = 0;  
+                _singleton = null;
+            }
+            return true;
         }
+
+        /// <summary>
+        /// Clears bits in activeMotors as the firmware reports completion. The blocking loops in
+        /// StartMotors and HomeMotors poll that mask, so this handler is what lets them return
+        /// before their timeout.
+        /// </summary>
+        protected override void DeviceBase_OnDeviceEvent(Double dTime, int nEvent, string strMessage, string strDetail)
+        {
+            if (_singleton != null)  //be paranoid
+            {
+
+                base.DeviceBase_OnDeviceEvent(dTime, nEvent, strMessage, strDetail);
+
+                if (_singleton.eMotionTypeRequested == eMotionType.motionStart)
+                {
+                    try
+                    {
+                        // Only completion text is acted on; any other event during a move leaves
+                        // the mask unchanged.
+                        if (strMessage.Contains(FIRMWARE_MOTION_DONE) || strDetail.Contains(FIRMWARE_MOTION_DONE))
+                        {
+                            // "Motor1" counts only when no digit follows, so a done event for
+                            // "Motor10", "Motor11" or "Motor12" leaves bit 0 set.
+                            if (System.Text.RegularExpressions.Regex.IsMatch(strMessage, "Motor1(?![0-9])"))
+                            {
+                                // Motor names count from 1 while mask bits count from 0: MotorN
+                                // clears bit N-1, e.g. Motor5 clears 0x10.
+                                _singleton.activeMotors &= ~(int)1;
+                                if (strMessage.Contains("Motor1"))
+                                    TraceMessage(String.Format("!!!!!DeviceEvent: Motor1 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor2"))
+                            {
+                                _singleton.activeMotors &= ~(int)2;
+                                if (strMessage.Contains("Motor2"))
+                                    TraceMessage(String.Format("!!!!!DeviceEvent: Motor2 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor3"))
+                            {
+                                _singleton.activeMotors &= ~(int)4;
+                                if (strMessage.Contains("Motor3"))
+                                    TraceMessage(String.Format("!!!!!DeviceEvent: Motor3 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor4"))
+                            {
+                                _singleton.activeMotors &= ~(int)8;
+                                if (strMessage.Contains("Motor4"))
+                                    TraceMessage(String.Format("!!!!!DeviceEvent: Motor4 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor5"))
+                            {
+                                _singleton.activeMotors &= ~(int)0x10;
+                                if (strMessage.Contains("Motor5"))
+                                    TraceMessage(String.Format("!!!!!DeviceEvent: Motor5 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor6"))
+                            {
+                                _singleton.activeMotors &= ~(int)0x20;
+                                TraceMessage(String.Format("!!!!!DeviceEvent: Motor6 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor7"))
+                            {
+                                _singleton.activeMotors &= ~(int)0x40;
+                                TraceMessage(String.Format("!!!!!DeviceEvent: Motor7 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor8"))
+                            {
+                                _singleton.activeMotors &= ~(int)0x80;
+                                TraceMessage(String.Format("!!!!!DeviceEvent: Motor8 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor9"))
+                            {
+                                _singleton.activeMotors &= ~(int)0x100;
+                                TraceMessage(String.Format("!!!!!DeviceEvent: Motor9 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor10"))
+                            {
+                                _singleton.activeMotors &= ~(int)0x200;
+                                TraceMessage(String.Format("!!!!!DeviceEvent: Motor10 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor11"))
+                            {
+                                _singleton.activeMotors &= ~(int)0x400;
+                                TraceMessage(String.Format("!!!!!DeviceEvent: Motor11 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+                            if (strMessage.Contains("Motor12"))
+                            {
+                                _singleton.activeMotors &= ~(int)0x800;
+                                TraceMessage(String.Format("!!!!!DeviceEvent: Motor12 = activeMotors = {0}", _singleton.activeMotors));
+                            }
+
+                        }
+                    }
+                    catch
+                    {
+                        TraceMessage(String.Format("DeviceEvent = Motion Done parse Error!"));
+                    }
+                }
+
+                // Homing completion is reported once for the whole group, so every bit is cleared
+                // together rather than per motor.
+                if (_singleton.eMotionTypeRequested == eMotionType.motionHome)
+                {
+                    try
+                    {
+                        if (strMessage.Contains("homeDone") || strDetail.Contains("homeDone"))
+                        {
+                            TraceMessage(String.Format("Device Event = HOME DONE!"));
+                            _singleton.activeMotors = 0;
+                        }
+                    }
+                    catch
+                    {
+                        TraceMessage(String.Format("DeviceEvent = Home Done parse Error!"));
+                    }
+                }
+             }
+        }
+
+        protected override void DeviceBase_OnDeviceError(Double dTime, int nEvent, string strMessage, string strDetail)
+        {
+            if (_singleton != null)  //be paranoid
+            {
+                base.DeviceBase_OnDeviceError(dTime, nEvent, strMessage, strDetail);
+                try
+                {
+                    // A home timeout clears all active motors so a waiting HomeMotors call stops
+                    // polling at once.
+                    if (strMessage.Contains("homeTimeout") || strDetail.Contains("homeTimeout"))
+                    {
+                        TraceMessage(String.Format("MotorDevice HomeTimeout!!!!! Clearing ActiveMotors = {0}",
+                                activeMotors.ToString()));
+                        activeMotors = 0;
+                    }
+                }
+                catch
+                {
+                    TraceMessage(String.Format("DeviceError = parse Error!"));
+                }
+            }
+        }
+
+        public Int32 SetSpeed(Int32 motorNum, Int32 profileType, Int32 speed)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("SetSpeed({0},{1},{2})", motorNum, profileType, speed));
+                CSetMotorSpeed cmd = (CSetMotorSpeed)SubmitCommand(new CSetMotorSpeed(motorNum, profileType, speed));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("SetSpeed({0},{1},{2}) not sent, {3} is disconnected!!!", motorNum, profileType, speed,DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 GetSpeed(Int32 motorNum, Int32 profileType)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetSpeed({0})", motorNum));
+                CGetMotorSpeed cmd = (CGetMotorSpeed)SubmitCommand(new CGetMotorSpeed(motorNum, profileType));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Speed;
+            }
+            TraceMessage(String.Format("SetSpeed({0}) not sent, {1} is disconnected!!", motorNum,DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 SetAcceleration(Int32 motorNum, Int32 profileType, Int32 accel)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("SetAcceleration({0},{1},{2})", motorNum, profileType, accel));
+                CSetAcceleration cmd = (CSetAcceleration)SubmitCommand(new CSetAcceleration(motorNum, profileType, accel));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("SetAcceleration({0},{1},{2}) not sent, {3} is diconnected!!", motorNum, profileType, accel ,DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 GetAcceleration(Int32 motorNum, Int32 profileType)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetAcceleration({0},{1})", motorNum, profileType));
+                CGetAcceleration cmd = (CGetAcceleration)SubmitCommand(new CGetAcceleration(motorNum, profileType));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Acceleration;
+            }
+            TraceMessage(String.Format("GetAcceleration({0},{1}) not sent, {2} is disconnected!!", motorNum, profileType, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 SetDeceleration(Int32 motorNum, Int32 profileType, Int32 decel)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("SetDeceleration({0},{1},{2})", motorNum, profileType, decel));
+                CSetDeceleration cmd = (CSetDeceleration)SubmitCommand(new CSetDeceleration(motorNum, profileType, decel));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("SetDeceleration({0},{1},{2}) not sent, {3} is disconnected!!", motorNum, profileType, decel, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 GetDeceleration(Int32 motorNum, Int32 profileType)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetDeceleration({0},{1})", motorNum, profileType));
+                CGetDeceleration cmd = (CGetDeceleration)SubmitCommand(new CGetDeceleration(motorNum, profileType));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Deceleration;
+            }
+            TraceMessage(String.Format("GetDeceleration({0},{1}) not sent, {2} is disconnected!!",motorNum,profileType,DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        /// <summary>
+        /// Records the motor in requestedMotors so a later StartMotors can check that its mask
+        /// names only motors given a target. Bit is 1 &lt;&lt; motorNum, so motor 0 is bit 0x1.
+        /// </summary>
+        public Int32 SetRelPosition(Int32 motorNum, Int32 steps)
+        {
+            if (IsConnected())
+            {
+                if (_singleton != null)  //be paranoid
+                {
+                    // The bit is set before the command is sent, so it stays set even if the reply
+                    // throws.
+                    _singleton.requestedMotors |= (1 << motorNum);
+                }
+                TraceMessage(String.Format("SetRelPosition({0},{1})", motorNum, steps));
+                CSetRelPosition cmd = (CSetRelPosition)SubmitCommand(new CSetRelPosition(motorNum, steps));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("SetRelPosition({0},{1}) not sent, {2} is disconnected!!", motorNum, steps, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        /// <summary>
+        /// Same bookkeeping as SetRelPosition: the motor must be marked requested before
+        /// StartMotors will accept it.
+        /// </summary>
+        public Int32 SetAbsPosition(Int32 motorNum, Int32 steps)
+        {
+            if (IsConnected())
+            {
+                if (_singleton != null)  //be paranoid
+                {
+                    _singleton.requestedMotors |= (1 << motorNum);
+                }
+                TraceMessage(String.Format("SetAbsPosition({0},{1})", motorNum, steps));
+                CSetAbsPosition cmd = (CSetAbsPosition)SubmitCommand(new CSetAbsPosition(motorNum, steps));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("SetAbsPosition({0},{1}) not sent, {2} is disconnected!!", motorNum,steps, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 GetPosition(Int32 motorNum)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetPosition({0})", motorNum));
+                CGetPosition cmd = (CGetPosition)SubmitCommand(new CGetPosition(motorNum));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return cmd.Position;
+            }
+            TraceMessage(String.Format("GetPosition({0}) not sent, {1} is disconnected!!", motorNum, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        /// <summary>
+        /// Blocks until the event handlers clear activeMotors, the error code becomes -1, or the
+        /// timeout in milliseconds runs out. Example: timeout 500 gives at most 50 polls of 10 ms.
+        /// </summary>
+        public Int32 HomeMotors(Int32 motorMask, Int32 timeout)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("HomeMotors({0})", motorMask));
+                if (_singleton != null)  //be paranoid
+                {
+                    // Mask and motion type must be set before the command goes out, or a fast
+                    // homeDone event could arrive while no home is expected and be ignored.
+                    _singleton.activeMotors = motorMask;
+                    _singleton.eMotionTypeRequested = eMotionType.motionHome;
+                }
+                CHomeMotors cmd = (CHomeMotors)SubmitCommand(new CHomeMotors(motorMask));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                cmd.ReadTimeout = timeout;
+                if (cmd.Status == EnumHardwareStatus.success)
+                { 
+                    // Loop condition uses > 0, so a mask with bit 31 set reads as negative and the
+                    // wait ends immediately.
+                    while (_singleton != null && _singleton.activeMotors > 0 && (m_errorCode != -1))
+                    {
+                        // On timeout the result is failure, unlike StartMotors, which reports
+                        // success on timeout.
+                        if (timeout <= 0)
+                        {
+                            TraceMessage(String.Format("!!!!Home timeout Clearing errors({0})", _singleton.activeMotors));
+                            cmd.Status = EnumHardwareStatus.failure;
+                            break;
+                        }
+                        else if (timeout > 0)
+                        {
+                            Thread.Sleep(blockingRequestTimeoutMS);
+                            timeout -= blockingRequestTimeoutMS;
+                        }
+                    }
+                }
+                if (_singleton != null)  //be paranoid
+                {
+                    // State is always reset on the way out, so a late homeDone after a timeout has
+                    // no effect.
+                    _singleton.activeMotors = 0;
+                    _singleton.eMotionTypeRequested = eMotionType.none;
+                }
+                TraceMessage(String.Format("!!!!Leaving Blocking HomeMotors({0})", activeMotors));
+                // An error code of -1 is reset to 0 here, and the method then falls through to the
+                // disconnected message and returns failure.
+                if ((_singleton != null) && (m_errorCode == -1))
+                    m_errorCode = 0;
+                else
+                    return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("HomeMotors({0}) not sent, {1} disconnected!!", motorMask,DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        /// <summary>
+        /// Returns the whole active mask, not the state of numMotor; the argument is only traced.
+        /// Returns 0 when disconnected.
+        /// </summary>
+        public Int32 GetState(Int32 numMotor)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetState({0})", numMotor));
+                return activeMotors;
+            }
+            TraceMessage(String.Format("GetState({0}) not sent, {1} disconnected!!", numMotor,DeviceName));
+            return 0;
+        }
+
+        public Int32 StartMotor(Int32 numMotor)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("StartMotor({0})", numMotor));
+                CStartMotor cmd = (CStartMotor)SubmitCommand(new CStartMotor(numMotor));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Status;
+            }
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        /// <summary>
+        /// Every motor in motorMask must first have been given a position through SetRelPosition or
+        /// SetAbsPosition, otherwise overLimit is returned and nothing is sent. Blocks like
+        /// HomeMotors, polling every 10 ms.
+        /// </summary>
+        public Int32 StartMotors(Int32 motorMask , Int32 timeout)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("StartMotors({0})", motorMask));
+
+                // Nonzero exactly when motorMask holds a bit missing from requestedMotors.
+                // Example: requested 0x3, mask 0x5 gives (0x7 ^ 0x3) = 0x4, rejected. A mask that
+                // is a subset passes.
+                if(( (_singleton.requestedMotors | motorMask) ^ _singleton.requestedMotors ) != 0)
+                {
+                    TraceMessage(String.Format("!!!!!!StartMotors({0}) NOT equal to requested motors {1}",motorMask,_singleton.requestedMotors));
+                    // Requested set is emptied on both paths, so each start needs its positions
+                    // set again.
+                    _singleton.requestedMotors = 0;
+                    return (Int32)EnumHardwareStatus.overLimit;      
+                }
+                _singleton.requestedMotors = 0;
+                if (_singleton != null)  //be paranoid
+                {
+                    _singleton.activeMotors = motorMask;
+                    _singleton.eMotionTypeRequested = eMotionType.motionStart;
+                }
+                CStartMotors cmd = (CStartMotors)SubmitCommand(new CStartMotors(motorMask));
+                cmd.ReadTimeout = timeout;
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                if (cmd.Status == EnumHardwareStatus.success)
+                {
+                    while (_singleton != null && _singleton.activeMotors > 0 && (m_errorCode != -1))
+                    {
+                        if (timeout <= 0)
+                        {
+                            // On timeout the call returns success while the motors may still be
+                            // moving; activeMotors and the motion type are left set, so later done
+                            // events keep clearing bits.
+                            cmd.Status = EnumHardwareStatus.success;
+                            return (Int32)cmd.Status;
+                        }
+                        else if (timeout > 0)
+                        {
+                            Thread.Sleep(blockingRequestTimeoutMS);
+                            timeout -= blockingRequestTimeoutMS;
+                        }
+                    }
+                }
+                if (_singleton != null)  //be paranoid
+                {
+                    _singleton.eMotionTypeRequested = eMotionType.none;
+                    // When the loop ended on completion the timeout is still positive and the mask
+                    // is cleared. The timeout can also reach zero or less without the loop
+                    // running, and then the mask stays as it was.
+                    if (timeout > 0)
+                    {
+                        _singleton.activeMotors = 0;                       
+                    }
+                    TraceMessage(String.Format("!!!!Leaving Blocking StartMotors({0})", _singleton.activeMotors));
+                }
+                // An error code of -1 is reset to 0 and the call falls through to the disconnected
+                // message, returning failure.
+                if ((_singleton != null) && (m_errorCode == -1))
+                    m_errorCode = 0;
+                else
+                    return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("StartMotors({0}) not sent, {1} disconnected", motorMask,DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        /// <summary>
+        /// numMotor, steps, ms_delay and count all reach the firmware in CMD_START_MOTOR_SCAN.
+        /// </summary>
+        public Int32 StartMotorScan(Int32 numMotor, Int32 steps, Int32 ms_delay, Int32 count)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("StartMotorScan({0})", numMotor));
+                CStartMotorScan cmd = (CStartMotorScan)SubmitCommand(new CStartMotorScan(numMotor, steps, ms_delay, count));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return ((int)cmd.Status);
+            }
+            TraceMessage(String.Format("StartMotorScan({0}) not sent, {1} disconnected",numMotor,DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        /// <summary>
+        /// During homing the stopped motors are toggled out of the active mask with XOR, so a bit
+        /// not currently set becomes set. Outside homing the mask is left alone.
+        /// </summary>
+        public Int32 StopMotors(Int32 motorMask)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("StopMotors({0})", motorMask));
+                CStopMotor cmd = (CStopMotor)SubmitCommand(new CStopMotor(motorMask));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                if ((_singleton != null)  && _singleton.eMotionTypeRequested == eMotionType.motionHome)
+                {
+                    _singleton.activeMotors ^= motorMask;
+                }
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("StopMotor({0}) not sent, {1} disconnected!!", motorMask, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        /// <summary>
+        /// This call does not check the reply for errors, unlike the other commands; a failed read
+        /// returns whatever the command holds.
+        /// </summary>
+        public bool GetHomeSensorValue(Int32 motor)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetHomeSensorValue({0})", motor.ToString()));
+                CmdGetHomeSensorValue cmd = (CmdGetHomeSensorValue)SubmitCommand(new CmdGetHomeSensorValue(motor));
+                CMDStatus = (int)cmd.Status;
+                return cmd.HomeSensorValue;
+            }
+            TraceMessage(String.Format("GetHomeSensorValue({0}) not sent, {1} is disconnected!!", motor.ToString(), DeviceName));
+            return false;
+        }
+
+      
+
+        /// <summary>
+        /// Sends nothing and always returns true.
+        /// </summary>
+        public Boolean ClearMotorErrors(Int32 motorMask)
+        {            
+            return true;
+        }
+
+        public Int32 SetRunningCurrent(Int32 motorNum, Single value, Boolean calibrated)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("SetRunningCurrent({0},{1},{2})", motorNum, value, calibrated));
+                // The true flag here and false in the holding-current calls select the current
+                // kind on the command.
+                CSetRunningCurrent cmd = (CSetRunningCurrent)SubmitCommand(new CSetRunningCurrent(motorNum, true, value, calibrated));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("SetRunningCurrent({0},{1},{2}) not sent, {3} is disconnected!!", motorNum, value, calibrated, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Single GetRunningCurrent(Int32 motorNum, Boolean calibrated)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetRunningCurrent({0},{1})", motorNum, calibrated));
+                CGetRunningCurrent cmd = (CGetRunningCurrent)SubmitCommand(new CGetRunningCurrent(motorNum, true, calibrated));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return cmd.getRunningCurrent;
+            }
+            TraceMessage(String.Format("GetRunningCurrent({0},{1}) not sent, {2} is disconnected!!", motorNum,calibrated, DeviceName));
+            // Failure is returned as a float, so callers cannot tell it from a real reading of the
+            // same value.
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 SetHoldingCurrent(Int32 motorNum, Single value, Boolean calibrated)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("SetHoldingCurrent({0},{1},{2})", motorNum, value, calibrated));
+                CSetHoldingCurrent cmd = (CSetHoldingCurrent)SubmitCommand(new CSetHoldingCurrent(motorNum, false, value, calibrated));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("SetHoldingCurrent({0},{1},{2} not sent, {3} is disconnected!!)", motorNum, value, calibrated, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Single GetHoldingCurrent(Int32 motorNum, Boolean calibrated)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetHoldingCurrent({0},{1})", motorNum, calibrated));
+                CGetHoldingCurrent cmd = (CGetHoldingCurrent)SubmitCommand(new CGetHoldingCurrent(motorNum, false, calibrated));
+                cmd.ThrowExceptionIfReplyError();
+                CMDStatus = (int)cmd.Status;
+                return cmd.getHoldingCurrent;
+            }
+            TraceMessage(String.Format("GetHoldingCurrent({0},{1}) not sent, {2} is disconnected!!", motorNum, calibrated, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 SetMotorMinMaxLimits(Int32 motorNum, Single min, Single max)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("SetMotorMinMaxLimits({0},{1},{2})", motorNum, min,max));
+                CSetMotorMinMaxLimits cmd = (CSetMotorMinMaxLimits)SubmitCommand(new CSetMotorMinMaxLimits(motorNum, min, max));
+                cmd.ThrowExceptionIfReplyError();
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("SetMotorMinMaxLimits({0},{1},{2}) not sent, {3} is disconnected!!", motorNum, min, max,DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 GetMotorMinMaxLimits(Int32 motorNum, ref Single min, ref Single max)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetMotorMinMaxLimits({0})", motorNum));
+                CGetMotorMinMaxLimits cmd = (CGetMotorMinMaxLimits)SubmitCommand(new CGetMotorMinMaxLimits(motorNum));
+                cmd.ThrowExceptionIfReplyError();
+                min = cmd.getMinLimit;
+                max = cmd.getMaxLimit;
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("GetMotorMinMaxLimits({0}) not sent, {1} is disconnected!!", motorNum, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 OverrideMotorLimitSensors(Int32 motorNum, Boolean bOverride)
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("GetMotorMinMaxLimits({0})", motorNum));
+                CSetMotorOverrideLimitSensors cmd = (CSetMotorOverrideLimitSensors)SubmitCommand(new CSetMotorOverrideLimitSensors(motorNum, bOverride));
+                cmd.ThrowExceptionIfReplyError();
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("GetMotorMinMaxLimits({0}) not sent, {1} is disconnected!!", motorNum, DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        public Int32 ResetMotors()
+        {
+            if (IsConnected())
+            {
+                TraceMessage(String.Format("Reset Motors"));
+                CResetMotors cmd = (CResetMotors)SubmitCommand(new CResetMotors());
+                cmd.ThrowExceptionIfReplyError();
+                return (Int32)cmd.Status;
+            }
+            TraceMessage(String.Format("Reset Motors not sent, {0} is disconnected!!", DeviceName));
+            return (Int32)EnumHardwareStatus.failure;
+        }
+
+        /// <summary>
+        /// All motor traces go out under mask 7 with a "MotorDevice." prefix.
+        /// </summary>
+        private void TraceMessage(String msg)
+        {
+            DebugTracer.TraceMessage(new DebugTracerMask(7), 
+                    String.Format("MotorDevice.{0}", msg));
+        }
+        #endregion
+
     }
+
+    #endregion
 }
