@@ -28,7 +28,7 @@ namespace IVISDevices
         /// Device number 101 and the three pipe names are passed to the base, which connects during
         /// construction.
         /// </summary>
-        private DAIOInterface() : base(101, new string[] { "DAIO_in_pipe", "DAIO_ev_pipe", "DAIO_rd_pipe" }) { }
+        private DAIOInterface() : base(DAIOCommandConstants.DEVICE_ID, new string[] { "DAIO_in_pipe", "DAIO_ev_pipe", "DAIO_rd_pipe" }) { }
 
         public static DAIOInterface GetDAIOInterfaceInstance()
         {
@@ -60,7 +60,7 @@ namespace IVISDevices
 
         public override int GetDeviceNumber()
         {
-            return 101;
+            return DAIOCommandConstants.DEVICE_ID;
         }
 
         /// <summary>

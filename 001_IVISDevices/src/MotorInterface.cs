@@ -48,7 +48,7 @@ namespace IVISDevices
         private int requestedMotors = 0;
         private const int blockingRequestTimeoutMS = 10;
         private MotorInterface() :
-                 base(100,
+                 base(MotorCommandConstants.DEVICE_ID,
                       "MotorDevice_in_pipe",
                       "MotorDevice_ev_pipe",
                       "MotorDevice_rd_pipe") { }
@@ -80,7 +80,7 @@ namespace IVISDevices
         private float[] motorStepsPerMM = new float[MAX_NUM_MOTORS];
         public override int GetDeviceNumber()
         {
-            return 100;
+            return MotorCommandConstants.DEVICE_ID;
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace IVISDevices
     {
         #region Constructor.  There is only one singleton in this whole program
         SystemDevice()
-            : base(99, new string[] { "SystemDevice_in_pipe", "SystemDevice_ev_pipe", "SystemDevice_rd_pipe" })
+            : base(SystemCommandConstants.DEVICE_ID, new string[] { "SystemDevice_in_pipe", "SystemDevice_ev_pipe", "SystemDevice_rd_pipe" })
         {
             // do nothing
         }
@@ -81,7 +81,7 @@ namespace IVISDevices
         }
         public override int GetDeviceNumber()
         {
-            return 99;
+            return SystemCommandConstants.DEVICE_ID;
         }
         public override bool Connect()
         {

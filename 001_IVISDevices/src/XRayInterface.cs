@@ -30,7 +30,7 @@ namespace IVISDevices
         /// used by DeviceBase.
         /// </summary>
         private XRayInterface()
-            : base(104, new string[] { "XRay_in_pipe", "XRay_ev_pipe", "XRay_rd_pipe" })
+            : base(XRayCommandConstants.DEVICE_ID, new string[] { "XRay_in_pipe", "XRay_ev_pipe", "XRay_rd_pipe" })
 		{
 		}
 
@@ -76,7 +76,7 @@ namespace IVISDevices
 
         public override int GetDeviceNumber()
         {
-            return 104;
+            return XRayCommandConstants.DEVICE_ID;
         }
 
         /// <summary>
