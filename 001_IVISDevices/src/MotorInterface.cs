@@ -438,7 +438,7 @@ namespace IVISDevices
                 { 
                     // Loop condition uses > 0, so a mask with bit 31 set reads as negative and the
                     // wait ends immediately.
-                    while (_singleton != null && _singleton.activeMotors > 0 && (m_errorCode != -1))
+                    while (_singleton != null && _singleton.activeMotors > 0 && (m_errorCode != NetworkError))
                     {
                         // On timeout the result is failure, unlike StartMotors, which reports
                         // success on timeout.
@@ -465,7 +465,7 @@ namespace IVISDevices
                 TraceMessage(String.Format("!!!!Leaving Blocking HomeMotors({0})", activeMotors));
                 // An error code of -1 is reset to 0 here, and the method then falls through to the
                 // disconnected message and returns failure.
-                if ((_singleton != null) && (m_errorCode == -1))
+                if ((_singleton != null) && (m_errorCode == NetworkError))
                     m_errorCode = 0;
                 else
                     return (Int32)cmd.Status;
@@ -536,7 +536,7 @@ namespace IVISDevices
                 CMDStatus = (int)cmd.Status;
                 if (cmd.Status == EnumHardwareStatus.success)
                 {
-                    while (_singleton != null && _singleton.activeMotors > 0 && (m_errorCode != -1))
+                    while (_singleton != null && _singleton.activeMotors > 0 && (m_errorCode != NetworkError))
                     {
                         if (timeout <= 0)
                         {
@@ -567,7 +567,7 @@ namespace IVISDevices
                 }
                 // An error code of -1 is reset to 0 and the call falls through to the disconnected
                 // message, returning failure.
-                if ((_singleton != null) && (m_errorCode == -1))
+                if ((_singleton != null) && (m_errorCode == NetworkError))
                     m_errorCode = 0;
                 else
                     return (Int32)cmd.Status;
