@@ -87,7 +87,7 @@ namespace IVISDevices
             byte[] Addition = CCommand.FromStringToByteArray(strCommand);
             // Commands built this way keep the synchronous flag passed in, unlike the derived
             // classes, which are always synchronous.
-            return (CCommand)(new CXRayCommand(ref Addition, bSynchronous));
+            return new CXRayCommand(ref Addition, bSynchronous);
         }
     }
 
@@ -99,7 +99,7 @@ namespace IVISDevices
             Int32 calValue = (calibrated ? 1 : 0);
             // The value is formatted with the invariant culture, so a comma decimal separator is
             // never sent as an extra comma and seen as a separate field.
-            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_VOLTAGE, value.ToString(CultureInfo.InvariantCulture), ((UInt32)(calValue)).ToString()));
+            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_VOLTAGE, value.ToString(CultureInfo.InvariantCulture), calValue.ToString()));
             base.Append(Addition);
        }
     }
@@ -111,7 +111,7 @@ namespace IVISDevices
             Int32 calValue = (calibrated ? 1 : 0);
             // The current is formatted in the invariant culture, as the voltage is, so the same
             // decimal separator rule applies.
-            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_CURRENT, value.ToString(CultureInfo.InvariantCulture), ((UInt32)(calValue)).ToString()));
+            byte[] Addition = CCommand.FromStringToByteArray(String.Format(XRayCommandConstants.CMD_SET_CURRENT, value.ToString(CultureInfo.InvariantCulture), calValue.ToString()));
             base.Append(Addition);
         }
     }

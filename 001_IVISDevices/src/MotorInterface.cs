@@ -155,67 +155,67 @@ namespace IVISDevices
                             {
                                 // Motor names count from 1 while mask bits count from 0: MotorN
                                 // clears bit N-1, e.g. Motor5 clears 0x10.
-                                _singleton.activeMotors &= ~(int)1;
+                                _singleton.activeMotors &= ~1;
                                 if (strMessage.Contains("Motor1"))
                                     TraceMessage(String.Format("!!!!!DeviceEvent: Motor1 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor2"))
                             {
-                                _singleton.activeMotors &= ~(int)2;
+                                _singleton.activeMotors &= ~2;
                                 if (strMessage.Contains("Motor2"))
                                     TraceMessage(String.Format("!!!!!DeviceEvent: Motor2 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor3"))
                             {
-                                _singleton.activeMotors &= ~(int)4;
+                                _singleton.activeMotors &= ~4;
                                 if (strMessage.Contains("Motor3"))
                                     TraceMessage(String.Format("!!!!!DeviceEvent: Motor3 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor4"))
                             {
-                                _singleton.activeMotors &= ~(int)8;
+                                _singleton.activeMotors &= ~8;
                                 if (strMessage.Contains("Motor4"))
                                     TraceMessage(String.Format("!!!!!DeviceEvent: Motor4 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor5"))
                             {
-                                _singleton.activeMotors &= ~(int)0x10;
+                                _singleton.activeMotors &= ~0x10;
                                 if (strMessage.Contains("Motor5"))
                                     TraceMessage(String.Format("!!!!!DeviceEvent: Motor5 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor6"))
                             {
-                                _singleton.activeMotors &= ~(int)0x20;
+                                _singleton.activeMotors &= ~0x20;
                                 TraceMessage(String.Format("!!!!!DeviceEvent: Motor6 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor7"))
                             {
-                                _singleton.activeMotors &= ~(int)0x40;
+                                _singleton.activeMotors &= ~0x40;
                                 TraceMessage(String.Format("!!!!!DeviceEvent: Motor7 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor8"))
                             {
-                                _singleton.activeMotors &= ~(int)0x80;
+                                _singleton.activeMotors &= ~0x80;
                                 TraceMessage(String.Format("!!!!!DeviceEvent: Motor8 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor9"))
                             {
-                                _singleton.activeMotors &= ~(int)0x100;
+                                _singleton.activeMotors &= ~0x100;
                                 TraceMessage(String.Format("!!!!!DeviceEvent: Motor9 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor10"))
                             {
-                                _singleton.activeMotors &= ~(int)0x200;
+                                _singleton.activeMotors &= ~0x200;
                                 TraceMessage(String.Format("!!!!!DeviceEvent: Motor10 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor11"))
                             {
-                                _singleton.activeMotors &= ~(int)0x400;
+                                _singleton.activeMotors &= ~0x400;
                                 TraceMessage(String.Format("!!!!!DeviceEvent: Motor11 = activeMotors = {0}", _singleton.activeMotors));
                             }
                             if (strMessage.Contains("Motor12"))
                             {
-                                _singleton.activeMotors &= ~(int)0x800;
+                                _singleton.activeMotors &= ~0x800;
                                 TraceMessage(String.Format("!!!!!DeviceEvent: Motor12 = activeMotors = {0}", _singleton.activeMotors));
                             }
 
@@ -292,7 +292,7 @@ namespace IVISDevices
                 CGetMotorSpeed cmd = (CGetMotorSpeed)SubmitCommand(new CGetMotorSpeed(motorNum, profileType));
                 cmd.ThrowExceptionIfReplyError();
                 CMDStatus = (int)cmd.Status;
-                return (Int32)cmd.Speed;
+                return cmd.Speed;
             }
             TraceMessage(String.Format("SetSpeed({0}) not sent, {1} is disconnected!!", motorNum,DeviceName));
             return (Int32)EnumHardwareStatus.failure;
@@ -320,7 +320,7 @@ namespace IVISDevices
                 CGetAcceleration cmd = (CGetAcceleration)SubmitCommand(new CGetAcceleration(motorNum, profileType));
                 cmd.ThrowExceptionIfReplyError();
                 CMDStatus = (int)cmd.Status;
-                return (Int32)cmd.Acceleration;
+                return cmd.Acceleration;
             }
             TraceMessage(String.Format("GetAcceleration({0},{1}) not sent, {2} is disconnected!!", motorNum, profileType, DeviceName));
             return (Int32)EnumHardwareStatus.failure;
@@ -348,7 +348,7 @@ namespace IVISDevices
                 CGetDeceleration cmd = (CGetDeceleration)SubmitCommand(new CGetDeceleration(motorNum, profileType));
                 cmd.ThrowExceptionIfReplyError();
                 CMDStatus = (int)cmd.Status;
-                return (Int32)cmd.Deceleration;
+                return cmd.Deceleration;
             }
             TraceMessage(String.Format("GetDeceleration({0},{1}) not sent, {2} is disconnected!!",motorNum,profileType,DeviceName));
             return (Int32)EnumHardwareStatus.failure;

@@ -240,7 +240,7 @@ namespace IVISDevices
                 TraceMessage(String.Format("Poke({0},{1})", address.ToString(), value.ToString()));
                 // The command is submitted for its effect alone; its reply carries no value used
                 // here.
-                _ = (CPoke)base.SubmitCommand(new CPoke(address, value));
+                _ = base.SubmitCommand(new CPoke(address, value));
             }
             else
             {

@@ -292,7 +292,7 @@ namespace IVISDevices
             {
                 TraceMessage(string.Format("GetTemperature()"));
                 this.CMDStatus = (int)(EnumHardwareStatus.success);
-                return (float)(dCurrentTemperature);                    
+                return dCurrentTemperature;                    
             }
             else
                 TraceMessage(string.Format("GetTemperature() not sent, {0} disconnected!!", DeviceName));

@@ -161,7 +161,7 @@ namespace IVISDevices
                                     if (b == true)
                                     {
                                         uint xrayIndex = strm.ReadUInt32();
-                                        double time = MultiPortDevice.ConvertMilliSecondsToSeconds((long)strm.ReadUInt32());
+                                        double time = MultiPortDevice.ConvertMilliSecondsToSeconds(strm.ReadUInt32());
 
                                         // Only this field is stored. The index and the time are
                                         // read just to advance the stream. The value is static, so
