@@ -98,13 +98,13 @@ namespace IVISDevices
             // through a null device.
             if (strReply != null && (SystemDevice)device != null)
             {
-                String[] sizeTokens = strReply.Split(
+                String[] tokens = strReply.Split(
                     new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
                 {
-                    if (sizeTokens.Length >= 5 && SystemCommandConstants.PARSE_GET_FIRMWARE_VERSION == sizeTokens[2])
+                    if (tokens.Length >= 5 && SystemCommandConstants.PARSE_GET_FIRMWARE_VERSION == tokens[2])
                     {
-                        m_version = sizeTokens[4];
+                        m_version = tokens[4];
                     }
                 }
                 catch (FormatException) { }
@@ -133,15 +133,15 @@ namespace IVISDevices
             base.ParseReply(device, strReply);
             if (strReply != null && (SystemDevice)device != null)
             {
-                String[] sizeTokens = strReply.Split(
+                String[] tokens = strReply.Split(
                     new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 try
                 {
-                    if (sizeTokens.Length >= 5 && SystemCommandConstants.PARSE_PEEK == sizeTokens[2])
+                    if (tokens.Length >= 5 && SystemCommandConstants.PARSE_PEEK == tokens[2])
                     {
                         // A non-numeric value is swallowed by the catch below, leaving PeekValue
                         // at 0 or at its last value.
-                        m_peekValue = Int32.Parse(sizeTokens[4]);
+                        m_peekValue = Int32.Parse(tokens[4]);
                     }
                 }
                 catch (FormatException) { }
@@ -168,9 +168,9 @@ namespace IVISDevices
             : base(true)
         {
             // The firmware takes the calibrated flag as 1 or 0.
-            int temp = calibrated ? 1 : 0;
+            int calValue = calibrated ? 1 : 0;
             Byte[] Additioninfo = CCommand.FromStringToByteArray(
-                String.Format(SystemCommandConstants.CMD_WRITE_DAC, dacNum.ToString(), dacChannel.ToString(), value.ToString(CultureInfo.InvariantCulture), temp.ToString()));
+                String.Format(SystemCommandConstants.CMD_WRITE_DAC, dacNum.ToString(), dacChannel.ToString(), value.ToString(CultureInfo.InvariantCulture), calValue.ToString()));
             base.Append(Additioninfo);
         }
     }

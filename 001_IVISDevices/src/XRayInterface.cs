@@ -132,18 +132,18 @@ namespace IVISDevices
                                 // lastGoodread at the last full record.
                                 while (strm.BaseStream.Position < strm.BaseStream.Length)
                                 {
-                                    bool b = false;
+                                    bool bHeader = false;
 
                                     byte rbyte = strm.ReadByte();
                                     // Scans byte by byte for the 'S','D' header. The loop only
                                     // exits when the header is found or the stream runs out and
                                     // throws, so the else branch below is not reached from here.
-                                    while (b == false)
+                                    while (bHeader == false)
                                     {
                                         if (rbyte == 'S')
                                         {
                                             rbyte = strm.ReadByte();
-                                            b = (rbyte == 'D');
+                                            bHeader = (rbyte == 'D');
                                         }
                                         else
                                         {
@@ -158,7 +158,7 @@ namespace IVISDevices
                                         }
                                     }
 
-                                    if (b == true)
+                                    if (bHeader == true)
                                     {
                                         uint xrayIndex = strm.ReadUInt32();
                                         double time = MultiPortDevice.ConvertMilliSecondsToSeconds(strm.ReadUInt32());
