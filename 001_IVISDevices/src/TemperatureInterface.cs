@@ -303,8 +303,7 @@ namespace IVISDevices
         private void TraceMessage(String msg)
         {
             //7 is DebugTracerMask.PirMask which is used by other libraries.
-            MileVia.UtilDebugTracer.DebugTracerMask mask = new DebugTracerMask(7);
-            this.DebugTracer.TraceMessage(mask,
+            this.DebugTracer.TraceMessage(new DebugTracerMask(7),
                 String.Format("Temperature.{0}", msg));
         }
 
