@@ -292,7 +292,7 @@ namespace IVISDevices
             {
                 TraceMessage(string.Format("GetTemperature()"));
                 this.CMDStatus = (int)(EnumHardwareStatus.success);
-                return (float)(dCurrentTemperature);                    
+                return dCurrentTemperature;                    
             }
             else
                 TraceMessage(string.Format("GetTemperature() not sent, {0} disconnected!!", DeviceName));
@@ -303,8 +303,7 @@ namespace IVISDevices
         private void TraceMessage(String msg)
         {
             //7 is DebugTracerMask.PirMask which is used by other libraries.
-            MileVia.UtilDebugTracer.DebugTracerMask mask = new DebugTracerMask(7);
-            this.DebugTracer.TraceMessage(mask,
+            this.DebugTracer.TraceMessage(new DebugTracerMask(7),
                 String.Format("Temperature.{0}", msg));
         }
 

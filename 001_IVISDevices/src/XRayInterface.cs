@@ -30,7 +30,7 @@ namespace IVISDevices
         /// used by DeviceBase.
         /// </summary>
         private XRayInterface()
-            : base(104, new string[] { "XRay_in_pipe", "XRay_ev_pipe", "XRay_rd_pipe" })
+            : base(XRayCommandConstants.DEVICE_ID, new string[] { "XRay_in_pipe", "XRay_ev_pipe", "XRay_rd_pipe" })
 		{
 		}
 
@@ -76,7 +76,7 @@ namespace IVISDevices
 
         public override int GetDeviceNumber()
         {
-            return 104;
+            return XRayCommandConstants.DEVICE_ID;
         }
 
         /// <summary>
@@ -132,18 +132,18 @@ namespace IVISDevices
                                 // lastGoodread at the last full record.
                                 while (strm.BaseStream.Position < strm.BaseStream.Length)
                                 {
-                                    bool b = false;
+                                    bool bHeader = false;
 
                                     byte rbyte = strm.ReadByte();
                                     // Scans byte by byte for the 'S','D' header. The loop only
                                     // exits when the header is found or the stream runs out and
                                     // throws, so the else branch below is not reached from here.
-                                    while (b == false)
+                                    while (bHeader == false)
                                     {
                                         if (rbyte == 'S')
                                         {
                                             rbyte = strm.ReadByte();
-                                            b = (rbyte == 'D');
+                                            bHeader = (rbyte == 'D');
                                         }
                                         else
                                         {
@@ -158,10 +158,10 @@ namespace IVISDevices
                                         }
                                     }
 
-                                    if (b == true)
+                                    if (bHeader == true)
                                     {
                                         uint xrayIndex = strm.ReadUInt32();
-                                        double time = MultiPortDevice.ConvertMilliSecondsToSeconds((long)strm.ReadUInt32());
+                                        double time = MultiPortDevice.ConvertMilliSecondsToSeconds(strm.ReadUInt32());
 
                                         // Only this field is stored. The index and the time are
                                         // read just to advance the stream. The value is static, so
