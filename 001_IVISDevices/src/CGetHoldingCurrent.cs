@@ -15,12 +15,12 @@ namespace IVISDevices
         public CGetHoldingCurrent(int motorNum, bool bIsRunningCurrent, bool calibrated)
             : base(true)
         {
-            int flag1 = bIsRunningCurrent ? 0x1 : 0x0;
-            int flag2 = calibrated ? 0x1 : 0x0;
+            int nRunningCurrent = bIsRunningCurrent ? 0x1 : 0x0;
+            int nCalibrated = calibrated ? 0x1 : 0x0;
 
-            // The same command is used as for the running current, and flag1 selects which current
-            // is read.
-            string strCommand = string.Format(MotorCommandConstants.CMD_GET_CURRENT, motorNum.ToString(), flag1.ToString(), flag2.ToString());
+            // The same command is used as for the running current, and nRunningCurrent selects which
+            // current is read.
+            string strCommand = string.Format(MotorCommandConstants.CMD_GET_CURRENT, motorNum.ToString(), nRunningCurrent.ToString(), nCalibrated.ToString());
             byte[] command = CCommand.FromStringToByteArray(strCommand);
 
             Append(command);

@@ -15,12 +15,12 @@ namespace IVISDevices
         public CGetRunningCurrent(int motorNum, bool bIsRunningCurrent, bool calibrated)
             : base(true)
         {
-            int flag2 = calibrated ? 0x1 : 0x0;
-            int flag1 = bIsRunningCurrent ? 0x1 : 0x0;
+            int nCalibrated = calibrated ? 0x1 : 0x0;
+            int nRunningCurrent = bIsRunningCurrent ? 0x1 : 0x0;
 
-            // This uses the same command as CGetHoldingCurrent; only flag1 decides which current
-            // is asked for.
-            string strCommand = string.Format(MotorCommandConstants.CMD_GET_CURRENT, motorNum.ToString(), flag1.ToString(), flag2.ToString());
+            // This uses the same command as CGetHoldingCurrent; only nRunningCurrent decides which
+            // current is asked for.
+            string strCommand = string.Format(MotorCommandConstants.CMD_GET_CURRENT, motorNum.ToString(), nRunningCurrent.ToString(), nCalibrated.ToString());
             byte[] command = CCommand.FromStringToByteArray(strCommand);
 
             Append(command);

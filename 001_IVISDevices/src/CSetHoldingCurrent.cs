@@ -11,13 +11,14 @@ namespace IVISDevices
         {
             // Passing false here makes this a holding-current set; passing true sends the same
             // command as CSetRunningCurrent.
-            int flag1 = bIsRunningCurrent ? 0x1 : 0x0;
-            int flag2 = calibrated ? 0x1 : 0x0;
+            int nRunningCurrent = bIsRunningCurrent ? 0x1 : 0x0;
+            int nCalibrated = calibrated ? 0x1 : 0x0;
 
-            // The argument order is motor, flag1, value, flag2, the same as in CSetRunningCurrent.
+            // The argument order is motor, nRunningCurrent, value, nCalibrated, the same as in
+            // CSetRunningCurrent.
             string strCommand = string.Format(
                 MotorCommandConstants.CMD_SET_CURRENT,
-                motorNum.ToString(), flag1.ToString(), value.ToString(CultureInfo.InvariantCulture), flag2.ToString());
+                motorNum.ToString(), nRunningCurrent.ToString(), value.ToString(CultureInfo.InvariantCulture), nCalibrated.ToString());
 
             byte[] command = CCommand.FromStringToByteArray(strCommand);
 
