@@ -77,7 +77,7 @@ internal partial class Module1
     [DllImport("vcruntime140.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "__FrameUnwindFilter", SetLastError = true)]
     internal extern static unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-    internal unsafe static MotorControl* MotorControlCopy(MotorControl* t, MotorControl* A_0) => t;
+    internal unsafe static MotorControl* MotorControlCopy(MotorControl* t, MotorControl* source) => t;
 
     internal unsafe static MotorControl* MotorControlConstruct(MotorControl* t) => t;
 
@@ -383,7 +383,7 @@ internal partial class Module1
         return (Status)(num <= 0 ? 1 : 0);
     }
 
-    internal unsafe static SystemDevice* SystemDeviceCopy(SystemDevice* t, SystemDevice* A_0) => t;
+    internal unsafe static SystemDevice* SystemDeviceCopy(SystemDevice* t, SystemDevice* source) => t;
 
     internal unsafe static SystemDevice* SystemDeviceConstruct(SystemDevice* t) => t;
 
@@ -482,7 +482,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static TemperatureControl* TemperatureControlCopy(TemperatureControl* t, TemperatureControl* A_0) => t;
+    internal unsafe static TemperatureControl* TemperatureControlCopy(TemperatureControl* t, TemperatureControl* source) => t;
 
     internal unsafe static TemperatureControl* TemperatureControlConstruct(TemperatureControl* t) => t;
 
@@ -622,7 +622,7 @@ internal partial class Module1
         return (Status)(num <= 0 ? 1 : 0);
     }
 
-    internal unsafe static XRayControl* XRayControlCopy(XRayControl* t, XRayControl* A_0) => t;
+    internal unsafe static XRayControl* XRayControlCopy(XRayControl* t, XRayControl* source) => t;
 
     internal unsafe static XRayControl* XRayControlConstruct(XRayControl* t) => t;
 
@@ -894,7 +894,7 @@ internal partial class Module1
         return (Status)(num <= 0 ? 1 : 0);
     }
 
-    internal unsafe static IOControl* IOControlCopy(IOControl* t, IOControl* A_0) => t;
+    internal unsafe static IOControl* IOControlCopy(IOControl* t, IOControl* source) => t;
 
     internal unsafe static IOControl* IOControlConstruct(IOControl* t) => t;
 
@@ -1202,7 +1202,7 @@ internal partial class Module1
     [SecurityCritical]
     [PrePrepareMethod]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal static void DomainUnload(object A_0, EventArgs A_1)
+    internal static void DomainUnload(object sender, EventArgs e)
     {
         // The Exchange lets only the first unload event for an initialized domain act; later or
         // repeated events see 1 and do nothing.
