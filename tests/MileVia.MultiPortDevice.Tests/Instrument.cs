@@ -67,7 +67,7 @@ namespace MileVia.MultiPortDevice.Tests
         public TestDevice(string[] aPipeNames, bool bSimulation = false)
         {
             Simulation = bSimulation;
-            OnDeviceInitialized += name => Initialized.Add(name);
+            OnDeviceInitialized += name => { lock (Initialized) Initialized.Add(name); };
             Connect(7, aPipeNames, 1);
         }
 

@@ -31,7 +31,8 @@ namespace MileVia.MultiPortDevice.Tests
             Assert.Equal("Generic", m_Device.DeviceInfo.DeviceType);
             Assert.Matches("^[0-9A-F]{8}$", m_Device.DeviceInfo.SerialNumber);
             Assert.Equal("1.0.0", m_Device.DeviceInfo.FirmwareVersion);
-            Assert.Equal(new[] { "TestDevice" }, m_Device.Initialized);
+            Assert.True(Instrument.Within(2000, () => { lock (m_Device.Initialized) return m_Device.Initialized.Count > 0; }));
+            lock (m_Device.Initialized) Assert.Equal(new[] { "TestDevice" }, m_Device.Initialized);
         }
 
         [Fact]
@@ -49,27 +50,27 @@ namespace MileVia.MultiPortDevice.Tests
         public void SynchronousCommandGetsItsReplyAndAnErrorCodeRaisesReplyError()
         {
             var errors = new List<Tuple<int, string>>();
-            m_Device.OnCommandReplyError += (code, reply) => errors.Add(Tuple.Create(code, reply));
+            m_Device.OnCommandReplyError += (code, reply) => { lock (errors) errors.Add(Tuple.Create(code, reply)); };
 
             Assert.Equal("RA 0 GET_CARTRIDGE_STATE 0", m_Device.SendCustomCommand("GET_CARTRIDGE_STATE", 3000));
             CCommand cmd = m_Device.SubmitCommand("NO_SUCH_COMMAND", true, true);
             Assert.Equal("ER 1016 NO_SUCH_COMMAND Invalid command", cmd.ReplyString);
-            Assert.True(Instrument.Within(2000, () => errors.Count == 1));
-            Assert.Equal(Tuple.Create(1016, "ER 1016 NO_SUCH_COMMAND Invalid command"), errors[0]);
+            Assert.True(Instrument.Within(2000, () => { lock (errors) return errors.Count == 1; }));
+            lock (errors) Assert.Equal(Tuple.Create(1016, "ER 1016 NO_SUCH_COMMAND Invalid command"), errors[0]);
         }
 
         [Fact]
         public void CartridgeQuerySetsTheStateAndResetClockIsAnswered()
         {
             var changes = new List<int>();
-            m_Device.OnCartridgeStatusChanged += opened => changes.Add(opened);
+            m_Device.OnCartridgeStatusChanged += opened => { lock (changes) changes.Add(opened); };
 
             // Only the query reports the state here: the instrument raises no event for it.
             var query = new CommandQueryCartridge();
             m_Device.SubmitCommand(query);
             Assert.True(query.WaitForCompletion());
             Assert.False(m_Device.CartridgeDetected);
-            Assert.Equal(new[] { 1 }, changes);
+            lock (changes) Assert.Equal(new[] { 1 }, changes);
 
             var reset = new CommandResetClock();
             m_Device.SubmitCommand(reset);
@@ -84,10 +85,10 @@ namespace MileVia.MultiPortDevice.Tests
             var errors = new List<string>();
             var events = new List<string>();
             var homed = new List<double>();
-            m_Device.OnCartridgeStatusChanged += opened => cartridge.Add(opened);
-            m_Device.OnDeviceError += (t, code, caption, detail) => errors.Add(code + "|" + caption + "|" + detail);
-            m_Device.OnDeviceEvent += (t, code, caption, detail) => events.Add(code + "|" + caption + "|" + detail);
-            m_Device.OnSystemHomeCompleted += t => homed.Add(t);
+            m_Device.OnCartridgeStatusChanged += opened => { lock (cartridge) cartridge.Add(opened); };
+            m_Device.OnDeviceError += (t, code, caption, detail) => { lock (errors) errors.Add(code + "|" + caption + "|" + detail); };
+            m_Device.OnDeviceEvent += (t, code, caption, detail) => { lock (events) events.Add(code + "|" + caption + "|" + detail); };
+            m_Device.OnSystemHomeCompleted += t => { lock (homed) homed.Add(t); };
 
             m_Device.SendCustomCommand("SET_CARTRIDGE 1", 3000);
             m_Device.SendCustomCommand("EVENT 5 1 Lamp failure,current 0 mA", 3000);
@@ -96,12 +97,12 @@ namespace MileVia.MultiPortDevice.Tests
             m_Device.SendCustomCommand("EVENT 42 2 Plate moved,", 3000);
             m_Device.SendCustomCommand("HOME_ALL", 3000);
 
-            Assert.True(Instrument.Within(3000, () => homed.Count == 1));
-            Assert.Equal(new[] { 0 }, cartridge);
+            Assert.True(Instrument.Within(3000, () => { lock (homed) return homed.Count == 1; }));
+            lock (cartridge) Assert.Equal(new[] { 0 }, cartridge);
             Assert.True(m_Device.CartridgeDetected);
-            Assert.Equal(new[] { "5|Lamp failure|current 0 mA", "4|Fan stopped|" }, errors);
-            Assert.Equal(new[] { "23|Motion completed|x axis", "42|Plate moved|" }, events);
-            Assert.True(homed[0] > 0);
+            lock (errors) Assert.Equal(new[] { "5|Lamp failure|current 0 mA", "4|Fan stopped|" }, errors);
+            lock (events) Assert.Equal(new[] { "23|Motion completed|x axis", "42|Plate moved|" }, events);
+            lock (homed) Assert.True(homed[0] > 0);
         }
 
         [Fact]
@@ -166,11 +167,11 @@ namespace MileVia.MultiPortDevice.Tests
         public void ConnectionLossRaisesNetworkErrorAndDisposeEndsCleanly()
         {
             var network = new List<int>();
-            m_Device.OnNetworkError += code => network.Add(code);
+            m_Device.OnNetworkError += code => { lock (network) network.Add(code); };
 
             m_Instrument.Dispose();
-            Assert.True(Instrument.Within(5000, () => network.Count > 0));
-            Assert.Equal(-1, network[0]);
+            Assert.True(Instrument.Within(5000, () => { lock (network) return network.Count > 0; }));
+            lock (network) Assert.Equal(-1, network[0]);
             Assert.False(m_Device.Ready);
 
             Stopwatch watch = Stopwatch.StartNew();
